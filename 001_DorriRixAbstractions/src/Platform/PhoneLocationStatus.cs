@@ -1,0 +1,10 @@
+namespace DorriRix.Abstractions.Platform;
+
+public enum PhoneLocationStatus
+{
+    Ok,
+    PermissionDenied,
+    Unavailable,
+    TimedOut,
+    NotSupported,
+}

@@ -1,0 +1,13 @@
+namespace DorriRix.Services;
+
+/// <summary>
+/// Progress of an offline map download for one project.
+/// </summary>
+public enum MapDownloadState
+{
+    NotDownloaded,
+    Queued,
+    Downloading,
+    Ready,
+    Failed
+}

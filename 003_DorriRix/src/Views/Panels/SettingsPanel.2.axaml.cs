@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DorriRix.Views.Panels;
+
+public partial class SettingsPanel : UserControl
+{
+}
