@@ -21,7 +21,7 @@ public static class AppLogger
     public static event Action<LogEntry>? LogEmitted;
 
     // 로그 파일 저장 경로
-    private static string _logFilePath;
+    private static string? _logFilePath;
 
     /// <summary>로그 폴더 경로. 폴더는 정적 초기화 시점에 이미 생성되어 있습니다.</summary>
     public static string LogDirectory { get; }

@@ -43,7 +43,7 @@ public static class ProjectedCrs
     private static readonly Dictionary<int, TransverseMercatorProjection> Registry = new()
     {
         [5185] = KoreaBelt(5185, "Korea 2000 / 서부원점", 125),
-        [5186] = KoreanTmProjection.Projection,
+        [5186] = KoreaBelt(5186, "Korea 2000 / 중부원점", 127),
         [5187] = KoreaBelt(5187, "Korea 2000 / 동부원점", 129),
         [5188] = KoreaBelt(5188, "Korea 2000 / 동해원점", 131),
 

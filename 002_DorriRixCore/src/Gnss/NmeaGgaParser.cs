@@ -11,6 +11,50 @@ public static class NmeaGgaParser
     private const int MaxFields = 16;
     private const int MinFields = 10;
 
+    /// <summary>
+    /// <c>$xxGGA,...*hh</c> 문장 하나를 읽는다. 검사합이 틀리거나 필드가 모자라거나 위경도를
+    /// 읽을 수 없으면 false 다.
+    /// </summary>
+    public static bool TryParse(ReadOnlySpan<char> sentence, out GnssFix fix)
+    {
+        fix = GnssFix.None;
+        sentence = sentence.Trim();
+        var star = sentence.LastIndexOf('*');
+        if (sentence.Length < 7 || sentence[0] != '$' || star < 0
+            || !ChecksumMatches(sentence[1..star], sentence[(star + 1)..]))
+        {
+            return false;
+        }
+
+        var body = sentence[1..star];
+        Span<Range> ranges = stackalloc Range[MaxFields];
+        var count = Split(body, ranges);
+        if (count < MinFields || !body[ranges[0]].EndsWith("GGA", StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        ReadOnlySpan<char> Field(int index, ReadOnlySpan<char> text, Span<Range> fields, int fieldCount)
+            => index < fieldCount ? text[fields[index]] : ReadOnlySpan<char>.Empty;
+
+        if (!TryReadAngle(body[ranges[2]], body[ranges[3]], 2, 'S', 90, out var latitude)
+            || !TryReadAngle(body[ranges[4]], body[ranges[5]], 3, 'W', 180, out var longitude))
+        {
+            return false;
+        }
+
+        fix = new GnssFix(
+            new GeoPoint(latitude, longitude),
+            ReadQuality(body[ranges[6]]),
+            ReadInt(body[ranges[7]]),
+            ReadDouble(body[ranges[8]]),
+            ReadDouble(body[ranges[9]]),
+            ReadDouble(Field(11, body, ranges, count)),
+            ReadDouble(Field(13, body, ranges, count)),
+            ReadTimeOfDay(body[ranges[1]]));
+        return true;
+    }
+
     /// <summary>필드를 ⟨필드 Range 배열⟩에 나눈다. 필드 수를 돌려주고 용량을 넘지 않는다.</summary>
     private static int Split(ReadOnlySpan<char> body, Span<Range> fields)
     {

@@ -1,4 +1,3 @@
-using DorriRix.Core.Geometry;
 
 namespace DorriRix.Core.Input;
 

@@ -22,7 +22,7 @@ public sealed class NtripClient : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _workerTask;
     private bool _disposed;
-    private NtripConnectionState _state = NtripConnectionState.Off;
+    private NtripConnectionState _state = NtripConnectionState.Disconnected;
     private long _bytesReceived;
 
     /// <summary>
@@ -156,7 +156,7 @@ public sealed class NtripClient : IAsyncDisposable
 
         // The worker may still be unwinding and can set State after this line; RunLoopAsync only
         // keeps Error and otherwise ends at Off.
-        State = NtripConnectionState.Off;
+        State = NtripConnectionState.Disconnected;
         const string cat = "NTRIP";
         AppLogger.Info(cat, "NTRIP 클라이언트 중지됨");
     }
@@ -265,7 +265,7 @@ public sealed class NtripClient : IAsyncDisposable
                     LastError = error;
                     AppLogger.Error(cat, error);
                     ErrorOccurred?.Invoke(this, error);
-                    State = NtripConnectionState.Error;
+                    State = NtripConnectionState.Failed;
                     CleanupSocket();
                     // Leaves the loop with State still Error, so the final line of RunLoopAsync
                     // does not overwrite it with Off.
@@ -370,7 +370,7 @@ public sealed class NtripClient : IAsyncDisposable
                     // 연결조차 한 번도 못 맺음 — 끝낸다.
                     AppLogger.Error(cat, errorMsg, ex);
                     ErrorOccurred?.Invoke(this, errorMsg);
-                    State = NtripConnectionState.Error;
+                    State = NtripConnectionState.Failed;
                     CleanupSocket();
                     return;
                 }
@@ -400,7 +400,7 @@ public sealed class NtripClient : IAsyncDisposable
         }
 
         CleanupSocket();
-        if (State != NtripConnectionState.Error) State = NtripConnectionState.Off;
+        if (State != NtripConnectionState.Failed) State = NtripConnectionState.Disconnected;
     }
 
     /// <summary>지수 백오프 — 1 → 2 → 4 → ... 최대 30초.</summary>

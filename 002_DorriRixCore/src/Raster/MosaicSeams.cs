@@ -37,7 +37,7 @@ public static class MosaicSeams
         for (int i = 0; i < layers.Count; i++) {
             // Layers whose transform cannot be inverted are skipped both as targets and as
             // sources.
-            bases[i] = layers[i].ToBase.TryInvert(ref inv) ? inv : null;
+            bases[i] = layers[i].ToBase.TryInvert(out inv) ? inv : null;
             boxes[i] = BaseBox(layers[i]);
         }
 

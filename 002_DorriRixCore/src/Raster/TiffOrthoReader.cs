@@ -295,4 +295,8 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
     }
 
     private static readonly double[] PatchMargins = { 0.1, 0.0 };
+    // TEMP: replaced in the next commit.
+    public HighResPatchData? ReadHighResPatch(double viewContentX, double viewContentY, double viewContentW, double viewContentH,
+        int overviewWidth, int overviewHeight, double screenW, double screenH, CancellationToken cancellationToken)
+        => throw new NotImplementedException();
 }

@@ -34,7 +34,7 @@ public readonly record struct StakePoint(
     /// <summary>
     /// 옮길 수 있는 점인가. 직접 찍은 점과 다른 지도에서 받은 점(<see cref="StakePointOrigin.Shared"/>)만 옮길 수 있다.
     /// </summary>
-    public bool CanMove => Origin == StakePointOrigin.Shared || Origin == StakePointOrigin.Manual;
+    public bool CanMove => Origin == StakePointOrigin.Shared || Origin == StakePointOrigin.FromImage;
 
     /// <summary>
     /// 출처가 영상·파일·다른 지도면 출처를, 그 밖에는 수신 품질과 (있으면) 수평 정확도를 표시한다.

@@ -73,9 +73,9 @@ public sealed class AppUpdateService
                 return UpdateCheckResult.Available(
                     currentVersion: currentVersion,
                     latestVersion: latestVersion,
-                    packageUrl: packageUri.ToString(),
-                    packageSize: manifest.Size,
-                    expectedSha256: manifest.Sha256,
+                    fileUrl: packageUri.ToString(),
+                    size: manifest.Size,
+                    sha256: manifest.Sha256,
                     currentVersionCode: currentVersionCode,
                     latestVersionCode: manifest.VersionCode);
             }

@@ -53,8 +53,8 @@ public static class UbxNavPvtParser
             {
                 1 => FixQuality.RtkFloat,
                 2 => FixQuality.RtkFixed,
-                _ when differentialSolution => FixQuality.Dgps,
-                _ => fixType < 2 ? FixQuality.Invalid : FixQuality.Gps,
+                _ when differentialSolution => FixQuality.Differential,
+                _ => fixType < 2 ? FixQuality.Invalid : FixQuality.Single,
             };
         }
 
