@@ -30,4 +30,10 @@ public enum GnssLinkStatus
     /// The requested transport or protocol is not available through this implementation.
     /// </summary>
     NotSupported,
+
+    /// <summary>
+    /// The user has been asked for access to the device and has not answered yet; opening again
+    /// after the approval succeeds.
+    /// </summary>
+    PermissionPending,
 }

@@ -112,7 +112,7 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>
     /// NTRIP 서버에 연결을 시작합니다.
     /// </summary>
-    public void Start(NtripConfig config, IGnssLink gnssLink, Func<string?> getLatestGga)
+    public void Start(NtripConfig config, IGnssLink? gnssLink, Func<string?> getLatestGga)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
@@ -165,7 +165,7 @@ public sealed class NtripClient : IAsyncDisposable
 
     private async Task RunLoopAsync(
         NtripConfig config,
-        IGnssLink gnssLink,
+        IGnssLink? gnssLink,
         Func<string?> getLatestGga,
         CancellationToken cancellationToken)
     {
@@ -476,7 +476,7 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>
     /// RTCM 보정 바이너리 데이터를 수신하여 GNSS 수신기로 릴레이합니다.
     /// </summary>
-    private async Task ReceiveRtcmLoopAsync(NetworkStream stream, IGnssLink gnssLink, bool chunked, CancellationToken token)
+    private async Task ReceiveRtcmLoopAsync(NetworkStream stream, IGnssLink? gnssLink, bool chunked, CancellationToken token)
     {
         const string cat = "NTRIP";
         // buffer: 캐스터가 보내는 대로 받는 곳(청크 머리가 섞여 들어온다).

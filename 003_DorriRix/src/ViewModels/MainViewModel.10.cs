@@ -5,14 +5,16 @@ using DorriRix.Core.Settings;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     [ObservableProperty]
     private bool _showSettings;
 
+    /// <summary>연결 실패 안내 창 표시.</summary>
     [ObservableProperty]
     private bool _showErrorDialog;
 
+    /// <summary>일반 알림 창 표시.</summary>
     [ObservableProperty]
     private bool _showNoticeDialog;
 
@@ -32,9 +34,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     [ObservableProperty]
     private string _errorDialogMessage = string.Empty;
 
+    /// <summary>갱신 안내 창을 연 상태.</summary>
     [ObservableProperty]
     private bool _showUpdateDialog;
 
+    /// <summary>갱신 파일을 받는 중인지.</summary>
     [ObservableProperty]
     private bool _isUpdating;
 
@@ -56,14 +60,15 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     [ObservableProperty]
     private string _updateSizeText = string.Empty;
 
+    /// <summary>지도를 자유롭게 움직이는 상태인지.</summary>
     [ObservableProperty]
     private bool _isFreeMap;
 
     /// <summary>
-    /// Null until a device location is known. Bindings should handle the null case.
+    /// GeoPoint.None until a device location is known.
     /// </summary>
     [ObservableProperty]
-    private GeoPoint? _phoneLocation;
+    private GeoPoint _phoneLocation = GeoPoint.None;
 
     [ObservableProperty]
     private double _phoneLocationAccuracyMeters;
@@ -109,7 +114,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private bool _isRestoringImages;
 
     [ObservableProperty]
-    private ImageFilterMode _imageFilter = ImageFilterMode.Original;
+    private ImageFilterMode _imageFilter = ImageFilterMode.None;
 
     /// <summary>
     /// Switching profile raises notifications for IsUbloxProfile, IsUnicoreProfile and

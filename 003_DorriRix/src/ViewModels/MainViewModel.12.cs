@@ -19,7 +19,7 @@ using DorriRix.Core.Staking;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     // ─── Loading → 로딩 ───
     /// <summary>Adds images; total count capped at <see cref="MaxLayers"/> (first-loaded layer is the base) → 이미지 추가; 합계 <see cref="MaxLayers"/> 상한 (첫 층이 기준층).</summary>
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             CustomStatusMessage = openResult.Status == GnssLinkStatus.PermissionPending
                 ? $"{openResult.Detail} 승인한 뒤 연결을 다시 눌러 주세요."
                 : $"포트 열기 실패: {openResult.Detail}";
-            if (openResult.Status == GnssLinkStatus.NotFound)
+            if (openResult.Status == GnssLinkStatus.DeviceNotFound)
             {
                 string nl = Environment.NewLine;
                 ShowNotice("수신기를 찾지 못했습니다",
@@ -285,7 +285,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         if (SwitchReceiverToUbx)
         {
-            await SendUbxSwitchCommandsAsync();
+            await SwitchReceiverToUbxAsync();
             return;
         }
 

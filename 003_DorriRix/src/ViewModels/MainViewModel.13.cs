@@ -19,7 +19,7 @@ using DorriRix.Services;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     /// <summary>
     /// Crops a high-resolution patch for the visible content area from the layer that shows
@@ -93,11 +93,13 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         // ToBasePixels; min/abs keep the box upright even when the transform flips an axis.
         var (left, top) = layer.ToBasePixels.Apply(data.ContentX, data.ContentY);
         var (right, bottom) = layer.ToBasePixels.Apply(data.ContentX + data.ContentWidth, data.ContentY + data.ContentHeight);
-        HighResPatchData mapped = data;
-        mapped.ContentX = Math.Min(left, right);
-        mapped.ContentY = Math.Min(top, bottom);
-        mapped.ContentWidth = Math.Abs(right - left);
-        mapped.ContentHeight = Math.Abs(bottom - top);
+        HighResPatchData mapped = data with
+        {
+            ContentX = Math.Min(left, right),
+            ContentY = Math.Min(top, bottom),
+            ContentWidth = Math.Abs(right - left),
+            ContentHeight = Math.Abs(bottom - top),
+        };
         // The source bitmap is returned with the patch so the caller can tell whether the layer it
         // was cut from is still the one shown.
         return new HighResPatchResult(mapped, layer.Bitmap);

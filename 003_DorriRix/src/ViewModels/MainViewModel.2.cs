@@ -17,10 +17,10 @@ using DorriRix.Diagnostics;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     /// 관리 바에 보일 GNSS 연결 상태 글자.
-    public string GnssLinkStatusText => IsReplaySelected && LinkPhase != GnssLinkPhase.Closed
+    public string GnssLinkStatusText => IsReplaySelected && LinkPhase != GnssLinkPhase.Disconnected
         ? "모의 주행 — 실제 측위가 아닙니다"
         : LinkPhase switch
         {
@@ -66,15 +66,15 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     public bool IsNtripLampOff => NtripHealth == NtripHealth.Off;
-    public bool IsNtripLampRed => NtripHealth == NtripHealth.Red;
-    public bool IsNtripLampYellow => NtripHealth == NtripHealth.Yellow;
-    public bool IsNtripLampGreen => NtripHealth == NtripHealth.Green;
+    public bool IsNtripLampRed => NtripHealth == NtripHealth.NotFlowing;
+    public bool IsNtripLampYellow => NtripHealth == NtripHealth.Intermittent;
+    public bool IsNtripLampGreen => NtripHealth == NtripHealth.Flowing;
 
     public IBrush NtripStatusBrush => NtripHealth switch
     {
-        NtripHealth.Green => new SolidColorBrush(Color.FromRgb(34, 197, 94)),
-        NtripHealth.Yellow => new SolidColorBrush(Color.FromRgb(234, 179, 8)),
-        NtripHealth.Red => new SolidColorBrush(Color.FromRgb(239, 68, 68)),
+        NtripHealth.Flowing => new SolidColorBrush(Color.FromRgb(34, 197, 94)),
+        NtripHealth.Intermittent => new SolidColorBrush(Color.FromRgb(234, 179, 8)),
+        NtripHealth.NotFlowing => new SolidColorBrush(Color.FromRgb(239, 68, 68)),
         _ => new SolidColorBrush(Color.FromRgb(100, 116, 139)),
     };
 
@@ -117,7 +117,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             NtripConnectionState.Connecting => "NTRIP: 연결 시도 중...",
             NtripConnectionState.Connected => "NTRIP: 연결됨",
             NtripConnectionState.Reconnecting => "NTRIP: 재연결 대기...",
-            NtripConnectionState.Error => "NTRIP: 연결 실패" +
+            NtripConnectionState.Failed => "NTRIP: 연결 실패" +
                 (string.IsNullOrWhiteSpace(_ntripClient.LastError) ? "" : " — " + _ntripClient.LastError),
             _ => "NTRIP: 중지됨",
         };
@@ -139,7 +139,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         var text = GnssLinkStatusText
             + Environment.NewLine + "포트: " + SelectedPort
             + $"{Environment.NewLine}설정: 측위 {MeasurementRateHz}Hz · 통신 {SerialBaudRate:N0} bps"
-            + (IsUnicoreProfile ? " · 수신기 Unicore " + (ReceiverProfile == ReceiverProfile.Unicore ? "바이너리" : "NMEA 최소") : " · UBX 전환 " + (SwitchReceiverToUbx ? "켬" : "끔"));
+            + (IsUnicoreProfile ? " · 수신기 Unicore " + (ReceiverProfile == ReceiverProfile.UnicoreBinary ? "바이너리" : "NMEA 최소") : " · UBX 전환 " + (SwitchReceiverToUbx ? "켬" : "끔"));
         if (Fix.CanDisplay)
         {
             text += $"{Environment.NewLine}측위: {FixBadgeText} · 위성 {Fix.SatellitesUsed}개 · {HorizontalAccuracyText}";

@@ -5,13 +5,11 @@ using DorriRix.Abstractions.Gnss;
 using DorriRix.Abstractions.Ntrip;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Abstractions.Platform;
-using DorriRix.Abstractions.Points;
 using DorriRix.Abstractions.Raster;
 using DorriRix.Core.Gnss;
 using DorriRix.Core.Gnss.Ubx;
 using DorriRix.Core.Ntrip;
 using DorriRix.Core.Geo;
-using DorriRix.Core.Points;
 using DorriRix.Core.Raster;
 using DorriRix.Core.Diagnostics;
 using Avalonia.Media.Imaging;
@@ -20,10 +18,7 @@ using System.Diagnostics;
 
 namespace DorriRix.ViewModels;
 
-/// <summary>
-/// 단계 6~12 의 최소 ViewModel: 도면(헤더 CRS)·드론 중첩 영상·GNSS 현재 위치·측량점을 한 화면에.
-/// </summary>
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     // ===== GNSS / NTRIP =====
 
@@ -64,7 +59,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         // Any status other than success, or an invalid position, leaves PhoneLocation and Fix
         // untouched; only a notice or status message is shown.
-        if (value.Status != PhoneLocationStatus.Success || !value.Position.IsValid)
+        if (value.Status != PhoneLocationStatus.Ok || !value.Position.IsValid)
         {
             AppLogger.Info("PHONELOC", $"폰 위치 없음: {value.Status} — {value.Detail}");
             var why = value.Status == PhoneLocationStatus.PermissionDenied
@@ -110,7 +105,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             await DisconnectGnssAsync();
             return;
         }
-        await ConnectGnssAsync();
+        await ConnectAsync();
     }
 
     /// <summary>
@@ -231,7 +226,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         LinkPhase = GnssLinkPhase.Disconnected;
         StopLinkWatch();
         Fix = GnssFix.None;
-        NtripState = NtripConnectionState.Idle;
+        NtripState = NtripConnectionState.Disconnected;
         var screenWake = ScreenWake;
         if (screenWake is not null && screenWake.IsSupported)
             screenWake.SetKeepAwake(false);
@@ -451,7 +446,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     private static string DescribeSource(GnssFixSource source) => source switch
     {
-        GnssFixSource.UbxNavHighPrecision => "UBX-HPPOSLLH(고정밀)",
+        GnssFixSource.UbxNavHpPosLlh => "UBX-HPPOSLLH(고정밀)",
         GnssFixSource.UbxNavPvt => "UBX-NAV-PVT",
         GnssFixSource.NmeaGga => "NMEA GGA",
         GnssFixSource.UnicoreBestNav => "Unicore BESTNAVB(바이너리)",
@@ -477,10 +472,10 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             var sw = Stopwatch.StartNew();
             // The first image loads alone so the base image appears quickly; the rest follow in
             // batches of four, for example 9 paths give 1, then 4, then 4.
-            await AddImageFilesAsync(paths.Take(1).ToList()).ConfigureAwait(true);
+            await LoadImagesAsync(paths.Take(1).ToList()).ConfigureAwait(true);
             AppLogger.Info("IMG", $"첫 그림: 기준 영상을 {sw.ElapsedMilliseconds} ms 만에 올렸습니다.");
             for (var i = 1; i < paths.Count; i += 4)
-                await AddImageFilesAsync(paths.Skip(i).Take(4).ToList()).ConfigureAwait(true);
+                await LoadImagesAsync(paths.Skip(i).Take(4).ToList()).ConfigureAwait(true);
             AppLogger.Info("IMG", $"지난번 영상 {Layers.Count}장을 {sw.ElapsedMilliseconds} ms 만에 모두 되살렸습니다.");
         }
         catch (Exception ex)
@@ -513,7 +508,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>드론 영상을 배경지도 위에 겹쳐 올립니다(이전 영상은 유지).</summary>
-    public void AddImageFiles(IReadOnlyList<string> paths) => _ = AddImageFilesAsync(paths);
+    public void AddImageFiles(IReadOnlyList<string> paths) => _ = LoadImagesAsync(paths);
 
     private static OrthoLayerViewModel LoadPhoto(string path, int baseEpsg)
     {
@@ -561,7 +556,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 AppLogger.Info("PHOTO", $"{djiMetadata.Model} 사진을 땅에 얹었습니다: {Path.GetFileName(path)} " +
                     $"({pixelWidth}×{pixelHeight}, {djiMetadata.GroundSampleDistanceMeters * 100:F2}cm/px, " +
                     $"고도 {djiMetadata.RelativeAltitudeMeters:F1}m, 방위 {djiMetadata.GimbalYawDegrees:F1}°, {(djiMetadata.IsRtk ? "RTK" : "비RTK")})");
-                return new OrthoLayerViewModel(path, bitmap, info, groundSampleDistanceMeters: djiMetadata.GroundSampleDistanceMeters, djiMetadata: djiMetadata);
+                return new OrthoLayerViewModel(path, bitmap, info, null, null, djiMetadata.GroundSampleDistanceMeters, djiMetadata);
             }
 
             AppLogger.Warn("PHOTO", $"{djiMetadata.Model} 사진이지만 땅에 얹을 수 없습니다(수직 촬영이 아니거나 좌표계를 모름): {Path.GetFileName(path)}");
@@ -571,7 +566,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         // and NaN ground sample distance.
         var regularInfo = new OrthoImageInfo(pixelWidth, pixelHeight, 1, GeoReference.None, 0);
         AppLogger.Info("IMG", "일반 이미지 로드 완료(지오참조 없음): " + path);
-        return new OrthoLayerViewModel(path, bitmap, regularInfo, groundSampleDistanceMeters: double.NaN);
+        return new OrthoLayerViewModel(path, bitmap, regularInfo, null, null, double.NaN);
     }
 
     [RelayCommand]
@@ -588,6 +583,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             CustomStatusMessage = "NTRIP 보정정보 수신 중지됨";
             return;
         }
-        StartNtrip(asHardwarePath: false);
+        StartNtrip(automatic: false);
     }
 }

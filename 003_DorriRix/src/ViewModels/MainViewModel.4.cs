@@ -27,7 +27,7 @@ using DorriRix.Storage;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     /// <summary>
     /// True within 0.001 degrees of 0,0 on both axes. Used to spot a position that was never really
@@ -78,7 +78,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // GSD is taken from the full-resolution reference, not the overview, so it stays each
             // file's native metres per pixel.
             var gsd = GroundSampleDistance(reader.Info.Reference);
-            var overview = reader.Info with { PixelWidth = pw, PixelHeight = ph, Reference = overviewReference };
+            var overview = reader.Info with { Width = pw, Height = ph, Reference = overviewReference };
             AppLogger.Info("IMG", $"정사영상 비트맵 생성: {Path.GetFileName(path)} ({pw}×{ph}, {ProjectedCrs.Describe(overview.ProjectedEpsg)}, 원점 {overview.Reference.OriginX:F1},{overview.Reference.OriginY:F1})");
             WriteableBitmap? coarseBitmap = null;
             // A smaller copy is made only when the overview is larger than CoarseLayerMaxDimension
@@ -582,9 +582,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // anything else.
             var q = fix.Quality switch
             {
-                FixQuality.GgaRtk => 4,
-                FixQuality.GgaRtkFloat => 5,
-                FixQuality.Dgps => 2,
+                FixQuality.RtkFixed => 4,
+                FixQuality.RtkFloat => 5,
+                FixQuality.Differential => 2,
                 FixQuality.Single => 1,
                 _ => 0
             };

@@ -15,7 +15,7 @@ using DorriRix.Storage;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     /// <summary>서버 차수 목록을 다시 읽는다.</summary>
     [RelayCommand]
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 CountReady(folder, entries);
-                UpdateRoundProgress();
+                UpdateRoundProgress(0, null);
             });
             return entries;
         }
@@ -209,8 +209,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
         // With no network info, the connection is treated as Wi-Fi and downloading starts without
         // asking.
-        var network = NetworkInfo?.Current ?? NetworkKind.Wifi;
-        if (network == NetworkKind.Wifi || _allowMeteredDownload)
+        var network = NetworkInfo?.Current ?? NetworkKind.Unmetered;
+        if (network == NetworkKind.Unmetered || _allowMeteredDownload)
         {
             _mapDownloads.Start(entries);
             StartNetworkWatch();
@@ -261,7 +261,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
         AppLogger.Info("NET", $"망이 바뀌었습니다: {_lastNetworkKind} ➔ {current}");
         _lastNetworkKind = current;
-        if (current == NetworkKind.Wifi)
+        if (current == NetworkKind.Unmetered)
         {
             // Maps chosen while on mobile data start now, and the list is emptied so they are not
             // started twice.
@@ -496,7 +496,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         {
             CountReady(entry.Folder, cached);
         }
-        UpdateRoundProgress();
+        UpdateRoundProgress(0, null);
         UpdateServerMapStatus();
         ServerMapStatusText = row.DisplayName + " 을 지웠습니다 — 다시 받으려면 체크하세요";
     }

@@ -16,12 +16,7 @@ using DorriRix.Services;
 
 namespace DorriRix.ViewModels;
 
-/// <summary>
-/// The application's single view model. This is the only place that is allowed to
-/// coordinate between the radio (serial port), the corrections (NTRIP), the map
-/// (atlas + geodesy), and the UI — everything below is independently testable.
-/// </summary>
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
     // ------------------------------------------------------------------ server map downloads
 
@@ -35,7 +30,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         // Not connected (airplane mode, no APN): say so right away and undo the
         // tick, instead of starting a download that can only time out.
-        var network = NetworkInfo?.Current ?? Abstractions.Platform.NetworkKind.Wifi;
+        var network = NetworkInfo?.Current ?? Abstractions.Platform.NetworkKind.Unmetered;
         // Programmatic unticks go through _isRevertingCheck so OnServerMapChecked ignores this
         // change instead of treating it as a user untick and cancelling or closing layers.
         if (network == Abstractions.Platform.NetworkKind.None)
@@ -49,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
 
         // Off Wi-Fi the map waits for the user's permission before anything is fetched.
-        if (network != Abstractions.Platform.NetworkKind.Wifi && !_allowMeteredDownload)
+        if (network != Abstractions.Platform.NetworkKind.Unmetered && !_allowMeteredDownload)
         {
             // A map ticked twice while waiting for permission is listed once, so the count and
             // size in the prompt don't grow.
@@ -94,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
         else
         {
-            _roundCache.Remove(SelectedServerRound);
+            _roundCache.TryRemove(SelectedServerRound, out _);
             await ShowRoundAsync(SelectedServerRound);
         }
     }
@@ -584,7 +579,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     {
         ReceiverProfile.UnicoreBinary =>
             "연결할 때 이 포트의 NMEA 를 모두 끄고 바이너리(BESTNAVB)와 안전망 GGA 한 줄(1Hz)만 받습니다. 바이너리 해를 못 읽어도 GGA 로 좌표가 나옵니다. 수신기에는 저장하지 않아 전원을 끊으면 원래대로 돌아갑니다.",
-        ReceiverProfile.UnicoreLean =>
+        ReceiverProfile.UnicoreNmea =>
             "연결할 때 이 포트의 NMEA 를 모두 끄고 GGA 한 가지만 받습니다. 수신기에는 저장하지 않아 전원을 끊으면 원래대로 돌아갑니다.",
         _ =>
             "UBX 전환이 켜져 있으면 연결할 때 UBX 출력으로 바꿉니다(수신기에 저장하지 않음).",
@@ -818,8 +813,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     {
         FixQuality.RtkFixed => "RTK FIX",
         FixQuality.RtkFloat => "RTK FLOAT",
-        FixQuality.Dgps => "DGPS",
-        FixQuality.Autonomous => "SINGLE",
+        FixQuality.Differential => "DGPS",
+        FixQuality.Single => "SINGLE",
         _ => IsConnected ? "측위 대기 중" : "수신기 분리됨",
     };
 
@@ -830,7 +825,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     {
         FixQuality.RtkFixed => new SolidColorBrush(Color.FromRgb(0x25, 0x63, 0xEB)),
         FixQuality.RtkFloat => new SolidColorBrush(Color.FromRgb(0xEA, 0xB3, 0x08)),
-        FixQuality.Autonomous or FixQuality.Dgps => new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44)),
+        FixQuality.Single or FixQuality.Differential => new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44)),
         _ => new SolidColorBrush(Color.FromRgb(0x4B, 0x55, 0x63)),
     };
 

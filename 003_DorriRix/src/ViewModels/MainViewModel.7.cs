@@ -17,7 +17,7 @@ using DorriRix.Storage;
 
 namespace DorriRix.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject
+public sealed partial class MainViewModel
 {
     public string HorizontalAccuracyText
     {
@@ -35,7 +35,7 @@ public sealed partial class MainViewModel : ObservableObject
             return Fix.Quality switch
             {
                 // Float는 보정으로 좁혀진 오차라 FIX보다 믿을 수 없다 — 있는 그대로 '고정됨'으로 보여주지 않아요.
-                FixQuality.FloatRtk => $"수평오차 {accuracy}(Float 추정 — 실제는 수십 cm 일 수 있음)",
+                FixQuality.RtkFloat => $"수평오차 {accuracy}(Float 추정 — 실제는 수십 cm 일 수 있음)",
                 _ => $"수평오차 {accuracy}",
             };
         }
@@ -129,9 +129,9 @@ public sealed partial class MainViewModel : ObservableObject
         // keeps a layer from appearing twice.
         _recentReaders.Remove(layer);
         _recentReaders.Insert(0, layer);
-        // At most three readers stay open; the one read longest ago is dropped from the list and
+        // At most MaxOpenReaders readers stay open; the one read longest ago is dropped from the list and
         // its reader released.
-        while (_recentReaders.Count > 3)
+        while (_recentReaders.Count > MaxOpenReaders)
         {
             var oldest = _recentReaders[_recentReaders.Count - 1];
             _recentReaders.RemoveAt(_recentReaders.Count - 1);
@@ -143,11 +143,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     private ArrivalState Arrival => HasTarget
         ? StakeGuidance2D.Assess(Guidance, ArrivalToleranceMeters, Fix.Quality)
-        : ArrivalState.None;
+        : ArrivalState.NotArrived;
 
     public bool HasArrived => Arrival == ArrivalState.Arrived;
 
-    public bool IsNearButNotFixed => Arrival == ArrivalState.NearNotFixed;
+    public bool IsNearButNotFixed => Arrival == ArrivalState.NearButNotFixed;
 
     public string GuidanceDistanceText => HasTarget ? Guidance.DistanceText : "";
 
@@ -184,7 +184,7 @@ public sealed partial class MainViewModel : ObservableObject
     public IBrush GuidanceBackground => Arrival switch
     {
         ArrivalState.Arrived => new SolidColorBrush(Color.FromRgb(22, 101, 52)),
-        ArrivalState.NearNotFixed => new SolidColorBrush(Color.FromRgb(146, 64, 14)),
+        ArrivalState.NearButNotFixed => new SolidColorBrush(Color.FromRgb(146, 64, 14)),
         _ => new SolidColorBrush(Color.FromRgb(15, 23, 42)),
     };
 
@@ -284,7 +284,7 @@ public sealed partial class MainViewModel : ObservableObject
         FixQuality.Invalid,
         double.NaN,
         DateTime.UtcNow,
-        StakePointOrigin.Picked,
+        StakePointOrigin.FromImage,
         "");
 
     public event EventHandler<GeoPoint>? CenterRequested;

@@ -4,24 +4,13 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorriRix.Abstractions.Gnss;
-using DorriRix.Abstractions.Cad;
 using DorriRix.Abstractions.Ntrip;
 using DorriRix.Abstractions.Platform;
-using DorriRix.Core.Measurement;
-using DorriRix.Core.RobotLink.Gcode;
-using DorriRix.Core.Survey;
 using DorriRix.Core.Diagnostics;
-using DorriRix.Core.Config;
-using DorriRix.Core.Gnss.Nmea;
 using DorriRix.Core.Gnss.Ubx;
-using DorriRix.Core.Gnss.Models;
 using DorriRix.Core.Gnss.WitMotion;
 using DorriRix.Core.Ntrip;
-using DorriRix.Core.Coordinates;
 using DorriRix.Core.Staking;
-using DorriRix.Core.Cad;
-using DorriRix.Core.Export;
-using DorriRix.Core.Model;
 using DorriRix.Core.Update;
 using DorriRix.Services;
 using System.Threading;
@@ -34,14 +23,16 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using SkiaSharp;
 using System.IO;
 
 namespace DorriRix.ViewModels;
 
-/// <summary>측점 화면의 상태와 동작.</summary>
-public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class MainViewModel
 {
+    /// <summary>
+    /// Separate from _basemapTiles: this bound property is null while the basemap is off, but the
+    /// cache object in _basemapTiles stays alive for reuse.
+    /// </summary>
     [ObservableProperty]
     private BasemapTileCache? _basemapTileCache;
 
@@ -56,20 +47,24 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private double _basemapCustomOpacity;
 
     [ObservableProperty]
-    private string _basemapSourceId;
+    private string _basemapSourceId = "google-hybrid";
 
+    /// <summary>지도 층 서랍 패널을 보이는지 여부.</summary>
     [ObservableProperty]
     private bool _showLayers;
 
     [ObservableProperty]
-    private IReadOnlyList<OrthoOverlay> _overlays;
+    private IReadOnlyList<OrthoOverlay> _overlays = [];
 
+    /// <summary>서버 회차 패널에서 고른 회차 이름.</summary>
     [ObservableProperty]
     private string? _selectedServerRound;
 
+    /// <summary>셀룰러 경고 패널 표시.</summary>
     [ObservableProperty]
     private bool _showMeteredWarning;
 
+    /// <summary>NTRIP 마운트포인트 목록에서 고른 항목(null = 수동 입력/목록 미선택).</summary>
     [ObservableProperty]
     private NtripMountPoint? _selectedMountPoint;
 
@@ -77,8 +72,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private bool _autoSelectMountPoint;
 
     [ObservableProperty]
-    private string _mountPointStatusText;
+    private string _mountPointStatusText = "";
 
+    /// <summary>마운트포인트 목록을 받고 있는지.</summary>
     [ObservableProperty]
     private bool _isLoadingMountPoints;
 
@@ -93,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>번호에 해당하는 점의 좌표 줄 전체. 점이 없으면 null.</summary>
-    public string CoordinateLineOf(int number)
+    public string? CoordinateLineOf(int number)
     {
         return Store.TryGet(number, out StakePoint point) ? point.CoordinateLine : null;
     }
@@ -107,7 +103,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>받는 곳 주소를 뷰에서 열게 하는 요청.</summary>
-    public Action<string> OpenUrlRequested { get; set; }
+    public Action<string>? OpenUrlRequested { get; set; }
 
     [RelayCommand]
     public void OpenDownloadPage()
@@ -130,7 +126,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         if (_lastUpdateResult == null || !_lastUpdateResult.IsUpdateAvailable) return;
 
         // 덮어 설치가 되지 않는 판에는 받지 않고 안내만 한다.
-        IPackageInstaller installerCheck = PackageInstaller ?? App.PackageInstaller;
+        IPackageInstaller? installerCheck = PackageInstaller ?? App.PackageInstaller;
         // A null installer makes the lifted comparison false, so the flow falls through to the
         // download. Any version code at or below LastDebugSignedVersionCode cannot be installed
         // over, so this path only shows instructions.
@@ -178,7 +174,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             await _updateService.DownloadAndVerifyPackageAsync(_lastUpdateResult.FileUrl, targetPath, _lastUpdateResult.ExpectedSha256, progress);
 
             UpdateProgressText = "설치 관리자로 전환 중...";
-            IPackageInstaller installer = PackageInstaller ?? App.PackageInstaller;
+            IPackageInstaller? installer = PackageInstaller ?? App.PackageInstaller;
             if (installer != null && installer.SupportsPackageInstall)
             {
                 bool installStarted = await installer.InstallPackageAsync(targetPath);
@@ -275,7 +271,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return false;
         }
 
-        MapDownloadService mapDownloads = _mapDownloads;
+        MapDownloadService? mapDownloads = _mapDownloads;
         // Active map downloads get the bandwidth first, but paused ones don't hold the check back.
         if (mapDownloads != null && !mapDownloads.IsPaused && mapDownloads.PendingCount > 0)
         {
@@ -288,7 +284,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return false;
         }
 
-        INetworkInfo network = NetworkInfo;
+        INetworkInfo? network = NetworkInfo;
         // A null NetworkInfo does not block the check. Only a known "no network" state does.
         if (network != null && network.Current == NetworkKind.None)
         {
@@ -302,7 +298,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     {
         try
         {
-            IPackageInstaller installer = PackageInstaller ?? App.PackageInstaller;
+            IPackageInstaller? installer = PackageInstaller ?? App.PackageInstaller;
             // When there is no installer at all, the check still proceeds. Only an installer that
             // explicitly can't install packages skips it.
             if (installer != null && !installer.SupportsPackageInstall)
@@ -418,7 +414,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>NTRIP 시작. WitMotion 모듈이면 보정 수신을 켜는 AT+OPEN ROVER를 마친 뒤에 — 안 켜면 보정정보가 들어가도 GGA는 미터급에서 변하지 않는다.</summary>
     private void BeginNtripSession(NtripConfig config, bool hasReceiver)
     {
-        IGnssLink link = hasReceiver ? _gnssLink : null;
+        IGnssLink? link = hasReceiver ? _gnssLink : null;
         if (link != null && _isWitMotion && !_witRoverEnabled)
         {
             // Starting the stream here would feed corrections before the module's correction input

@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorriRix.Abstractions.Ntrip;
-using DorriRix.Core.Coordinates;
 using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Gnss;
-using DorriRix.Core.Gnss.Logging;
 using DorriRix.Core.Maps;
 using DorriRix.Core.Ntrip;
 using DorriRix.Core.Raster;
@@ -15,18 +13,20 @@ namespace DorriRix.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    /// <summary>측설 목표 포인트 번호(0=없음).</summary>
     [ObservableProperty]
-    public partial int TargetNumber { get; set; } = 1;
+    public partial int TargetNumber { get; set; }
 
     [ObservableProperty]
-    public partial StakeGuidance? Guidance { get; set; }
+    public partial StakeGuidance Guidance { get; set; } = StakeGuidance.None;
 
     [ObservableProperty]
     public partial bool CanUndoRemove { get; set; }
 
     [ObservableProperty]
-    public partial string UndoRemoveText { get; set; } = "걸레받이 없애기 되돌리기";
+    public partial string UndoRemoveText { get; set; } = "";
 
+    /// <summary>선택한(이동 중인) 포인트 번호(0=없음).</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsMovingPoint))]
     [NotifyPropertyChangedFor(nameof(MovingPointTitle))]
@@ -127,6 +127,7 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(IsGnssReceivingNoFix));
         OnPropertyChanged(nameof(GnssLinkStatusBrush));
         OnPropertyChanged(nameof(GnssLinkStatusText));
+        OnPropertyChanged(nameof(GnssDotBlink));
         OnPropertyChanged(nameof(HorizontalAccuracyText));
         OnPropertyChanged(nameof(StatusLine));
     }
@@ -163,6 +164,7 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(GnssLinkStatusText));
         OnPropertyChanged(nameof(GnssLinkStatusBrush));
         OnPropertyChanged(nameof(IsGnssReceivingNoFix));
+        OnPropertyChanged(nameof(GnssDotBlink));
     }
 
     partial void OnNtripStateChanged(NtripConnectionState value)

@@ -1,28 +1,27 @@
-using System.Net.Http.Json;
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using XLab.Report.Client;
-using System.IO.Compression;
 using DorriRix.Abstractions.Gnss;
 using DorriRix.Abstractions.Ntrip;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Abstractions.Platform;
+using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Geo;
+using DorriRix.Core.Gnss;
+using DorriRix.Core.Gnss.WitMotion;
 using DorriRix.Core.Update;
-using DorriRix.Core.Gnss.Nmea;
 using DorriRix.Core.Gnss.Ubx;
 using DorriRix.Core.Ntrip;
-using DorriRix.Core.Positioning;
 using DorriRix.Core.Raster;
 using DorriRix.Core.Settings;
 using DorriRix.Core.Maps;
 using DorriRix.Core.Staking;
-using DorriRix.Core.Tools;
-using DorriRix.Core.Transform;
 using DorriRix.Diagnostics;
 using DorriRix.Services;
+using DorriRix.Storage;
 
 namespace DorriRix.ViewModels;
 
@@ -32,15 +31,415 @@ namespace DorriRix.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 {
-    private BasemapTileCache? _basemapTiles;
+    /// <summary>NTRIP 보정정보 수신기(캐스터 연결).</summary>
+    private readonly NtripClient _ntripClient = new();
+
+    /// <summary>영상 파일 읽기를 UI 밖 한 줄로 세우는 일꾼.</summary>
+    private readonly SerialFileWorker _fileWorker = new("dorririx-files");
+
+    private readonly AppUpdateService _updateService = new();
+
+    /// <summary>WitMotion 모듈의 AT 응답을 기다리는 통로.</summary>
+    private readonly AtResponseChannel _atChannel = new();
+
+    /// <summary>수신 루프가 넣고 UI 스레드가 꺼내는 측위.</summary>
+    private readonly ConcurrentQueue<(GnssFix, DateTime)> _pendingFixes = new();
+
+    /// <summary>UBX 전환 뒤 아직 답(ACK)을 기다리는 (클래스, ID). 수신 스레드와 함께 쓰므로 잠그고 만진다.</summary>
+    private readonly List<(byte, byte)> _pendingUbxAcks = new();
+    private bool _ubxNakSeen;
+
+    /// <summary>리더를 연 층, 최근에 읽은 것이 앞.</summary>
+    private readonly List<OrthoLayerViewModel> _recentReaders = new();
+
+    // ---- 서버 지도 ----
+    private IReadOnlyList<MapCatalogEntry> _pendingBackgroundEntries = Array.Empty<MapCatalogEntry>();
+    private readonly HashSet<MapCatalogEntry> _selectedForDownload = new();
+    /// <summary>회차 폴더별 목록. 백그라운드 스레드에서도 채우므로 동시 사전.</summary>
+    private readonly ConcurrentDictionary<string, IReadOnlyList<MapCatalogEntry>> _roundCache = new();
+    private readonly Dictionary<string, int> _readyPerRound = new();
+    private readonly SemaphoreSlim _listGate = new(1, 1);
+    private string _activeDownloadText = "";
+    private string? _savedServerRound;
+    private NetworkKind _lastNetworkKind;
+    /// <summary>앱이 앞에 떠 있는지. 뒤로 가면 살피기를 쉰다.</summary>
+    private volatile bool _isForeground = true;
+    private string? _notifiedVersion;
+
+    // ---- WitMotion WTRTK 진단 ----
+    private string _witRoverState = "시도 전";
+    private int _witPositionStatus = -1;
+    private int _lastGgaQuality = -1;
+    private string _lastDiffAge = "";
+    private string _lastStationId = "";
+
+    private DateTime _lastRawGgaAt;
+    private double _lastKnownLatitude = double.NaN;
+    private double _lastKnownLongitude = double.NaN;
+    private DateTime _lastKnownSavedAt;
+    private GeoPoint _moveOrigin = GeoPoint.None;
+
+    /// <summary>자유 지도가 보여 주는 곳의 이름(«… 근처를 보여 줍니다»).</summary>
+    private string _freeMapWhere = MapCatalog.DefaultPlace;
+
+    /// <summary>영상이 없을 때 쓰는 좌표계: 한반도 전체를 한 판에 담는 UTM-K.</summary>
+    private const int FreeMapEpsg = 5179;
+
+    /// <summary>자유 지도 한 화소의 땅 크기(m).</summary>
+    private const double FreeMapMetersPerPixel = 1.0;
+
+    /// <summary>열린 지도 층. 0번이 기준층.</summary>
+    public ObservableCollection<OrthoLayerViewModel> Layers { get; } = new();
+
+    /// <summary>측설 점 목록(저장소의 거울).</summary>
+    public ObservableCollection<StakePoint> StakePoints { get; } = new();
+
+    /// <summary>고른 서버 회차의 지도 줄.</summary>
+    public ObservableCollection<ServerMapViewModel> ServerMaps { get; } = new();
+
+    /// <summary>서버 회차 폴더 이름, 회차 순으로.</summary>
+    public ObservableCollection<string> ServerRounds { get; } = new();
+
+    /// <summary>회차별 받은 정도. <see cref="ServerRounds"/> 와 같은 순서.</summary>
+    public ObservableCollection<RoundProgressViewModel> RoundProgress { get; } = new();
+
+    /// <summary>연결할 수 있는 포트 이름(없으면 모의 주행).</summary>
+    public ObservableCollection<string> AvailablePorts { get; } = new();
+
+    /// <summary>상황(로그) 패널의 줄.</summary>
+    public ObservableCollection<string> LogLines { get; } = new();
+
+    /// <summary>변경 이력(새 판 소식).</summary>
+    public ObservableCollection<ChangelogEntry> ReleaseNotes { get; } = new();
+
+    /// <summary>지나온 자리의 궤적.</summary>
+    public GnssTrail Trail { get; } = new();
+
+    /// <summary>영상 필터 고르기 목록.</summary>
+    public IReadOnlyList<ImageFilterChoice> ImageFilterChoices { get; } =
+    [
+        new(ImageFilterMode.None, "원본"),
+        new(ImageFilterMode.Smooth, "부드럽게"),
+        new(ImageFilterMode.Sharpen, "선명하게"),
+        new(ImageFilterMode.SmoothSharpen, "부드럽게 + 선명하게"),
+    ];
+
+    /// <summary>포트 이름으로 수신기 연결을 만든다(기본: App.GnssLinkFactory). 테스트에서 바꿔 끼운다.</summary>
+    public Func<string, IGnssLink>? GnssLinkFactory
+    {
+        get => _gnssLinkFactory ?? App.GnssLinkFactory;
+        set => _gnssLinkFactory = value;
+    }
+
+    /// <summary>지도 한가운데의 자리. 뷰가 채우며, 모르면 GeoPoint.None.</summary>
+    public Func<GeoPoint>? ViewportCenterProvider { get; set; }
+
+    /// <summary>사용자가 지도를 손으로 옮겼는지. 뷰가 채운다.</summary>
+    public Func<bool>? UserMovedMapProvider { get; set; }
+
+    /// <summary>연결 점이 깜박일 때: 포트는 열렸는데 아직 자리를 못 잡았다.</summary>
+    public bool GnssDotBlink => LinkPhase == GnssLinkPhase.Opened || IsGnssReceivingNoFix;
+
     /// <summary>
-    /// Separate from _basemapTiles: this bound property is null while the basemap is off, but the
-    /// cache object in _basemapTiles stays alive for reuse.
+    /// 저장된 설정을 읽어 화면 상태를 맞추고, NTRIP·로그 알림을 받기 시작하고, 측설 점과 켤 때 찾은 포트를 싣는다.
+    /// 복원 중의 대입은 설정을 다시 쓰지 않는다(<c>_isInitializing</c>).
     /// </summary>
-    [ObservableProperty] private BasemapTileCache? _basemapTileCache;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("ShowBasemapKindButton")]
-    private bool _showBasemap;
+    public MainViewModel()
+    {
+        _isInitializing = true;
+        try
+        {
+            ApplySettings(AppSettingsStorage.Load());
+            MergeDetectedPorts(App.DetectedSerialPorts);
+        }
+        finally
+        {
+            _isInitializing = false;
+        }
+        ShowHelpPrompt = !_hasAskedAboutHelp;
+
+        _ntripClient.StateChanged += OnNtripClientStateChanged;
+        _ntripClient.ErrorOccurred += OnNtripClientError;
+        AppLogger.LogEmitted += OnLogEmitted;
+        InitializeProblemReporter();
+        LoadStakePoints();
+    }
+
+    /// <summary>뒤에서 도는 일을 시작한다: 서버 회차 살피기(첫 목록 포함), 새 판 살피기, 지난번 영상 되살리기.</summary>
+    public void Start()
+    {
+        StartRoundWatch();
+        _ = LoadServerMapsAsync();
+        StartUpdateWatch();
+        _ = RestoreOpenImagesAsync();
+    }
+
+    private void ApplySettings(AppSettings settings)
+    {
+        NtripHost = settings.NtripHost;
+        NtripPort = settings.NtripPort;
+        NtripMountPoint = settings.NtripMountPoint;
+        NtripUsername = settings.NtripUsername;
+        NtripPassword = settings.NtripPassword;
+        MeasurementRateHz = settings.MeasurementRateHz;
+        TrailSeconds = settings.TrailSeconds;
+        SwitchReceiverToUbx = settings.SwitchReceiverToUbx;
+        SerialBaudRate = settings.SerialBaudRate;
+        SendProblemReports = settings.SendProblemReports;
+        AutoStartNtrip = settings.AutoStartNtrip;
+        AutoSelectMountPoint = settings.AutoSelectMountPoint;
+        ReceiverProfile = settings.ReceiverProfile;
+        ImageFilter = settings.ImageFilter;
+        ShowPointCoordinates = settings.ShowPointCoordinates;
+        BasemapSourceId = BasemapSources.Get(settings.BasemapSourceId).Id;
+        BasemapCustomOpacity = AppSettingsLimits.ClampBasemapOpacity(
+            settings.BasemapOpacityChosen ? settings.BasemapOpacity : new AppSettings().BasemapOpacity);
+        // First run (nothing chosen yet) opens with the basemap at its default step.
+        if (settings.ShowBasemap || !settings.BasemapDefaultApplied)
+        {
+            ToggleBasemap();
+        }
+
+        _hasAskedAboutHelp = settings.HasAskedAboutHelp;
+        _lastKnownLatitude = settings.LastLatitude ?? double.NaN;
+        _lastKnownLongitude = settings.LastLongitude ?? double.NaN;
+        _savedServerRound = settings.LastServerRound;
+        _lastLoadedImagePath = string.IsNullOrWhiteSpace(settings.LastImagePath) ? null : settings.LastImagePath;
+        _pendingImageRestore = settings.OpenImagePaths?.ToList();
+        if (settings.ViewEasting is { } easting && settings.ViewNorthing is { } northing
+            && settings.ViewMetersPerPixel is { } metersPerPixel
+            && new MapViewState(easting, northing, metersPerPixel) is { IsValid: true } view)
+        {
+            _savedMapView = view;
+            InitialMapView = view;
+        }
+    }
+
+    /// <summary>NTRIP 상태는 클라이언트 스레드에서 오므로 UI 스레드로 넘긴다.</summary>
+    private void OnNtripClientStateChanged(object? sender, NtripConnectionState state) =>
+        Dispatcher.UIThread.Post(() => NtripState = state);
+
+    private void OnNtripClientError(object? sender, string message) => NotifyNtripError("NTRIP 연결 실패", message);
+
+    /// <summary>로그 한 줄: 자동 문제 보고에 넘기고, 로그 패널이 열려 있으면 줄을 더한다.</summary>
+    private void OnLogEmitted(LogEntry entry)
+    {
+        _problemReporter?.Report(entry);
+        if (!ShowLogs)
+        {
+            return;
+        }
+        var line = entry.ToString();
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (!ShowLogs)
+            {
+                return;
+            }
+            LogLines.Add(line);
+            while (LogLines.Count > MaxLogLines)
+            {
+                LogLines.RemoveAt(0);
+            }
+        });
+    }
+
+    /// <summary>알림 창을 띄운다.</summary>
+    public void ShowNotice(string title, string message)
+    {
+        NoticeDialogTitle = title;
+        NoticeDialogMessage = message;
+        ShowNoticeDialog = true;
+    }
+
+    [RelayCommand]
+    public void CloseNoticeDialog() => ShowNoticeDialog = false;
+
+    /// <summary>
+    /// 영상이 하나도 없을 때 <paramref name="center"/>(없으면 마지막으로 잰 자리, 그것도 없으면 시험 기준점)를
+    /// 가운데에 둔 빈 지도 틀을 만든다 — 영상 없이도 좌표계가 있어 점을 찍고 안내할 수 있다.
+    /// </summary>
+    private void RefreshFreeMapFrame(GeoPoint? center = null)
+    {
+        if (Layers.Count > 0 || !ProjectedCrs.TryGet(FreeMapEpsg, out var projection))
+        {
+            return;
+        }
+        GeoPoint where;
+        if (center is { IsValid: true } given)
+        {
+            where = given;
+            _freeMapWhere = "내 위치";
+        }
+        else if (double.IsFinite(_lastKnownLatitude) && double.IsFinite(_lastKnownLongitude))
+        {
+            where = new GeoPoint(_lastKnownLatitude, _lastKnownLongitude);
+            _freeMapWhere = "마지막으로 잰 자리";
+        }
+        else
+        {
+            where = new GeoPoint(TestFallbackLatitude, TestFallbackLongitude);
+            _freeMapWhere = MapCatalog.DefaultPlace;
+        }
+        var plane = projection.ToPlane(where);
+        // Pixel (0, 0) is the centre; y grows southwards like an image.
+        GeoRef = new GeoReference(plane.Easting, plane.Northing, FreeMapMetersPerPixel, -FreeMapMetersPerPixel, 0, 0);
+        ProjectedEpsg = FreeMapEpsg;
+        IsFreeMap = true;
+        UpdateGuidance();
+    }
+
+    /// <summary>자유 지도에서 수신기의 첫 측위가 오면 한 번 그 자리로 틀을 옮긴다.</summary>
+    private void OnFixForFreeMap(GnssFix fix)
+    {
+        if (!IsFreeMap || _freeMapCenteredByReceiver || !fix.CanDisplay)
+        {
+            return;
+        }
+        _freeMapCenteredByReceiver = true;
+        FreeMapNotice = "";
+        RefreshFreeMapFrame(fix.Position);
+    }
+
+    /// <summary>자유 지도가 보여 주는 곳의 이름.</summary>
+    private string FreeMapWhere() => _freeMapWhere;
+
+    /// <summary>UBX 명령을 차례로 보낸다. 실제로 나간 명령의 ACK (클래스, ID) 만 돌려준다.</summary>
+    private static async Task<List<(byte, byte)>> SendUbxCommandsAsync(IGnssLink link, IReadOnlyList<UbxConfigCommand> commands)
+    {
+        var sent = new List<(byte, byte)>();
+        foreach (var command in commands)
+        {
+            try
+            {
+                await link.WriteAsync(command.Packet, CancellationToken.None).ConfigureAwait(false);
+                sent.Add((command.AckClass, command.AckId));
+                AppLogger.Info("GNSS", $"UBX 명령 전송: {command.Name} ({command.Packet.Length}바이트)");
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("GNSS", $"UBX 명령 {command.Name} 전송 실패: {ex.Message}");
+                break;
+            }
+        }
+        return sent;
+    }
+
+    /// <summary>수신 스레드에서 부른다: 기다리던 ACK/NAK 를 지우고, 다 받았으면 알린다.</summary>
+    private void HandleUbxAck(UbxAckResult ack)
+    {
+        bool allAnswered;
+        lock (_pendingUbxAcks)
+        {
+            if (!_pendingUbxAcks.Remove((ack.AcknowledgedClass, ack.AcknowledgedId)))
+            {
+                return;
+            }
+            _ubxNakSeen |= !ack.IsAccepted;
+            allAnswered = _pendingUbxAcks.Count == 0;
+        }
+        if (!ack.IsAccepted)
+        {
+            AppLogger.Warn("GNSS", $"수신기가 {ack.CommandName} 을 거절했습니다(NAK).");
+            Dispatcher.UIThread.Post(() => CustomStatusMessage = "수신기가 UBX 전환 명령 일부를 거절했습니다 — 로그(GNSS)를 확인하세요");
+        }
+        else if (allAnswered && !_ubxNakSeen)
+        {
+            AppLogger.Info("GNSS", "수신기가 UBX 전환 명령을 모두 받아들였습니다(ACK).");
+            Dispatcher.UIThread.Post(() => CustomStatusMessage = "수신기 연결됨 — UBX 출력으로 바꿨습니다 (수신기에 저장하지 않음)");
+        }
+    }
+
+    /// <summary>ACK 를 기다린 시간이 지났다: 같은 연결인데 답이 덜 왔으면 알린다.</summary>
+    private void OnUbxAckTimeout(IGnssLink link)
+    {
+        int missing;
+        lock (_pendingUbxAcks)
+        {
+            missing = _pendingUbxAcks.Count;
+            _pendingUbxAcks.Clear();
+        }
+        if (!ReferenceEquals(link, _gnssLink) || missing == 0)
+        {
+            return;
+        }
+        AppLogger.Warn("GNSS", $"UBX 전환 명령 {missing}개에 {UbxAckTimeout.TotalSeconds:0}초 안에 답이 없었습니다.");
+        CustomStatusMessage = $"수신기가 UBX 전환 명령 {missing}개에 답하지 않았습니다 — 지금 나오는 형식을 그대로 읽습니다";
+    }
+
+    /// <summary>파일 일꾼에서 돈다: 층의 리더로 고해상 조각을 읽고, 겹친 자리를 양보한 만큼 지운다.</summary>
+    private static HighResPatchData? ReadLayerPatch(OrthoLayerViewModel layer, double x, double y, double w, double h,
+        int overviewW, int overviewH, double screenW, double screenH, CancellationToken token)
+    {
+        var patch = layer.EnsureReader()?.ReadHighResPatch(x, y, w, h, overviewW, overviewH, screenW, screenH, token);
+        if (patch is { } data && layer.YieldMask is { } mask && layer.Depth is { } depth)
+        {
+            MosaicSeams.ApplyToPatch(data.Bgra, data.PixelWidth, data.PixelHeight,
+                data.ContentX, data.ContentY, data.ContentWidth, data.ContentHeight, mask, depth);
+        }
+        return patch;
+    }
+
+    private void ForgetReader(OrthoLayerViewModel layer) => _recentReaders.Remove(layer);
+
+    /// <summary>파일 경로(대소문자 무시)로 층을 찾아 닫는다.</summary>
+    private void CloseLayerByPath(string path)
+    {
+        var layer = Layers.FirstOrDefault(l => string.Equals(l.FilePath, path, StringComparison.OrdinalIgnoreCase));
+        if (layer is not null)
+        {
+            CloseLayer(layer);
+        }
+    }
+
+    /// <summary>
+    /// 마운트포인트 고르기를 다시 맞춘다. 캐스터의 마운트포인트 목록(sourcetable)은 아직 받지 않으므로
+    /// 자동으로 고를 후보가 없고, 그 사실을 알린다.
+    /// </summary>
+    private void ApplyMountPointChoice(bool announce)
+    {
+        MountPointStatusText = AutoSelectMountPoint
+            ? "마운트포인트 목록이 없어 자동으로 고르지 못합니다 — 입력한 " + NtripMountPoint + " 를 씁니다"
+            : "마운트포인트를 직접 입력합니다";
+        if (announce)
+        {
+            CustomStatusMessage = MountPointStatusText;
+        }
+    }
+
+    /// <summary>다른 앱에서 받은 자리로 만든 점: 높이·품질·정확도는 모른다.</summary>
+    private static StakePoint CreateSharedStakePoint(int number, GeoPoint position) => new StakePoint(
+        number, position,
+        double.NaN,
+        FixQuality.Invalid,
+        double.NaN,
+        DateTime.UtcNow,
+        StakePointOrigin.Shared,
+        "");
+
+    /// <summary>수신기·NTRIP·살피기·받기를 멈추고, 층과 파일·로그 구독을 놓는다.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        AppLogger.LogEmitted -= OnLogEmitted;
+        _roundWatchCts?.Cancel();
+        _updateWatchCts?.Cancel();
+        _phoneLocationCts?.Cancel();
+        _ntripHealthTimer?.Stop();
+        _networkWatch?.Stop();
+        _undoTimer?.Stop();
+        _mapDownloads?.StopAll();
+
+        await DisconnectGnssAsync();
+        _ntripClient.StateChanged -= OnNtripClientStateChanged;
+        _ntripClient.ErrorOccurred -= OnNtripClientError;
+        await _ntripClient.DisposeAsync();
+
+        _basemapTiles?.Dispose();
+        CloseAllLayers();
+        _fileWorker.Dispose();
+        _problemReporter?.Dispose();
+    }
+    private BasemapTileCache? _basemapTiles;
     /// <summary>
     /// Current position in the basemap on/opacity cycle. It drives BasemapOpacity.
     /// </summary>
@@ -63,13 +462,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>가늠용 아래 층 영상의 최대 변 길이(px).</summary>
     private const int CoarseLayerMaxDimension = 512;
 
-    /// <summary>지도 층 서랍 패널을 보이는지 여부.</summary>
-    [ObservableProperty] private bool _showLayers;
-
     private MapDownloadService? _mapDownloads;
-
-    /// <summary>서버 회차 패널에서 고른 회차 이름.</summary>
-    [ObservableProperty] private string? _selectedServerRound;
 
     /// <summary>연결·셀룰러 상태를 알려 주는 INetworkInfo(기본: App.NetworkInfo). 테스트에서 바꿔 끼운다.</summary>
     public DorriRix.Abstractions.Platform.INetworkInfo NetworkInfo { get => _networkInfo ?? App.NetworkInfo; set => _networkInfo = value; }
@@ -78,41 +471,10 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>이번 다운로드에서 셀룰러를 허용했는지.</summary>
     private bool _allowMeteredDownload = false;
 
-    /// <summary>셀룰러 경고 패널 표시.</summary>
-    [ObservableProperty] private bool _showMeteredWarning;
-
-    /// <summary>NTRIP 마운트포인트 목록에서 고른 항목(null = 수동 입력/목록 미선택).</summary>
-    [ObservableProperty] private NtripMountPoint? _selectedMountPoint;
-
-    /// <summary>마운트포인트 목록을 받고 있는지.</summary>
-    [ObservableProperty] private bool _isLoadingMountPoints;
-
-    /// <summary>서버 지도 패널 표시.</summary>
-    [ObservableProperty] private bool _showServerMaps;
-
-    /// <summary>서버에서 내려받은 지도가 하나라도 있는지.</summary>
-    [ObservableProperty] private bool _hasServerMaps;
-
-    /// <summary>상황(로그) 패널 표시.</summary>
-    [ObservableProperty] private bool _showLogs;
-
-    [ObservableProperty] private Bitmap? _orthoBitmap;
-
     private string? _lastLoadedImagePath;
-    [ObservableProperty] private int _projectedEpsg;
 
     /// <summary>측설 포인트 저장소.</summary>
     private DorriRix.Core.Staking.StakePointStore? _stakePoints;
-    [ObservableProperty] private bool _showStakePoints;
-
-    /// <summary>지도가 현재 위치를 따라갈지 여부.</summary>
-    [ObservableProperty] private bool _isFollowMe;
-
-    /// <summary>설정의 GNSS '연결'/'연결 해제' 버튼 상태.</summary>
-    [ObservableProperty] private bool _isConnected;
-
-    /// <summary>GNSS 연결 단계.</summary>
-    [ObservableProperty] private GnssLinkPhase _linkPhase;
 
     /// <summary>마지막 데이터·유효해 수신 시각(ticks).</summary>
     private long _lastDataTicks;
@@ -125,7 +487,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private double _observedHz;
 
     /// <summary>지금 유효해의 출처.</summary>
-    private GnssFixSource _fixSource = GnssFixSource.Receiver;
+    private GnssFixSource _fixSource = GnssFixSource.None;
 
     /// <summary>연결 감시 타이머.</summary>
     private DispatcherTimer? _linkWatchTimer;
@@ -135,38 +497,15 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private const string NtripDetailTitle = "NTRIP 보정정보";
     private bool _ntripHasReceiver;
 
-    /// <summary>NTRIP 연결 상태와 건강도.</summary>
-    [ObservableProperty] private DorriRix.Abstractions.Ntrip.NtripConnectionState _ntripState;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("NtripStatusBrush", "IsNtripLampOff", "IsNtripLampRed", "IsNtripLampYellow", "IsNtripLampGreen")]
-    private DorriRix.Core.Ntrip.NtripHealth _ntripHealth;
-
-    /// <summary>GNSS/NTRIP 연결 상세 패널 표시.</summary>
-    [ObservableProperty] private bool _showLinkDetail;
-
-    [ObservableProperty] private bool _isNtripActive;
-
     /// <summary>NTRIP 상태 갱신 타이머.</summary>
     private DispatcherTimer? _ntripHealthTimer;
 
     private ProblemReporter? _problemReporter;
 
     private bool _isInitializing;
-    [ObservableProperty] private bool _showSettings;
-
-    /// <summary>연결 실패 안내 창 표시.</summary>
-    [ObservableProperty] private bool _showErrorDialog;
-    /// <summary>일반 알림 창 표시.</summary>
-    [ObservableProperty] private bool _showNoticeDialog;
 
     /// <summary>설치를 맡기는 플랫폼 설치기.</summary>
     private IPackageInstaller? _packageInstaller;
-
-    /// <summary>갱신 안내 창을 연 상태.</summary>
-    [ObservableProperty] private bool _showUpdateDialog;
-    /// <summary>갱신 파일을 받는 중인지.</summary>
-    [ObservableProperty] private bool _isUpdating;
-    [ObservableProperty] private double _updateProgressPercent;
 
     /// <summary>마지막 갱신 확인 결과.</summary>
     private UpdateCheckResult? _lastUpdateResult;
@@ -182,9 +521,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     /// <summary>GNSS 연결을 만든다.</summary>
     private Func<string, IGnssLink>? _gnssLinkFactory;
-
-    /// <summary>지도를 자유롭게 움직이는 상태인지.</summary>
-    [ObservableProperty] private bool _isFreeMap;
 
     private bool _freeMapCenteredByReceiver;
 
@@ -203,9 +539,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private const double OverlayCoarseFactor = 2.0;
     private int _seamGeneration;
 
-    /// <summary>모자이크가 바뀔 때마다 오르는 번호.</summary>
-    [ObservableProperty] private int _mosaicVersion;
-
     /// <summary>
     /// Fallback coordinates used when a test position has no fix of its own.
     /// </summary>
@@ -221,30 +554,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private bool _hasQueuedRounds;
     private CancellationTokenSource? _roundWatchCts;
     private DispatcherTimer? _networkWatch;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("WholeRoundButtonText")]
-    private bool _isDownloadActive;
     private bool _isRevertingCheck;
     private bool _wasPausedByBackground;
-    [ObservableProperty] private bool _allMapsDownloaded;
 
-    [ObservableProperty] private MapViewState? _initialMapView;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("ShowChrome")]
-    [NotifyPropertyChangedFor("ShowLinkStatusBarInView")]
-    [NotifyPropertyChangedFor("ShowBasemapKindButton")]
-    private bool _isFullScreen;
-    [ObservableProperty] private bool _isRestoringImages;
     private MapViewState? _savedMapView;
 
-    [ObservableProperty] private ImageFilterMode _imageFilter;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("IsUbloxProfile", "IsUnicoreProfile", "ReceiverProfileHint")]
-    private ReceiverProfile _receiverProfile;
-
-    [ObservableProperty] private bool _showResetPrompt;
-    [ObservableProperty] private bool _showReleaseNotes;
-    [ObservableProperty] private bool _showHelpPrompt;
     private bool _hasAskedAboutHelp;
 
     /// <summary>화면에 남기는 최대 로그 줄 수.</summary>
@@ -253,9 +567,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>동시에 열어 두는 최대 리더 수.</summary>
     private const int MaxOpenReaders = 3;
 
-    /// <summary>측설 목표 포인트 번호.</summary>
-    [ObservableProperty] private int _targetNumber;
-
     /// <summary>도착으로 보는 거리 허용치(m).</summary>
     public const double ArrivalToleranceMeters = 0.15;
 
@@ -263,25 +574,13 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// Holds the last removed point (point, index, flag) so it can be restored while the undo timer
     /// runs.
     /// </summary>
-    private (StakePoint, int, bool)? _undoRemoved;
-    private (int, DorriRix.Abstractions.Geo.GeoPoint)? _undoMoved;
+    private (StakePoint Point, int Position, bool WasTarget)? _undoRemoved;
+    private (int Number, DorriRix.Abstractions.Geo.GeoPoint Before)? _undoMoved;
     private DispatcherTimer? _undoTimer;
-    [ObservableProperty] private bool _canUndoRemove;
-
-    /// <summary>선택한(이동 중인) 포인트 번호(-1=없음).</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("IsMovingPoint", "MovingPointTitle", "MovingPointDetail")]
-    private int _selectedPointNumber = -1;
     private double _movedEast;
     private double _movedNorth;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("IsEditingCoordinate", "EditingCoordinateTitle")]
-    private int _editingPointNumber;
-
     private const int LastDebugSignedVersionCode = 25;
-
-    [ObservableProperty] private bool _needsManualInstall;
 
     private CancellationTokenSource? _updateWatchCts;
 

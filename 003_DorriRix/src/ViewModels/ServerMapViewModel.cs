@@ -41,7 +41,7 @@ public sealed partial class ServerMapViewModel : ObservableObject
         Entry = entry;
         // The backing fields are set directly, so construction raises no change notices and no
         // callbacks.
-        _state = alreadyOnDevice ? MapDownloadState.Ready : MapDownloadState.Idle;
+        _state = alreadyOnDevice ? MapDownloadState.Ready : MapDownloadState.NotDownloaded;
         _statusText = alreadyOnDevice ? "받아 둠" : entry.SizeText;
     }
 
