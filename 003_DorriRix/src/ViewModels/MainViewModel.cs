@@ -8,6 +8,7 @@ using DorriRix.Abstractions.Gnss;
 using DorriRix.Abstractions.Ntrip;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Abstractions.Platform;
+using DorriRix.Abstractions.Raster;
 using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Geo;
 using DorriRix.Core.Gnss;
