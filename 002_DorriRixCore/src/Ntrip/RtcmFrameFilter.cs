@@ -41,6 +41,12 @@ public sealed class RtcmFrameFilter
 
             start = sync;
             if (_pending.Count - start < HeaderLength) break;
+            if ((_pending[start + 1] & 0xFC) != 0)
+            {
+                // The six bits after the preamble are reserved as zero: not a frame start.
+                start++;
+                continue;
+            }
             var length = ((_pending[start + 1] & 0x03) << 8) | _pending[start + 2];
             var frameLength = HeaderLength + length + CrcLength;
             if (_pending.Count - start < frameLength) break;

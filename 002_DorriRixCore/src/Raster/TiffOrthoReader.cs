@@ -295,8 +295,198 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
     }
 
     private static readonly double[] PatchMargins = { 0.1, 0.0 };
-    // TEMP: replaced in the next commit.
-    public HighResPatchData? ReadHighResPatch(double viewContentX, double viewContentY, double viewContentW, double viewContentH,
-        int overviewWidth, int overviewHeight, double screenW, double screenH, CancellationToken cancellationToken)
-        => throw new NotImplementedException();
+
+    /// <summary>
+    /// 오버뷰 비트맵 픽셀로 주어진 보기 영역에 맞춰, 화면 해상도를 채우는 가장 거친 단계에서 BGRA 패치를
+    /// 풀어 돌려준다. 패치의 Content 사각형도 오버뷰 픽셀 단위다. 예산을 넘거나 읽지 못하면 null.
+    /// </summary>
+    public HighResPatchData? ReadHighResPatch(
+        double viewContentX, double viewContentY,
+        double viewContentW, double viewContentH,
+        int overviewWidth, int overviewHeight,
+        double screenW, double screenH,
+        CancellationToken cancellationToken)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_tiff is null || _levels.Count == 0 || overviewWidth <= 0 || overviewHeight <= 0
+            || viewContentW <= 0 || viewContentH <= 0 || screenW <= 0 || screenH <= 0)
+        {
+            return null;
+        }
+
+        // Overview pixels → base pixels.
+        double toBaseX = (double)_info.Width / overviewWidth;
+        double toBaseY = (double)_info.Height / overviewHeight;
+        double needed = Math.Min(viewContentW * toBaseX / screenW, viewContentH * toBaseY / screenH);
+        double allowed = Math.Max(needed, NativeDownsampleLimit);
+        var ordered = _levels.OrderBy(l => l.Downsample).ToList();
+        int first = Math.Max(0, ordered.FindLastIndex(l => l.Downsample <= allowed));
+        long budget = ChoosePixelBudget(screenW, screenH);
+
+        for (int li = first; li < ordered.Count; li++)
+        {
+            var level = ordered[li];
+            foreach (var margin in PatchMargins)
+            {
+                double left = (viewContentX - viewContentW * margin) * toBaseX / level.Downsample;
+                double top = (viewContentY - viewContentH * margin) * toBaseY / level.Downsample;
+                double right = (viewContentX + viewContentW * (1 + margin)) * toBaseX / level.Downsample;
+                double bottom = (viewContentY + viewContentH * (1 + margin)) * toBaseY / level.Downsample;
+                int x0 = Math.Clamp((int)Math.Floor(left), 0, level.Width);
+                int y0 = Math.Clamp((int)Math.Floor(top), 0, level.Height);
+                int x1 = Math.Clamp((int)Math.Ceiling(right), 0, level.Width);
+                int y1 = Math.Clamp((int)Math.Ceiling(bottom), 0, level.Height);
+                if (level.IsTiled)
+                {
+                    // The native JPEG path walks whole tiles, so the start snaps to the tile grid.
+                    x0 -= x0 % level.TileWidth;
+                    y0 -= y0 % level.TileHeight;
+                }
+                if (x1 <= x0 || y1 <= y0)
+                {
+                    return null;
+                }
+                if ((long)(x1 - x0) * (y1 - y0) > budget)
+                {
+                    continue;
+                }
+
+                int w = x1 - x0, h = y1 - y0;
+                var bgra = ReadLevelBgra(level, x0, y0, w, h, cancellationToken);
+                if (bgra is null)
+                {
+                    return null;
+                }
+
+                double toOverviewX = level.Downsample / toBaseX;
+                double toOverviewY = level.Downsample / toBaseY;
+                return new HighResPatchData(bgra, w, h,
+                    x0 * toOverviewX, y0 * toOverviewY, w * toOverviewX, h * toOverviewY,
+                    level.DirectoryIndex);
+            }
+        }
+
+        AppLogger.Warn("TIFF", $"고해상도 패치가 픽셀 예산({budget:N0})을 넘어 만들지 않습니다.");
+        return null;
+    }
+
+    /// <summary>
+    /// 긴 변이 <paramref name="maxDimension"/> 이하인 가장 큰 단계를 BGRA 로 풀어 돌려준다. 그런 단계가 없으면
+    /// 가장 작은 단계를 줄여 맞춘다. 무자료(검정)는 투명이며, 지오참조는 돌려준 크기에 맞춘다.
+    /// </summary>
+    public byte[]? ReadOverviewBgra(out int width, out int height, out GeoReference overviewReference, int maxDimension)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        width = height = 0;
+        overviewReference = GeoReference.None;
+        if (_tiff is null || _levels.Count == 0 || maxDimension <= 0)
+        {
+            return null;
+        }
+
+        var level = _levels.Where(l => Math.Max(l.Width, l.Height) <= maxDimension).MaxBy(l => l.Width)
+            ?? _levels.MinBy(l => l.Width)!;
+        var bgra = ReadLevelBgra(level, 0, 0, level.Width, level.Height, CancellationToken.None);
+        if (bgra is null)
+        {
+            return null;
+        }
+
+        width = level.Width;
+        height = level.Height;
+        double fit = Math.Min(1.0, (double)maxDimension / Math.Max(width, height));
+        if (fit < 1.0)
+        {
+            // Nearest-neighbour shrink for images that have no small enough overview.
+            int w = Math.Max(1, (int)(width * fit)), h = Math.Max(1, (int)(height * fit));
+            var small = new byte[w * h * 4];
+            for (int y = 0; y < h; y++)
+            {
+                int sy = (int)((long)y * height / h);
+                for (int x = 0; x < w; x++)
+                {
+                    int sx = (int)((long)x * width / w);
+                    Buffer.BlockCopy(bgra, (sy * width + sx) * 4, small, (y * w + x) * 4, 4);
+                }
+            }
+            bgra = small;
+            width = w;
+            height = h;
+        }
+
+        OrthoPixels.MakeNoDataTransparent(bgra);
+        var r = _info.Reference;
+        double sx0 = (double)_info.Width / width, sy0 = (double)_info.Height / height;
+        overviewReference = r.IsKnown
+            ? new GeoReference(r.OriginX, r.OriginY, r.ScaleX * sx0, r.ScaleY * sy0, r.SkewX * sy0, r.SkewY * sx0)
+            : r;
+        return bgra;
+    }
+
+    /// <summary>
+    /// 한 단계의 사각형을 BGRA 로 푼다. 타일 JPEG 은 빠른 길(JpegTileDecoder)로, 그 밖은 LibTiff 의 RGBA
+    /// 타일·스트립 읽기로 읽는다. 읽지 못하면 null.
+    /// </summary>
+    private byte[]? ReadLevelBgra(TiffLevelInfo level, int x0, int y0, int width, int height, CancellationToken cancellationToken)
+    {
+        var tiff = _tiff!;
+        if (!tiff.SetDirectory((short)level.DirectoryIndex))
+        {
+            return null;
+        }
+
+        try
+        {
+            var bgra = new byte[width * height * 4];
+            if (level.IsTiled && JpegTileDecoder.TryDecode(tiff, x0, y0, x0 + width, y0 + height,
+                    level.Width, level.Height, bgra, width, cancellationToken))
+            {
+                OrthoPixels.MakeNoDataTransparent(bgra);
+                return bgra;
+            }
+
+            int tw = level.IsTiled ? level.TileWidth : level.Width;
+            int th = level.TileHeight;
+            var raster = new int[tw * th];
+            for (int ty = y0 - y0 % th; ty < y0 + height; ty += th)
+            {
+                for (int tx = x0 - x0 % tw; tx < x0 + width; tx += tw)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    bool ok = level.IsTiled ? tiff.ReadRGBATile(tx, ty, raster) : tiff.ReadRGBAStrip(ty, raster);
+                    if (!ok)
+                    {
+                        return null;
+                    }
+                    // RGBA rasters are bottom-up: a full tile keeps its rows at the bottom of the
+                    // buffer, a strip holds only the rows it has.
+                    int rows = level.IsTiled ? th : Math.Min(th, level.Height - ty);
+                    for (int row = 0; row < rows; row++)
+                    {
+                        int y = ty + row;
+                        if (y < y0 || y >= y0 + height || y >= level.Height) continue;
+                        int src = (rows - 1 - row) * tw;
+                        for (int col = 0; col < tw; col++)
+                        {
+                            int x = tx + col;
+                            if (x < x0 || x >= x0 + width || x >= level.Width) continue;
+                            int abgr = raster[src + col];
+                            int o = ((y - y0) * width + (x - x0)) * 4;
+                            bgra[o] = (byte)(abgr >> 16);
+                            bgra[o + 1] = (byte)(abgr >> 8);
+                            bgra[o + 2] = (byte)abgr;
+                            bgra[o + 3] = (byte)(abgr >> 24);
+                        }
+                    }
+                }
+            }
+            OrthoPixels.MakeNoDataTransparent(bgra);
+            return bgra;
+        }
+        finally
+        {
+            // Region reads expect directory 0 to stay current.
+            tiff.SetDirectory(0);
+        }
+    }
 }

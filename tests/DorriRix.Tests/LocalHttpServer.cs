@@ -1,0 +1,35 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace DorriRix.Tests;
+
+/// <summary>An HttpListener on 127.0.0.1 at a free port, answering every request with <c>handle</c>.</summary>
+public sealed class LocalHttpServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public LocalHttpServer(Action<HttpListenerContext> handle)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var context = await _listener.GetContextAsync();
+                handle(context);
+                context.Response.Close();
+            }
+        });
+    }
+
+    public int Port { get; }
+
+    public string Url(string path) => $"http://127.0.0.1:{Port}{path}";
+
+    public void Dispose() => _listener.Close();
+}
