@@ -1,5 +1,4 @@
 using DorriRix.Core.Settings;
-using Xunit;
 
 namespace DorriRix.Tests.Core;
 

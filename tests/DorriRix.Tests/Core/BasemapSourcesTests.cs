@@ -1,5 +1,4 @@
 using DorriRix.Core.Maps;
-using Xunit;
 
 namespace DorriRix.Tests.Core;
 

@@ -1,5 +1,4 @@
 using DorriRix.Core.Geo;
-using Xunit;
 
 namespace DorriRix.Tests.Core;
 

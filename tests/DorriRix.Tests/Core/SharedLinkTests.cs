@@ -1,8 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DorriRix.Core.Geo;
-using Xunit;
 
 namespace DorriRix.Tests.Core;
 
@@ -17,36 +14,26 @@ public class SharedLinkTests
     [InlineData("/nothing", false)] // page without a position
     public async Task ResolvesShortLinkThroughRedirects(string path, bool found)
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
+        using var server = new LocalHttpServer(context =>
         {
-            while (listener.IsListening)
+            var response = context.Response;
+            var body = "";
+            switch (context.Request.Url!.AbsolutePath)
             {
-                var context = await listener.GetContextAsync();
-                var response = context.Response;
-                var body = "";
-                switch (context.Request.Url!.AbsolutePath)
-                {
-                    case "/short": response.Redirect(MapsUrl); break;
-                    case "/app":
-                        response.StatusCode = 302;
-                        response.Headers["Location"] = "intent://maps#Intent;scheme=https;S.browser_fallback_url="
-                            + Uri.EscapeDataString(MapsUrl) + ";end";
-                        break;
-                    case "/hop": response.StatusCode = 301; response.Headers["Location"] = "/page"; break;
-                    case "/page": body = "<meta content=\"" + MapsUrl + "\">"; break;
-                    default: body = "장소 이름만 있음"; break;
-                }
-                var bytes = Encoding.UTF8.GetBytes(body);
-                response.OutputStream.Write(bytes);
-                response.Close();
+                case "/short": response.Redirect(MapsUrl); break;
+                case "/app":
+                    response.StatusCode = 302;
+                    response.Headers["Location"] = "intent://maps#Intent;scheme=https;S.browser_fallback_url="
+                        + Uri.EscapeDataString(MapsUrl) + ";end";
+                    break;
+                case "/hop": response.StatusCode = 301; response.Headers["Location"] = "/page"; break;
+                case "/page": body = "<meta content=\"" + MapsUrl + "\">"; break;
+                default: body = "장소 이름만 있음"; break;
             }
+            response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
         });
 
-        var position = await SharedLinkResolver.TryResolveAsync($"http://127.0.0.1:{port}{path}", CancellationToken.None);
+        var position = await SharedLinkResolver.TryResolveAsync(server.Url(path), CancellationToken.None);
 
         Assert.Equal(found, position.IsValid);
         if (found)
@@ -54,14 +41,5 @@ public class SharedLinkTests
             Assert.Equal(37.6148874, position.Latitude, 7);
             Assert.Equal(128.7419226, position.Longitude, 7);
         }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

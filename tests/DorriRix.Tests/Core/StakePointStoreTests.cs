@@ -1,7 +1,6 @@
 using DorriRix.Abstractions.Geo;
 using DorriRix.Core.Gnss;
 using DorriRix.Core.Staking;
-using Xunit;
 
 namespace DorriRix.Tests.Core;
 
