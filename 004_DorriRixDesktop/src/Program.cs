@@ -62,7 +62,7 @@ internal static class Program
             AppLogger.Warn(cat, $"직렬 포트 열거 중 오류: {ex.Message}");
         }
 
-        App.Density = phoneMode ? DensityProfile.PhoneComfortable : DensityProfile.Default;
+        App.Density = phoneMode ? DensityProfile.Comfortable : DensityProfile.Compact;
 
         // The port name is ignored here; each call gets a fresh link, and the port is chosen later
         // through the options passed to OpenAsync.

@@ -25,9 +25,9 @@ public sealed class WindowsSerialGnssLink : IGnssLink
     /// A new record is built on each read; the values never change.
     /// </summary>
     public GnssLinkCapabilities Capabilities => new(
-        IsStreamSource: true,
-        IsRtkBaseCapable: true,
-        SupportsInterLineGap: false);
+        CanEnumeratePorts: true,
+        CanSendCorrections: true,
+        RequiresRuntimePermission: false);
 
     /// <summary>
     /// This is false after dispose, even though the port object might still report that it is open.
@@ -72,31 +72,31 @@ public sealed class WindowsSerialGnssLink : IGnssLink
         catch (UnauthorizedAccessException ex)
         {
             // Windows reports a port held by another program as access denied, so this case alone
-            // maps to Failed and not Unavailable.
+            // maps to PortBusy and not DeviceNotFound.
             AppLogger.Error("SERIAL", $"포트 접근 거부 (다른 프로그램에서 사용 중): {options.PortName}", ex);
             return ValueTask.FromResult(new GnssLinkOpenResult(
-                GnssLinkStatus.Failed,
+                GnssLinkStatus.PortBusy,
                 $"포트 접근 거부 (다른 프로그램에서 사용 중일 수 있습니다): {options.PortName} ({ex.Message})"));
         }
         catch (FileNotFoundException ex)
         {
             AppLogger.Error("SERIAL", $"포트를 찾을 수 없음: {options.PortName}", ex);
             return ValueTask.FromResult(new GnssLinkOpenResult(
-                GnssLinkStatus.Unavailable,
+                GnssLinkStatus.DeviceNotFound,
                 $"지정한 포트를 찾을 수 없습니다: {options.PortName} ({ex.Message})"));
         }
         catch (IOException ex)
         {
             AppLogger.Error("SERIAL", $"포트 I/O 오류: {options.PortName}", ex);
             return ValueTask.FromResult(new GnssLinkOpenResult(
-                GnssLinkStatus.Unavailable,
+                GnssLinkStatus.DeviceNotFound,
                 $"포트 I/O 오류 발생: {options.PortName} ({ex.Message})"));
         }
         catch (Exception ex)
         {
             AppLogger.Error("SERIAL", $"포트 열기 실패: {options.PortName}", ex);
             return ValueTask.FromResult(new GnssLinkOpenResult(
-                GnssLinkStatus.Unavailable,
+                GnssLinkStatus.DeviceNotFound,
                 $"포트 열기 실패: {options.PortName} ({ex.Message})"));
         }
     }
