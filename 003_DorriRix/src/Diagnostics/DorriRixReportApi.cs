@@ -40,9 +40,13 @@ internal static class ReportProductKey
 public sealed class DorriRixReportApi : IDisposable
 {
     /// <summary>
-    /// One endpoint for all sends; only the product key and version vary between builds.
+    /// One endpoint for all sends; only the product key and version vary between builds. The
+    /// environment variable DORRIRIX_REPORT_ENDPOINT points it elsewhere (the local stand-in backend).
     /// </summary>
-    private static readonly Uri Endpoint = new("https://report-host.example/report-api/");
+    private static Uri Endpoint => new(
+        Environment.GetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT") is { Length: > 0 } endpoint
+            ? endpoint
+            : "https://report-host.example/report-api/");
 
     private readonly ReportClient _client;
     private readonly Func<string> _currentLogPath;

@@ -219,7 +219,7 @@ public sealed partial class MainViewModel
     public bool IsProblemReportingAvailable => _problemReporter != null;
     public string ProblemReportStatusText =>
         _problemReporter != null ? "좌표와 파일 경로를 지운 사본만 보냅니다" : "제품 키가 설정되지 않아 전송할 수 없습니다";
-    public IPackageInstaller PackageInstaller
+    public IPackageInstaller? PackageInstaller
     {
         // An assigned instance takes priority over the app-wide default. The same holds for
         // PortEnumerator and ScreenWake.
@@ -292,13 +292,13 @@ public sealed partial class MainViewModel
         });
     }
 
-    public Func<string[]> PortEnumerator
+    public Func<string[]>? PortEnumerator
     {
         get => _portEnumerator ?? App.SerialPortEnumerator;
         set => _portEnumerator = value;
     }
 
-    public IScreenWake ScreenWake
+    public IScreenWake? ScreenWake
     {
         get => _screenWake ?? App.ScreenWake;
         set => _screenWake = value;

@@ -492,7 +492,7 @@ public sealed partial class MainViewModel
 
         try
         {
-            var api = new DorriRixReportApi(key, () => AppLogger.CurrentLogFilePath);
+            var api = new DorriRixReportApi(key, () => AppLogger.CurrentLogFilePath ?? "");
             // The setting is read through a delegate on each use, so turning reporting on or off
             // takes effect without rebuilding the reporter.
             _problemReporter = new ProblemReporter(

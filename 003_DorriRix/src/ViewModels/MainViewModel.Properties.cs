@@ -137,7 +137,7 @@ public sealed partial class MainViewModel
     /// a restored replay port does not pop up a dialog. The two notifications still run in both
     /// cases.
     /// </summary>
-    partial void OnSelectedPortChanged(string? value)
+    partial void OnSelectedPortChanged(string value)
     {
         OnPropertyChanged(nameof(IsReplaySelected));
         OnPropertyChanged(nameof(GnssLinkStatusText));
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel
         CustomStatusMessage = value ? "수신기가 연결되면 NTRIP 을 자동으로 시작합니다" : "NTRIP 은 직접 눌러 시작합니다";
     }
 
-    partial void OnCustomStatusMessageChanged(string? value)
+    partial void OnCustomStatusMessageChanged(string value)
     {
         OnPropertyChanged(nameof(StatusLine));
     }

@@ -193,8 +193,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         ImageFilter = settings.ImageFilter;
         ShowPointCoordinates = settings.ShowPointCoordinates;
         BasemapSourceId = BasemapSources.Get(settings.BasemapSourceId).Id;
-        BasemapCustomOpacity = AppSettingsLimits.ClampBasemapOpacity(
-            settings.BasemapOpacityChosen ? settings.BasemapOpacity : new AppSettings().BasemapOpacity);
+        BasemapCustomOpacity = AppSettingsLimits.ClampBasemapOpacity(settings.BasemapOpacity);
         // First run (nothing chosen yet) opens with the basemap at its default step.
         if (settings.ShowBasemap || !settings.BasemapDefaultApplied)
         {
@@ -466,7 +465,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private MapDownloadService? _mapDownloads;
 
     /// <summary>연결·셀룰러 상태를 알려 주는 INetworkInfo(기본: App.NetworkInfo). 테스트에서 바꿔 끼운다.</summary>
-    public DorriRix.Abstractions.Platform.INetworkInfo NetworkInfo { get => _networkInfo ?? App.NetworkInfo; set => _networkInfo = value; }
+    public DorriRix.Abstractions.Platform.INetworkInfo? NetworkInfo { get => _networkInfo ?? App.NetworkInfo; set => _networkInfo = value; }
     private DorriRix.Abstractions.Platform.INetworkInfo? _networkInfo;
 
     /// <summary>이번 다운로드에서 셀룰러를 허용했는지.</summary>
