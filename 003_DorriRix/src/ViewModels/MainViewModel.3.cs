@@ -226,7 +226,6 @@ public sealed partial class MainViewModel
         LinkPhase = GnssLinkPhase.Disconnected;
         StopLinkWatch();
         Fix = GnssFix.None;
-        NtripState = NtripConnectionState.Disconnected;
         var screenWake = ScreenWake;
         if (screenWake is not null && screenWake.IsSupported)
             screenWake.SetKeepAwake(false);

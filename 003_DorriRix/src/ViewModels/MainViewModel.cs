@@ -533,10 +533,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>뷰 준비 뒤 복원할 영상 경로.</summary>
     private List<string>? _pendingImageRestore;
 
-    /// <summary>
-    /// Overlay layers are shown coarser than the base by this factor.
-    /// </summary>
-    private const double OverlayCoarseFactor = 2.0;
     private int _seamGeneration;
 
     /// <summary>
