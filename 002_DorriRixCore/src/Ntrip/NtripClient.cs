@@ -112,7 +112,7 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>
     /// NTRIP 서버에 연결을 시작합니다.
     /// </summary>
-    public void Start(NtripConfig config, IGnssLink gnssLink, Func<string?> getLatestGga)
+    public void Start(NtripConfig config, IGnssLink? gnssLink, Func<string?> getLatestGga)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
@@ -165,7 +165,7 @@ public sealed class NtripClient : IAsyncDisposable
 
     private async Task RunLoopAsync(
         NtripConfig config,
-        IGnssLink gnssLink,
+        IGnssLink? gnssLink,
         Func<string?> getLatestGga,
         CancellationToken cancellationToken)
     {
@@ -205,26 +205,7 @@ public sealed class NtripClient : IAsyncDisposable
 
                 // ── HTTP GET 요청 조립 전송 ──
                 string mount = config.MountPoint.TrimStart('/');
-                var sb = new StringBuilder();
-                sb.Append($"GET /{mount} HTTP/1.1\r\n");
-                sb.Append($"Host: {config.Host}:{config.Port}\r\n");
-                sb.Append($"Ntrip-Version: Ntrip/2.0\r\n");
-                sb.Append($"User-Agent: NTRIP DorriRix/1.0\r\n");
-
-                // Basic 인증
-                if (!string.IsNullOrWhiteSpace(config.Username))
-                {
-                    var authStr = config.Username.Trim() + ":" + config.Password;
-                    var authBytes = Encoding.UTF8.GetBytes(authStr);
-                    var base64 = Convert.ToBase64String(authBytes);
-                    sb.Append($"Authorization: Basic {base64}\r\n");
-                }
-
-                // Connection: close asks the caster not to keep the socket alive; every reconnect
-                // opens a fresh TcpClient.
-                sb.Append("Connection: close\r\n\r\n");
-
-                var reqBytes = Encoding.ASCII.GetBytes(sb.ToString());
+                var reqBytes = BuildRequest(config, mount);
                 await stream.WriteAsync(reqBytes, cancellationToken).ConfigureAwait(false);
                 await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
 
@@ -476,7 +457,7 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>
     /// RTCM 보정 바이너리 데이터를 수신하여 GNSS 수신기로 릴레이합니다.
     /// </summary>
-    private async Task ReceiveRtcmLoopAsync(NetworkStream stream, IGnssLink gnssLink, bool chunked, CancellationToken token)
+    private async Task ReceiveRtcmLoopAsync(NetworkStream stream, IGnssLink? gnssLink, bool chunked, CancellationToken token)
     {
         const string cat = "NTRIP";
         // buffer: 캐스터가 보내는 대로 받는 곳(청크 머리가 섞여 들어온다).
@@ -593,9 +574,36 @@ public sealed class NtripClient : IAsyncDisposable
     }
 
     /// <summary>
+    /// 캐스터에 보낼 GET 요청. 마운트포인트 스트림과 소스테이블(빈 경로)이 같은 머리를 쓴다.
+    /// </summary>
+    internal static byte[] BuildRequest(NtripConfig config, string path)
+    {
+        var sb = new StringBuilder();
+        sb.Append($"GET /{path} HTTP/1.1\r\n");
+        sb.Append($"Host: {config.Host}:{config.Port}\r\n");
+        sb.Append($"Ntrip-Version: Ntrip/2.0\r\n");
+        sb.Append($"User-Agent: NTRIP DorriRix/1.0\r\n");
+
+        // Basic 인증
+        if (!string.IsNullOrWhiteSpace(config.Username))
+        {
+            var authStr = config.Username.Trim() + ":" + config.Password;
+            var authBytes = Encoding.UTF8.GetBytes(authStr);
+            var base64 = Convert.ToBase64String(authBytes);
+            sb.Append($"Authorization: Basic {base64}\r\n");
+        }
+
+        // Connection: close asks the caster not to keep the socket alive; every reconnect
+        // opens a fresh TcpClient.
+        sb.Append("Connection: close\r\n\r\n");
+
+        return Encoding.ASCII.GetBytes(sb.ToString());
+    }
+
+    /// <summary>
     /// TCPClient 연결 핸드셰이크 및 캐스터 응답 대기를 Timeout 지연 시간 제한과 묶어 무한 지연을 방지합니다.
     /// </summary>
-    private static async Task<T> WithTimeoutAsync<T>(Func<CancellationToken, Task<T>> operation, TimeSpan timeout, CancellationToken token, string what)
+    internal static async Task<T> WithTimeoutAsync<T>(Func<CancellationToken, Task<T>> operation, TimeSpan timeout, CancellationToken token, string what)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
         linked.CancelAfter(timeout);
@@ -614,27 +622,30 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>
     /// 헤더 전체(\r\n\r\n)를 한 번에 읽어내는 방식은 본문이 이미 버퍼링됐을 때
     /// 첫 청크를 헤더 버퍼에 직접 삼켜버립니다.
-    /// 헤더 경계(\r\n\r\n)를 찾으면 즉시 루프를 종료해 이후 본문 데이터가 스트림에 남아 있게 합니다.
+    /// 헤더 경계(\r\n\r\n, NTRIP 1.0 의 "ICY 200 OK" 는 그 한 줄)를 찾으면 즉시 루프를 종료해
+    /// 이후 본문 데이터가 스트림에 남아 있게 합니다.
     /// </summary>
-    private static async Task<string> ReadHeaderAsync(NetworkStream stream, CancellationToken cancellationToken)
+    internal static async Task<string> ReadHeaderAsync(NetworkStream stream, CancellationToken cancellationToken)
     {
         var sb = new StringBuilder();
         var buf = new byte[1];
 
         while (!cancellationToken.IsCancellationRequested)
         {
-            // Reads one byte at a time so it never consumes past the blank line; the RTCM bytes
+            // Reads one byte at a time so it never consumes past the header's end; the RTCM bytes
             // after it stay in the stream for the receive loop.
             var read = await stream.ReadAsync(buf, cancellationToken).ConfigureAwait(false);
             if (read == 0) break;
 
             sb.Append((char)buf[0]);
 
-            // 헤더 종료 감지: \r\n\r\n 또는 \n\n
+            // 헤더 종료 감지: \r\n\r\n 또는 \n\n, NTRIP 1.0 은 "ICY 200" 줄 하나
             var current = sb.ToString();
             // Also accepts bare LF endings from casters that don't send CRLF.
             if (current.EndsWith("\r\n\r\n", StringComparison.Ordinal) ||
-                current.EndsWith("\n\n", StringComparison.Ordinal))
+                current.EndsWith("\n\n", StringComparison.Ordinal) ||
+                // NTRIP 1.0: "ICY 200 OK" 와 CRLF 한 번이 헤더 전부 — 빈 줄 없이 곧바로 RTCM 이 온다.
+                (current.EndsWith('\n') && current.StartsWith("ICY 200", StringComparison.OrdinalIgnoreCase)))
             {
                 break;
             }

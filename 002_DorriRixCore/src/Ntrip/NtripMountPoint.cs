@@ -6,9 +6,9 @@ namespace DorriRix.Core.Ntrip;
 /// <param name="MountPoint">NTRIP 요청 경로에 쓰는 이름. '/' 는 붙이지 않는다.</param>
 /// <param name="Identifier">캐스터가 붙인 설명.</param>
 /// <param name="Format">RTCM 3.2 / RTCM 3.3 등.</param>
-/// <param name="Latitude">STR 7번째 필드. 공란이면 NaN.</param>
-/// <param name="Longitude">STR 8번째 필드. 공란이면 NaN.</param>
-/// <param name="RequiresGga">STR 13번째 필드가 1 인 기준국망 보정 마운트포인트.</param>
+/// <param name="Latitude">STR 9번 필드(STR 이 0번). 공란이면 NaN.</param>
+/// <param name="Longitude">STR 10번 필드. 공란이면 NaN.</param>
+/// <param name="RequiresGga">STR 11번 필드(NMEA)가 1 — 캐스터에 GGA 를 올려야 보정이 온다.</param>
 /// <param name="IsNetwork">네트워크 보정이면 true.</param>
 public readonly record struct NtripMountPoint(
     string MountPoint,

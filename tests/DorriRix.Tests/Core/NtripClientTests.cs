@@ -1,0 +1,182 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using DorriRix.Abstractions.Geo;
+using DorriRix.Abstractions.Gnss;
+using DorriRix.Abstractions.Ntrip;
+using DorriRix.Core.Ntrip;
+
+namespace DorriRix.Tests.Core;
+
+public class NtripClientTests
+{
+    private const string Gga = "$GPGGA,010203.00,3745.0000,N,12854.0000,E,4,18,0.7,50.0,M,25.0,M,1.0,0000*6A";
+
+    [Fact]
+    public async Task Rev1CasterStreamsRtcmToLinkAndGetsGga()
+    {
+        using var caster = new Caster();
+        await using var client = new NtripClient();
+        var link = new RecordingLink();
+        client.Start(new NtripConfig("127.0.0.1", caster.Port, "MNT", "user", "pass"), link, () => Gga);
+
+        // str2str answers "ICY 200 OK\r\n" alone and sends nothing until the test feeds it.
+        await Until(() => client.State == NtripConnectionState.Streaming);
+        var rtcm = RtcmFrameFilterTests.Frame(1005).Concat(RtcmFrameFilterTests.Frame(1077, 40)).ToArray();
+        await caster.Input.GetStream().WriteAsync(rtcm);
+        await Until(() => link.Written.Length >= rtcm.Length);
+        Assert.Equal(rtcm, link.Written);
+
+        // -b 1 relays what the client sends to the caster back to the test's input connection.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var reader = new StreamReader(caster.Input.GetStream(), Encoding.ASCII);
+        Assert.Equal(Gga, await reader.ReadLineAsync(timeout.Token));
+        Assert.True(client.HasSentGga);
+    }
+
+    [Fact]
+    public async Task WrongPasswordReportsBadCredentials()
+    {
+        using var caster = new Caster();
+        await using var client = new NtripClient();
+        var error = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.ErrorOccurred += (_, text) => error.TrySetResult(text);
+        client.Start(new NtripConfig("127.0.0.1", caster.Port, "MNT", "user", "wrong"), null, () => Gga);
+
+        Assert.Equal("NTRIP 아이디 또는 비밀번호가 맞지 않습니다 (캐스터가 'user' 계정을 거절했습니다)",
+            await error.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await Until(() => client.State == NtripConnectionState.Failed);
+    }
+
+    [Fact]
+    public async Task Rev1SourcetableGivesMountPointFields()
+    {
+        using var caster = new Caster();
+        var table = await NtripSourceTable.FetchAsync(
+            new NtripConfig("127.0.0.1", caster.Port, "", "user", "pass"), CancellationToken.None);
+
+        Assert.Equal(new NtripMountPoint("MNT", "Gangneung", "RTCM 3.3", 37.75, 128.9, true, false), Assert.Single(table));
+    }
+
+    [Fact]
+    public async Task Rev2ChunkedSourcetableAndNearestMountPoint()
+    {
+        using var server = new LocalHttpServer(context =>
+        {
+            context.Response.ContentType = "gnss/sourcetable";
+            context.Response.SendChunked = true;
+            var body = Encoding.UTF8.GetBytes(
+                "CAS;caster.example;2101;Example;None;0;KOR;37.5;127.0;0.0.0.0;0;none\r\n" +
+                "STR;SEOUL;Seoul;RTCM 3.2;1005;2;GPS;NET;KOR;37.56;126.97;0;0;none;N;N;0;\r\n" +
+                "STR;VRS;Network;RTCM 3.2;1005;2;GPS;NET;KOR;;;1;1;none;B;N;0;\r\n" +
+                "STR;GANG;Gangneung;RTCM 3.3;1005;2;GPS;NET;KOR;37.75;128.90;0;0;none;N;N;0;\r\n" +
+                "ENDSOURCETABLE\r\n");
+            foreach (var part in body.Chunk(40)) context.Response.OutputStream.Write(part);
+        });
+
+        var table = await NtripSourceTable.FetchAsync(
+            new NtripConfig("127.0.0.1", server.Port, "", "", ""), CancellationToken.None);
+
+        Assert.Equal(["SEOUL", "VRS", "GANG"], table.Select(m => m.MountPoint));
+        Assert.Equal("GANG", NtripSourceTable.Nearest(table, new GeoPoint(37.70, 128.80))?.MountPoint);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>rtklib str2str as an NTRIP caster on 127.0.0.1; the test writes RTCM into its TCP input.</summary>
+    private sealed class Caster : IDisposable
+    {
+        private readonly Process _process;
+
+        public Caster()
+        {
+            var inputPort = FreePort();
+            _process = Process.Start(new ProcessStartInfo("str2str")
+            {
+                ArgumentList =
+                {
+                    "-in", $"tcpsvr://:{inputPort}",
+                    "-out", $"ntripc://user:pass@:{Port}/MNT:Gangneung;RTCM 3.3;1005(10),1077(1);2;GPS+GLO;NET;KOR;37.75;128.90;1;0",
+                    "-b", "1",
+                },
+                RedirectStandardError = true,
+                RedirectStandardOutput = true,
+            })!;
+            _process.BeginErrorReadLine();
+            _process.BeginOutputReadLine();
+            Connect(Port).Dispose();
+            Input = Connect(inputPort);
+        }
+
+        public int Port { get; } = FreePort();
+
+        public TcpClient Input { get; }
+
+        private static TcpClient Connect(int port)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                var client = new TcpClient();
+                try
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    return client;
+                }
+                catch (SocketException) when (attempt < 100)
+                {
+                    client.Dispose();
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Input.Dispose();
+            _process.Kill();
+            _process.WaitForExit();
+            _process.Dispose();
+        }
+    }
+
+    private sealed class RecordingLink : IGnssLink
+    {
+        private readonly List<byte> _written = [];
+
+        public byte[] Written
+        {
+            get { lock (_written) return _written.ToArray(); }
+        }
+
+        public GnssLinkCapabilities Capabilities => default;
+
+        public bool IsOpen => true;
+
+        public ValueTask<GnssLinkOpenResult> OpenAsync(GnssLinkOptions options, CancellationToken cancellationToken) =>
+            ValueTask.FromResult(GnssLinkOpenResult.Opened(""));
+
+        public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => ValueTask.FromResult(0);
+
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken)
+        {
+            lock (_written) _written.AddRange(buffer.ToArray());
+            return ValueTask.CompletedTask;
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
