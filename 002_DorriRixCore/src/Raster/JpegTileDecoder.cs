@@ -48,7 +48,7 @@ public static class JpegTileDecoder
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // A single unreadable tile abandons the patch before any pixels are written.
-                byte[] jpeg = ReadTileAsJpeg(tiff, x, y, tables);
+                byte[]? jpeg = ReadTileAsJpeg(tiff, x, y, tables);
                 if (jpeg is null) {
                     return false;
                 }
@@ -132,7 +132,7 @@ public static class JpegTileDecoder
     /// 타일 하나를 압축된 채로 읽어 공유 표를 앞에 붙인 표준 JPEG 스트림으로 만든다.
     /// 표 끝의 FFD9와 타일 앞의 FFD8은 떼어 낸다.
     /// </summary>
-    private static byte[] ReadTileAsJpeg(Tiff tiff, int x, int y, byte[] tables)
+    private static byte[]? ReadTileAsJpeg(Tiff tiff, int x, int y, byte[] tables)
     {
         int tile = tiff.ComputeTile(x, y, 0, 0);
         long rawSize = tiff.RawTileSize(tile);

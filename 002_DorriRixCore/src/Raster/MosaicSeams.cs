@@ -68,7 +68,7 @@ public static class MosaicSeams
                 continue;
             }
 
-            byte[] killed = null;
+            byte[]? killed = null;
             for (int cy = 0; cy < depth.Height; cy++) {
                 for (int cx = 0; cx < depth.Width; cx++) {
                     int thisDepth = depth.Cells[cy * depth.Width + cx];
