@@ -157,6 +157,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         {
             _isInitializing = false;
         }
+        // Restoring the basemap writes its own status line; at start the line shows the link state.
+        CustomStatusMessage = "";
         ShowHelpPrompt = !_hasAskedAboutHelp;
 
         _ntripClient.StateChanged += OnNtripClientStateChanged;
