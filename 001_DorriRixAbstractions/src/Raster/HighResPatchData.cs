@@ -3,21 +3,21 @@ using DorriRix.Abstractions.Geo;
 namespace DorriRix.Abstractions.Raster;
 
 /// <summary>
-/// Высокодетальный патч ортофотоплана в виде BGRA32-пикселей. Геометрия размещения — в EPSG:3857
-/// (Web Mercator).
+/// Высокодетальный патч ортофотоплана в виде BGRA32-пикселей. Геометрия размещения — в пикселях
+/// обзорного растра (overview), которые задал запрос.
 /// </summary>
 public readonly record struct HighResPatchData(
     /// <summary>BGRA32 байты. Длина = PixelWidth * PixelHeight * 4.</summary>
     byte[] Bgra,
     int PixelWidth,
     int PixelHeight,
-    /// <summary>Левая граница в Web Mercator (м).</summary>
+    /// <summary>Левая граница в пикселях обзора.</summary>
     double ContentX,
-    /// <summary>Нижняя граница в Web Mercator (м).</summary>
+    /// <summary>Верхняя граница в пикселях обзора.</summary>
     double ContentY,
-    /// <summary>Ширина в Web Mercator (м).</summary>
+    /// <summary>Ширина в пикселях обзора.</summary>
     double ContentWidth,
-    /// <summary>Высота в Web Mercator (м).</summary>
+    /// <summary>Высота в пикселях обзора.</summary>
     double ContentHeight,
     /// <summary>Индекс уровня детализации патча (по умолчанию 0).</summary>
     int LevelIndex = 0)
