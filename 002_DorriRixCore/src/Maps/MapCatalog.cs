@@ -14,7 +14,27 @@ public static class MapCatalog
     public const int DefaultPort = 2211;
     public const string DefaultRoot = "/rda-maps/maps";
     public const string DefaultPlace = "안반데기";
-    public static FtpConfig DefaultConfig => FtpConfig.Anonymous(DefaultHost, DefaultPort);
+
+    /// <summary>
+    /// 지도 서버 주소. 환경 변수 DORRIRIX_MAP_SERVER("host" 또는 "host:port", 예: 127.0.0.1:2211)가 있으면
+    /// 그 서버(이 기기의 시험 서버 등)를 쓴다. 읽을 때마다 새로 본다.
+    /// </summary>
+    public static FtpConfig DefaultConfig
+    {
+        get
+        {
+            var env = Environment.GetEnvironmentVariable("DORRIRIX_MAP_SERVER");
+            if (string.IsNullOrEmpty(env))
+            {
+                return FtpConfig.Anonymous(DefaultHost, DefaultPort);
+            }
+            // "host:port" names its port; a bare host keeps the default one.
+            var colon = env.LastIndexOf(':');
+            return colon > 0 && int.TryParse(env[(colon + 1)..], out var port)
+                ? FtpConfig.Anonymous(env[..colon], port)
+                : FtpConfig.Anonymous(env, DefaultPort);
+        }
+    }
 
     private static readonly string[] MapExtensions = [".tif", ".jpg", ".jpeg"];
     private static readonly Regex FolderPattern = new(

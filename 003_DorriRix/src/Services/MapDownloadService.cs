@@ -162,7 +162,7 @@ public sealed class MapDownloadService
     {
         lock (_gate)
         {
-            if (_paused || _queue.Count == 0 || _worker is { IsCompleted: false })
+            if (_paused || _queue.Count == 0 || _worker is not null)
             {
                 return;
             }
@@ -180,6 +180,9 @@ public sealed class MapDownloadService
             {
                 if (_paused || _queue.Count == 0)
                 {
+                    // Cleared under the gate, so a Start that queues right after this still finds no
+                    // worker and starts a new one.
+                    _worker = null;
                     return;
                 }
                 entry = _queue[0];

@@ -21,6 +21,15 @@ public sealed partial class MainViewModel
     [RelayCommand]
     public async Task RefreshServerRoundsAsync() => await LoadServerMapsAsync();
 
+    /// <summary>서버 지도 시트를 열 때마다 차수 목록을 새로 읽는다.</summary>
+    partial void OnShowServerMapsChanged(bool value)
+    {
+        if (value)
+        {
+            _ = LoadServerMapsAsync();
+        }
+    }
+
     void StartRoundWatch()
     {
         // Only one watch loop may run. The token source is stored before Task.Run starts, so a
@@ -61,7 +70,7 @@ public sealed partial class MainViewModel
         try
         {
             await using var ftp = new FtpClient(MapCatalog.DefaultConfig);
-            folders = await ftp.ListAsync("/rda-maps/maps").ConfigureAwait(false);
+            folders = await ftp.ListAsync(MapCatalog.DefaultRoot).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -82,7 +91,7 @@ public sealed partial class MainViewModel
             // The download service is created once, lazily, on the UI thread, and kept for all
             // later polls.
             _mapDownloads ??= new MapDownloadService(PickedFileImporter.ImageDirectory,
-                MapCatalog.DefaultConfig, "/rda-maps/maps", OnMapDownloadProgress);
+                MapCatalog.DefaultConfig, MapCatalog.DefaultRoot, OnMapDownloadProgress);
             // This is read before any insert, so it is true only on the first successful listing,
             // when nothing was shown yet.
             var firstOnDevice = ServerRounds.Count == 0;
@@ -165,7 +174,7 @@ public sealed partial class MainViewModel
                 return cached;
             }
             await using var ftp = new FtpClient(MapCatalog.DefaultConfig);
-            var files = await ftp.ListAsync("/rda-maps/maps/" + folder).ConfigureAwait(false);
+            var files = await ftp.ListAsync(MapCatalog.DefaultRoot + "/" + folder).ConfigureAwait(false);
             var entries = files.Where(MapCatalog.IsMapFile)
                 .OrderBy(f => f.Name, StringComparer.Ordinal)
                 .Select(f => new MapCatalogEntry(folder, f.Name, f.SizeBytes)).ToList();

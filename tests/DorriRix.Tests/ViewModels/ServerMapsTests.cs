@@ -1,0 +1,169 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using DorriRix.Services;
+using DorriRix.Storage;
+using DorriRix.Tests.Core;
+using DorriRix.ViewModels;
+
+namespace DorriRix.Tests.ViewModels;
+
+/// <summary>
+/// Debian's pyftpdlib on 127.0.0.1 at a free port, serving ROOT/rda-maps/maps with two round folders:
+/// "01" (one map) and "03" (two maps, one with a Korean name).
+/// </summary>
+public sealed class MapFtpServer : IDisposable
+{
+    private readonly Process _server;
+
+    public MapFtpServer()
+    {
+        var root = Directory.CreateTempSubdirectory("dorririx-ftp-").FullName;
+        Maps = Path.Combine(root, "rda-maps", "maps");
+        Directory.CreateDirectory(Path.Combine(Maps, "01"));
+        Directory.CreateDirectory(Path.Combine(Maps, "03"));
+        TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "01", "안반데기-02_10.00-deskew.tif"));
+        TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "03", "안반데기-08_176.46-deskew.tif"));
+        TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "03", "field-09_12.00.tif"));
+
+        Port = FreePort();
+        _server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
+            ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(), "-d", root])
+        {
+            RedirectStandardError = true,
+            RedirectStandardOutput = true,
+        })!;
+        _server.BeginErrorReadLine();
+        _server.BeginOutputReadLine();
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try
+            {
+                using var probe = new TcpClient();
+                probe.Connect(IPAddress.Loopback, Port);
+                break;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(50);
+            }
+        }
+    }
+
+    public string Maps { get; }
+    public int Port { get; }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("DORRIRIX_MAP_SERVER", null);
+        _server.Kill();
+        _server.WaitForExit();
+        _server.Dispose();
+    }
+}
+
+public class ServerMapsTests(MapFtpServer server) : IClassFixture<MapFtpServer>
+{
+    private MainViewModel Fresh(int port)
+    {
+        Environment.SetEnvironmentVariable("DORRIRIX_MAP_SERVER", $"127.0.0.1:{port}");
+        Directory.CreateDirectory(TestApp.DataDirectory);
+        File.Delete(Path.Combine(TestApp.DataDirectory, "settings.json"));
+        return App.CreateMainViewModel();
+    }
+
+    private static async Task Until(Func<bool> done, int timeoutMs = 15_000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task RoundsAndMapsAreListedTickedMapOpensAsLayerAndSecondPressDeletesIt()
+    {
+        var vm = Fresh(server.Port);
+        await Until(() => vm.ServerMaps.Count == 2);
+
+        Assert.Equal(["03", "01"], vm.ServerRounds);
+        Assert.Equal("03", vm.SelectedServerRound);
+        var row = Assert.Single(vm.ServerMaps, m => m.Entry.Name == "안반데기-08_176.46-deskew.tif");
+        Assert.Equal(new FileInfo(Path.Combine(server.Maps, "03", row.Entry.Name)).Length, row.Entry.SizeBytes);
+        Assert.Equal(row.Entry.SizeText, row.StatusText);
+
+        row.IsChecked = true;
+        await Until(() => vm.Layers.Count == 1);
+        var local = Path.Combine(PickedFileImporter.ImageDirectory, "03", row.Entry.Name);
+        Assert.Equal(local, vm.Layers[0].FilePath);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(server.Maps, "03", row.Entry.Name)), File.ReadAllBytes(local));
+        await Until(() => row.IsReady);
+
+        await vm.DeleteServerMapCommand.ExecuteAsync(row);
+        Assert.True(row.IsDeleteArmed);
+        Assert.True(File.Exists(local));
+        await vm.DeleteServerMapCommand.ExecuteAsync(row);
+        Assert.False(File.Exists(local));
+        Assert.Empty(vm.Layers);
+        Assert.Equal(MapDownloadState.NotDownloaded, row.State);
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadStoppedHalfWayResumesFromItsPartialFile()
+    {
+        var vm = Fresh(server.Port);
+        await Until(() => vm.ServerRounds.Count == 2);
+        vm.SelectedServerRound = "01";
+        await Until(() => vm.ServerMaps.Count == 1 && vm.ServerMaps[0].Entry.Folder == "01");
+        var row = vm.ServerMaps[0];
+
+        // What a stopped download leaves behind: the first half, in the partial file. Its last bytes
+        // are marked, so a file fetched again from the start would not match.
+        var remote = File.ReadAllBytes(Path.Combine(server.Maps, "01", row.Entry.Name));
+        var part = remote[..(remote.Length / 2)];
+        part.AsSpan(part.Length - 16).Fill(7);
+        var local = Path.Combine(PickedFileImporter.ImageDirectory, "01", row.Entry.Name);
+        Directory.CreateDirectory(Path.GetDirectoryName(local)!);
+        File.WriteAllBytes(local + ".part", part);
+        var statuses = new List<string>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.ServerMapStatusText)) statuses.Add(vm.ServerMapStatusText);
+        };
+
+        row.IsChecked = true;
+        await Until(() => row.IsReady);
+
+        Assert.Contains(statuses, s => s.Contains("(이어받기)"));
+        Assert.Equal([.. part, .. remote[part.Length..]], File.ReadAllBytes(local));
+        Assert.False(File.Exists(local + ".part"));
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task ServerDownIsReportedAndOpeningTheSheetTriesAgain()
+    {
+        var vm = Fresh(MapFtpServer.FreePort());
+        await Until(() => vm.ServerMapStatusText.StartsWith("서버에 닿지 못했습니다"));
+        Assert.Empty(vm.ServerRounds);
+
+        Environment.SetEnvironmentVariable("DORRIRIX_MAP_SERVER", $"127.0.0.1:{server.Port}");
+        vm.ShowServerMaps = true;
+        await Until(() => vm.ServerRounds.Count == 2);
+        await vm.DisposeAsync();
+    }
+}
