@@ -4,7 +4,7 @@ using System.Globalization;
 namespace DorriRix.Core.Geo;
 
 /// <summary>
-/// 같은 자리를 바깥 지도(구글 위성지도·카카오맵)로 여는 웹 주소를 만든다.
+/// 같은 자리를 바깥 지도(네이버 지도·구글 위성지도·카카오맵)로 여는 주소를 만든다.
 /// </summary>
 public static class ExternalMapUrls
 {
@@ -37,4 +37,14 @@ public static class ExternalMapUrls
     public static string GetKakaoMapUrl(double latitude, double longitude)
         => string.Create(CultureInfo.InvariantCulture,
             $"https://map.kakao.com/link/map/{Uri.EscapeDataString("선택 위치")},{latitude:F7},{longitude:F7}");
+
+    /// <summary>네이버 지도 앱 주소(nmap). 앱이 깔린 휴대폰에서만 열린다.</summary>
+    public static string GetNaverMapAppUri(double latitude, double longitude, double metersPerPixel)
+        => string.Create(CultureInfo.InvariantCulture,
+            $"nmap://map?lat={latitude:F7}&lng={longitude:F7}&zoom={Math.Round(GetZoomLevel(latitude, metersPerPixel)):0}&appname=dorririx");
+
+    /// <summary>네이버 지도 웹 주소. c= 는 경도, 위도, 줌 순서다.</summary>
+    public static string GetNaverMapWebUrl(double latitude, double longitude, double metersPerPixel)
+        => string.Create(CultureInfo.InvariantCulture,
+            $"https://map.naver.com/p?c={longitude:F7},{latitude:F7},{GetZoomLevel(latitude, metersPerPixel):0.#},0,0,0,dh");
 }

@@ -148,8 +148,8 @@ public sealed partial class MapCanvasControl : Control
                 // point, so it is passed over.
                 if (!overlay.Transform.TryInvert(out var inverse)) continue;
                 var (x, y) = inverse.Apply(point.X, point.Y);
-                if (HasDataAt(overlay.Detail, x, y))
-                    return overlay.Detail;
+                if (overlay.Detail is { } detail && HasDataAt(detail, x, y))
+                    return detail;
             }
         }
 

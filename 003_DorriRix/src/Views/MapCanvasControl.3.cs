@@ -78,7 +78,7 @@ public sealed partial class MapCanvasControl : Control
     /// <summary>측위 품질 → 궤적 선분 색.</summary>
     private static Color QualityColor(FixQuality quality) => quality switch
     {
-        FixQuality.RtkFix => FixColor,
+        FixQuality.RtkFixed => FixColor,
         FixQuality.RtkFloat => FloatColor,
         _ => InvalidColor,
     };
@@ -141,7 +141,7 @@ public sealed partial class MapCanvasControl : Control
 
         var tag = fix.Quality switch
         {
-            FixQuality.RtkFix => "RTK FIX",
+            FixQuality.RtkFixed => "RTK FIX",
             FixQuality.RtkFloat => "RTK FLOAT",
             _ => "SINGLE",
         };
@@ -247,7 +247,7 @@ public sealed partial class MapCanvasControl : Control
 
     /// <summary>다각형 꼭짓점이 되는 지점 출처인지.</summary>
     private static bool IsPolygonVertex(StakePointOrigin origin)
-        => origin == StakePointOrigin.Measured || origin == StakePointOrigin.Corner;
+        => origin == StakePointOrigin.Measured;
 
     /// <summary>지점 화면 좌표 캐시가 무효임을 표시해둔다 — 실제 구성은 다음 렌더 시점에 한 번만 수행한다.</summary>
     private void InvalidateStakeSpots()

@@ -6,12 +6,9 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using SkiaSharp;
 using DorriRix.Abstractions.Geo;
-using DorriRix.Abstractions.Maps;
-using DorriRix.Core;
 using DorriRix.Core.Geo;
 using DorriRix.Core.Maps;
 using DorriRix.Core.Staking;
-using DorriRix.Rendering;
 
 namespace DorriRix.Views;
 
@@ -36,7 +33,7 @@ public sealed partial class MapCanvasControl : Control
     /// </summary>
     private async void OnCopyCoordinateClick(object? sender, RoutedEventArgs e)
     {
-        // 현재 지도 중심 좌표(십진도) — 포인트 추가 없이 보고 있는 곳의 위경도만 복사
+        // 메뉴를 연 자리의 좌표(십진도) — 포인트 추가 없이 그 자리의 위경도만 복사
         var text = string.Create(
             System.Globalization.CultureInfo.InvariantCulture,
             $"{_geo.Latitude:F7}, {_geo.Longitude:F7}");

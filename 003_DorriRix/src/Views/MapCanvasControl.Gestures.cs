@@ -16,6 +16,212 @@ namespace DorriRix.Views;
 
 public sealed partial class MapCanvasControl
 {
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        base.OnPointerPressed(e);
+        var position = e.GetPosition(this);
+        var properties = e.GetCurrentPoint(this).Properties;
+        // Any touch of the map catches a running fling.
+        StopFling();
+        if (properties.IsRightButtonPressed)
+        {
+            // The right button opens the menu when it comes up (OnPointerReleased).
+            e.Handled = true;
+            return;
+        }
+        if (!properties.IsLeftButtonPressed)
+        {
+            return;
+        }
+        e.Handled = true;
+
+        // The distance badge of an off-screen fix brings the fix back into view.
+        if (_isOffScreenBadgeActive && _offScreenBadgeBounds.Contains(position) && CurrentFix.CanDisplay)
+        {
+            CenterOn(CurrentFix.Position);
+            return;
+        }
+
+        e.Pointer.Capture(this);
+        _gestureMoved = false;
+        if (e.Pointer.Type == PointerType.Touch)
+        {
+            _touchContacts[e.Pointer.Id] = position;
+            if (_touchContacts.Count >= 2)
+            {
+                // A second finger turns the gesture into a pinch; it is neither a tap nor a pan.
+                _tapCandidate = false;
+                _isPanning = false;
+                CancelLongPress();
+                BeginPinch();
+                return;
+            }
+        }
+
+        _isPanning = true;
+        _lastPointerPosition = position;
+        _tapCandidate = true;
+        _tapPointerId = e.Pointer.Id;
+        _tapStart = position;
+        _flingTracker.Reset();
+        _flingTracker.Add(FlingNow, position.X, position.Y, _zoom);
+        StartLongPress(e.Pointer.Id, position);
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        var position = e.GetPosition(this);
+        if (e.Pointer.Type == PointerType.Touch)
+        {
+            if (!_touchContacts.ContainsKey(e.Pointer.Id))
+            {
+                return;
+            }
+            _touchContacts[e.Pointer.Id] = position;
+            if (_touchContacts.Count >= 2)
+            {
+                UpdatePinch();
+                e.Handled = true;
+                return;
+            }
+            // The finger left over from a pinch does not pan until it lifts.
+            if (_pinchTailActive)
+            {
+                return;
+            }
+        }
+
+        if (!_isPanning)
+        {
+            return;
+        }
+        if (_longPressPointerId == e.Pointer.Id && Point.Distance(_longPressStart, position) > LongPressSlop)
+        {
+            CancelLongPress();
+        }
+        if (!_gestureMoved)
+        {
+            // Within the slop the press can still be a tap, so the map stays still.
+            if (Point.Distance(_tapStart, position) <= TapSlop)
+            {
+                return;
+            }
+            _gestureMoved = true;
+            _tapCandidate = false;
+        }
+
+        _pan += ScreenDeltaToUnrotated(position - _lastPointerPosition);
+        _lastPointerPosition = position;
+        _userMoved = true;
+        if (IsFollowMe)
+        {
+            SetCurrentValue(IsFollowMeProperty, false);
+        }
+        _flingTracker.Add(FlingNow, position.X, position.Y, _zoom);
+        InvalidateVisual();
+        ScheduleHighResUpdate();
+        e.Handled = true;
+    }
+
+    protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+    {
+        base.OnPointerWheelChanged(e);
+        if (e.Delta.Y == 0)
+        {
+            return;
+        }
+        // One notch is 1.25×; the point under the cursor stays under it.
+        ZoomAbout(e.GetPosition(this), Math.Pow(WheelZoomFactor, e.Delta.Y));
+        e.Handled = true;
+    }
+
+    /// <summary>두 손가락의 지금 자리를 기준으로 삼는다. 손가락이 더해지거나 빠질 때마다 다시 잡는다.</summary>
+    private void BeginPinch()
+    {
+        var contacts = _touchContacts.Values.Take(2).ToArray();
+        _lastPinchContacts = (contacts[0], contacts[1]);
+        StopFling();
+        _flingTracker.Reset();
+    }
+
+    private void UpdatePinch()
+    {
+        if (_lastPinchContacts is not { } last)
+        {
+            BeginPinch();
+            return;
+        }
+
+        var contacts = _touchContacts.Values.Take(2).ToArray();
+        var current = (A: contacts[0], B: contacts[1]);
+        _lastPinchContacts = current;
+        var view = new ViewportTransform(_zoom, _pan.X, _pan.Y);
+        ViewportTransform updated;
+        if (IsNorthLocked)
+        {
+            // North-locked maps are never turned, so screen and unrotated points are the same.
+            if (!PinchGesture.TryApply(view, ToViewPoint(last.A), ToViewPoint(last.B),
+                    ToViewPoint(current.A), ToViewPoint(current.B), MinimumZoom, MaximumZoom, out updated))
+            {
+                return;
+            }
+        }
+        else
+        {
+            if (!PinchGesture.TryApplyRotating(view, _rotation, ToViewPoint(ViewCenter), ToViewPoint(last.A),
+                    ToViewPoint(last.B), ToViewPoint(current.A), ToViewPoint(current.B), MinimumZoom, MaximumZoom,
+                    out updated, out var rotation))
+            {
+                return;
+            }
+            SetRotation(rotation);
+        }
+
+        _zoom = updated.Zoom;
+        _pan = new Vector(updated.PanX, updated.PanY);
+        _gestureMoved = true;
+        _userMoved = true;
+        if (IsFollowMe)
+        {
+            SetCurrentValue(IsFollowMeProperty, false);
+        }
+        // The tracker follows the pinch centre and the zoom, which the lift turns into zoom momentum.
+        _flingTracker.Add(FlingNow, (current.A.X + current.B.X) / 2, (current.A.Y + current.B.Y) / 2, _zoom);
+        InvalidateVisual();
+        ScheduleHighResUpdate();
+    }
+
+    private static ViewPoint ToViewPoint(Point point) => new(point.X, point.Y);
+
+    /// <summary>누른 채 LongPressDelay 동안 LongPressSlop 안에 머물면 그 자리에서 지도 메뉴를 연다.</summary>
+    private void StartLongPress(int pointerId, Point position)
+    {
+        _longPressPointerId = pointerId;
+        _longPressStart = position;
+        if (_longPressTimer is null)
+        {
+            _longPressTimer = new DispatcherTimer { Interval = LongPressDelay };
+            _longPressTimer.Tick += (_, _) =>
+            {
+                var start = _longPressStart;
+                CancelLongPress();
+                // The press became the menu: its release is neither a tap nor a pan.
+                _tapCandidate = false;
+                _isPanning = false;
+                ShowContextMenuAt(start);
+            };
+        }
+        _longPressTimer.Stop();
+        _longPressTimer.Start();
+    }
+
+    private void CancelLongPress()
+    {
+        _longPressTimer?.Stop();
+        _longPressPointerId = null;
+    }
+
     /// <summary>
     /// Retires one touch contact after a release or lost capture, then decides what the remaining
     /// fingers do: resume a pinch with two or more, carry zoom momentum from a pinch down to one,
@@ -269,7 +475,7 @@ public sealed partial class MapCanvasControl
             if (z <= MinimumZoom || z >= 100)
             {
                 // Only the zoom part stops at a limit; any pan momentum keeps running.
-                _flingVelocity.LogZoom = 0;
+                _flingVelocity = _flingVelocity with { LogZoom = 0 };
             }
         }
 
@@ -445,6 +651,8 @@ public sealed partial class MapCanvasControl
                 : "좌표가 있는 지도를 연 뒤에 길게 눌러 자리를 고를 수 있습니다");
             return;
         }
+        // The menu's copy and open-elsewhere items read the point the menu was opened at.
+        _geo = geo;
         Core.Diagnostics.AppLogger.Info("MAP", $"지도 메뉴 지점: {geo.Latitude:F7}°N, {geo.Longitude:F7}°E (Screen: {screenPos.X:F0},{screenPos.Y:F0}, Zoom: {_zoom:F2}x)");
 
         var topLevel = TopLevel.GetTopLevel(this);
@@ -463,9 +671,9 @@ public sealed partial class MapCanvasControl
         var targetItem = new MenuItem { Header = "이 자리를 목표점으로" };
         // Each handler captures geo from when the menu opened, so it stays fixed even if the map
         // moves before the click.
-        targetItem.Click += (_, _) => TargetHereRequested?.Invoke(this, geo);
+        targetItem.Click += (_, _) => TargetRequested?.Invoke(this, geo);
         var addPointItem = new MenuItem { Header = "이 자리에 점 추가" };
-        addPointItem.Click += (_, _) => AddPointHereRequested?.Invoke(this, geo);
+        addPointItem.Click += (_, _) => PointRequested?.Invoke(this, geo);
 
         // Only valid points are counted, matching the filter used when copying, so the count in
         // the menu label matches the number of copied lines.
@@ -474,42 +682,25 @@ public sealed partial class MapCanvasControl
         var copyAllPointsItem = new MenuItem { Header = pointCount > 0 ? $"점 좌표 모두 복사 ({pointCount}개)" : "점 좌표 모두 복사 (점 없음)", IsEnabled = pointCount > 0 };
         copyAllPointsItem.Click += (_, _) => _ = CopyToClipboardAsync(
             string.Join(Environment.NewLine, (StakePoints ?? []).Where(p => p.IsValid).Select(p =>
-            {
-                var wgs = p.WGS84LatLon;
-                // Points with original map coordinates add easting and northing as a fourth
-                // tab-separated column.
-                return p.HasMapPoint
-                    ? $"{p.DisplayName}\t{wgs.Latitude:F7}\t{wgs.Longitude:F7}\t원좌표 E {p.MapPoint!.Easting:F3} N {p.MapPoint.Northing:F3}"
-                    : $"{p.DisplayName}\t{wgs.Latitude:F7}\t{wgs.Longitude:F7}";
-            })),
+                $"{p.DisplayName}\t{p.Position.Latitude:F7}\t{p.Position.Longitude:F7}")),
             "모든 점 좌표를 복사했습니다");
 
         // 점 표를 CSV로 복사한다 — 품질과 오차가 같은 줄에 있어 엑셀에 붙인 뒤에도 가를 수 있다.
         var copyPointTableItem = new MenuItem { Header = pointCount > 0 ? $"점 표(CSV) 복사 — 품질·오차 포함 ({pointCount}개)" : "점 표(CSV) 복사 (점 없음)", IsEnabled = pointCount > 0 };
-        copyPointTableItem.Click += (_, _) => _ = CopyToClipboardAsync(
-            PointsCsvText(StakePoints),
-            "점 표를 복사했습니다 (CSV — 엑셀에 붙여넣기)");
+        copyPointTableItem.Click += OnExportCsvClick;
 
         var copyGeoItem = new MenuItem { Header = "이 자리 좌표 복사" };
-        copyGeoItem.Click += (_, _) => _ = CopyToClipboardAsync(
-            $"{geo.Latitude:F7}, {geo.Longitude:F7}",
-            "좌표를 복사했습니다");
+        copyGeoItem.Click += OnCopyCoordinateClick;
 
         // 외부 지도로 열기
         var openNaverMapItem = new MenuItem { Header = "네이버 지도에서 열기 (Naver Map)" };
-        openNaverMapItem.Click += (_, _) => _ = LaunchExternalAsync(
-            "네이버 지도",
-            () => Core.Geo.NaverMapClient.OpenWebAsync(geo.Latitude, geo.Longitude));
+        openNaverMapItem.Click += OnOpenNaverMapClick;
 
         var openGoogleMapItem = new MenuItem { Header = "구글 위성지도에서 열기 (Google Map)" };
-        openGoogleMapItem.Click += (_, _) => _ = LaunchExternalAsync(
-            "구글 위성지도",
-            () => Core.Geo.GoogleMapClient.OpenWebAsync(geo.Latitude, geo.Longitude));
+        openGoogleMapItem.Click += OnOpenGoogleSatelliteMapClick;
 
         var openKakaoMapItem = new MenuItem { Header = "카카오 지도에서 열기 (Kakao Map)" };
-        openKakaoMapItem.Click += (_, _) => _ = LaunchExternalAsync(
-            "카카오 지도",
-            () => Core.Geo.KakaoMapClient.OpenWebAsync(geo.Latitude, geo.Longitude));
+        openKakaoMapItem.Click += OnOpenKakaoMapClick;
 
         root.Items.Add(header);
         root.Items.Add(new Separator());
@@ -523,14 +714,14 @@ public sealed partial class MapCanvasControl
         // A result of 0 or less means no point was found within the radius.
         if (nearPoint > 0)
         {
-            var near = (StakePoints ?? []).FirstOrDefault(p => p.DisplayNumber == nearPoint);
+            var near = (StakePoints ?? []).FirstOrDefault(p => p.Number == nearPoint);
             // FirstOrDefault can return a default value when no point matches, and IsValid keeps
             // that value out of the menu.
             if (near.IsValid)
             {
                 var copyNearItem = new MenuItem { Header = $"{near.DisplayName} 좌표 복사" };
                 copyNearItem.Click += (_, _) => _ = CopyToClipboardAsync(
-                    $"{near.WGS84LatLon.Latitude:F7}, {near.WGS84LatLon.Longitude:F7}",
+                    $"{near.Position.Latitude:F7}, {near.Position.Longitude:F7}",
                     $"{near.DisplayName} 좌표를 복사했습니다");
                 root.Items.Add(copyNearItem);
             }

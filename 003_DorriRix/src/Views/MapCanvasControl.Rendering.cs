@@ -157,12 +157,11 @@ public sealed partial class MapCanvasControl
         {
             var overlay = overlays[i];
             var transform = overlay.Transform;
-            if (!transform.IsKnown)
+            if (!transform.IsKnown || overlay.Detail is not { } full)
             {
                 continue;
             }
 
-            var full = overlay.Detail;
             double fw = full.PixelSize.Width;
             double fh = full.PixelSize.Height;
             if (fw <= 0 || fh <= 0 || IsCoveredByOwnPatch(_visibleRect, full))

@@ -125,7 +125,7 @@ public sealed partial class MapCanvasControl : Control
             nameof(RotationDegrees), o => o.RotationDegrees);
 
     public static readonly StyledProperty<ImageFilterMode> ImageFilterProperty =
-        AvaloniaProperty.Register<MapCanvasControl, ImageFilterMode>(nameof(ImageFilter), ImageFilterMode.Bilinear);
+        AvaloniaProperty.Register<MapCanvasControl, ImageFilterMode>(nameof(ImageFilter), ImageFilterMode.None);
 
     private bool _filterThisFrame;
 
@@ -166,7 +166,7 @@ public sealed partial class MapCanvasControl : Control
 
     private Point _lastPointerPosition;
     private bool _isPanning;
-    private (Point, Point)? _lastPinchContacts;
+    private (Point A, Point B)? _lastPinchContacts;
 
     /// <summary>
     /// These are used together: a press that stays within LongPressSlop pixels for LongPressDelay
