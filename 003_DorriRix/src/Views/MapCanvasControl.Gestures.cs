@@ -347,6 +347,12 @@ public sealed partial class MapCanvasControl
             _tapCandidate = false;
         }
 
+        // A lift before the delay is no long press, whatever kind of pointer it was.
+        if (_longPressPointerId == e.Pointer.Id)
+        {
+            CancelLongPress();
+        }
+
         if (isContextMenuTrigger)
         {
             double pickRadius = e.Pointer.Type == PointerType.Touch ? TouchPickRadius : MousePickRadius;
