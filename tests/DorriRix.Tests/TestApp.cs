@@ -3,6 +3,9 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(DorriRix.Tests.TestApp))]
+// One app for the whole run: with a fresh app per test, a test that starts right after another failed now and then
+// with PlatformNotSupportedException from Dispatcher.PushFrame (Avalonia.Headless.XUnit, AvaloniaUI/Avalonia#12588).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DorriRix.Tests;
 

@@ -21,6 +21,8 @@ public sealed class NtripClient : IAsyncDisposable
     private NetworkStream? _stream;
     private CancellationTokenSource? _cts;
     private Task? _workerTask;
+    /// <summary>Start 마다 하나 늘어난다. 멈춘 뒤 아직 정리 중인 이전 작업이 새 세션의 상태를 덮지 않게 한다.</summary>
+    private int _sessionNumber;
     private bool _disposed;
     private NtripConnectionState _state = NtripConnectionState.Disconnected;
     private long _bytesReceived;
@@ -129,7 +131,8 @@ public sealed class NtripClient : IAsyncDisposable
 
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
-        _workerTask = Task.Run(() => RunLoopAsync(config, gnssLink, getLatestGga, token), token);
+        var session = Interlocked.Increment(ref _sessionNumber);
+        _workerTask = Task.Run(() => RunLoopAsync(config, gnssLink, getLatestGga, session, token), token);
     }
 
     /// <summary>
@@ -155,7 +158,7 @@ public sealed class NtripClient : IAsyncDisposable
         CleanupSocket();
 
         // The worker may still be unwinding and can set State after this line; RunLoopAsync only
-        // keeps Error and otherwise ends at Off.
+        // keeps Error and otherwise ends at Off, unless a newer Start has begun a session.
         State = NtripConnectionState.Disconnected;
         const string cat = "NTRIP";
         AppLogger.Info(cat, "NTRIP 클라이언트 중지됨");
@@ -167,11 +170,15 @@ public sealed class NtripClient : IAsyncDisposable
         NtripConfig config,
         IGnssLink? gnssLink,
         Func<string?> getLatestGga,
+        int session,
         CancellationToken cancellationToken)
     {
         const string cat = "NTRIP";
         var hasEverStreamed = false;  // 한 번이라도 스트리밍에 성공했는지
         var reconnectAttempt = 0;
+        // This worker's own socket: after Stop, a new Start may already hold _tcpClient, which this
+        // worker must not close while it unwinds.
+        TcpClient? socket = null;
 
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -194,14 +201,15 @@ public sealed class NtripClient : IAsyncDisposable
                 }
                 catch
                 {
-                    // On a failed or timed-out connect the client was never stored in _tcpClient,
-                    // so CleanupSocket would not free it; it is freed here.
+                    // On a failed or timed-out connect the client was never stored in socket, so
+                    // ReleaseSocket would not free it; it is freed here.
                     client.Dispose();
                     throw;
                 }
                 var stream = client.GetStream();
                 _tcpClient = client;
                 _stream = stream;
+                socket = client;
 
                 // ── HTTP GET 요청 조립 전송 ──
                 string mount = config.MountPoint.TrimStart('/');
@@ -212,6 +220,8 @@ public sealed class NtripClient : IAsyncDisposable
                 // ── 응답 헤더 수신 및 파싱 ──
                 var headerResponse = await WithTimeoutAsync(
                     ct => ReadHeaderAsync(stream, ct), HandshakeTimeout, cancellationToken, "캐스터 응답 헤더").ConfigureAwait(false);
+                // Stop closes the socket, which ends the header read early with whatever had arrived.
+                cancellationToken.ThrowIfCancellationRequested();
                 // 진단 로그에는 첫 줄만 남긴다 — SOURCETABLE처럼 수십 줄짜리 본문은 헤더 너머에 있고,
                 // 로그에 통째로 넣으면 어느 줄이 진짜 응답인지 이어 붙은 글자 더미에 묻혀 보이지 않는다.
                 var statusLine = headerResponse.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()
@@ -247,7 +257,7 @@ public sealed class NtripClient : IAsyncDisposable
                     AppLogger.Error(cat, error);
                     ErrorOccurred?.Invoke(this, error);
                     State = NtripConnectionState.Failed;
-                    CleanupSocket();
+                    ReleaseSocket(socket);
                     // Leaves the loop with State still Error, so the final line of RunLoopAsync
                     // does not overwrite it with Off.
                     break; // 인증/존재 오류는 재시도 무의미
@@ -325,8 +335,10 @@ public sealed class NtripClient : IAsyncDisposable
                     catch { /* 송출 태스크는 세션과 운명을 같이한다. */ }
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is OperationCanceledException || cancellationToken.IsCancellationRequested)
             {
+                // After Stop, the closed socket fails reads with other exceptions too; none of
+                // them is an error to report.
                 break; // 정상 종료
             }
             catch (Exception ex)
@@ -352,14 +364,14 @@ public sealed class NtripClient : IAsyncDisposable
                     AppLogger.Error(cat, errorMsg, ex);
                     ErrorOccurred?.Invoke(this, errorMsg);
                     State = NtripConnectionState.Failed;
-                    CleanupSocket();
+                    ReleaseSocket(socket);
                     return;
                 }
 
                 AppLogger.Warn(cat, errorMsg + " — 재접속을 시도합니다.");
             }
 
-            CleanupSocket();
+            ReleaseSocket(socket);
 
             if (cancellationToken.IsCancellationRequested) break;
 
@@ -380,8 +392,11 @@ public sealed class NtripClient : IAsyncDisposable
             }
         }
 
-        CleanupSocket();
-        if (State != NtripConnectionState.Failed) State = NtripConnectionState.Disconnected;
+        ReleaseSocket(socket);
+        if (State != NtripConnectionState.Failed && session == Volatile.Read(ref _sessionNumber))
+        {
+            State = NtripConnectionState.Disconnected;
+        }
     }
 
     /// <summary>지수 백오프 — 1 → 2 → 4 → ... 최대 30초.</summary>
@@ -670,6 +685,25 @@ public sealed class NtripClient : IAsyncDisposable
             _tcpClient = null;
         }
         catch { /* ignore */ }
+    }
+
+    /// <summary>
+    /// 작업 하나가 연 소켓을 닫는다. 필드는 아직 그 소켓을 가리킬 때만 비운다 — 다시 시작한 새 세션의 소켓은 그대로 둔다.
+    /// </summary>
+    private void ReleaseSocket(TcpClient? client)
+    {
+        if (client is null)
+        {
+            return;
+        }
+
+        if (Interlocked.CompareExchange(ref _tcpClient, null, client) == client)
+        {
+            _stream = null;
+        }
+
+        // Disposing the client also disposes its stream.
+        client.Dispose();
     }
 
     // ──────────────────────── IDisposable ────────────────────────

@@ -116,6 +116,15 @@ public sealed partial class MainViewModel
         ApplyMountPointChoice(false);
     }
 
+    /// <summary>설정 창을 열 때마다 캐스터의 마운트포인트 목록을 새로 받는다(캐스터 주소가 있을 때).</summary>
+    partial void OnShowSettingsChanged(bool value)
+    {
+        if (value)
+        {
+            _ = LoadMountPointsAsync();
+        }
+    }
+
     /// <summary>
     /// The position is recorded before the dependent text and brushes are notified.
     /// </summary>

@@ -113,6 +113,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>변경 이력(새 판 소식).</summary>
     public ObservableCollection<ChangelogEntry> ReleaseNotes { get; } = new();
 
+    /// <summary>캐스터가 소스테이블로 알려 준 마운트포인트(설정 창에서 고른다).</summary>
+    public ObservableCollection<NtripMountPoint> MountPoints { get; } = new();
+
     /// <summary>지나온 자리의 궤적.</summary>
     public GnssTrail Trail { get; } = new();
 
@@ -395,17 +398,88 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>
-    /// 마운트포인트 고르기를 다시 맞춘다. 캐스터의 마운트포인트 목록(sourcetable)은 아직 받지 않으므로
-    /// 자동으로 고를 후보가 없고, 그 사실을 알린다.
+    /// 마운트포인트 고르기를 다시 맞춘다. 자동 고르기가 켜져 있으면 받아 둔 목록에서 지금 자리에 가장 가까운
+    /// 기준국을 고르고, 목록이나 자리가 없으면 입력한 마운트포인트를 그대로 쓴다고 알린다.
     /// </summary>
     private void ApplyMountPointChoice(bool announce)
     {
-        MountPointStatusText = AutoSelectMountPoint
-            ? "마운트포인트 목록이 없어 자동으로 고르지 못합니다 — 입력한 " + NtripMountPoint + " 를 씁니다"
-            : "마운트포인트를 직접 입력합니다";
+        if (!AutoSelectMountPoint)
+        {
+            MountPointStatusText = MountPoints.Count > 0
+                ? $"마운트포인트 {MountPoints.Count}개 가운데서 고르거나 직접 입력합니다"
+                : "마운트포인트를 직접 입력합니다";
+        }
+        else if (MountPoints.Count == 0)
+        {
+            MountPointStatusText = "마운트포인트 목록이 없어 자동으로 고르지 못합니다 — 입력한 " + NtripMountPoint + " 를 씁니다";
+        }
+        else if (NtripSourceTable.Nearest(MountPoints, MountPointChoicePosition()) is { } nearest)
+        {
+            SelectedMountPoint = nearest;
+            MountPointStatusText = "지금 자리에서 가장 가까운 기준국 " + nearest.DisplayName + " 를 골랐습니다";
+        }
+        else
+        {
+            MountPointStatusText = "지금 자리나 기준국 자리를 몰라 자동으로 고르지 못합니다 — 입력한 " + NtripMountPoint + " 를 씁니다";
+        }
+
         if (announce)
         {
             CustomStatusMessage = MountPointStatusText;
+        }
+    }
+
+    /// <summary>마운트포인트를 고를 때의 지금 자리: 수신기 자리 → 마지막으로 잰 자리 → 지도 한가운데.</summary>
+    private GeoPoint MountPointChoicePosition()
+    {
+        if (Fix.CanDisplay)
+        {
+            return Fix.Position;
+        }
+
+        if (double.IsFinite(_lastKnownLatitude) && double.IsFinite(_lastKnownLongitude))
+        {
+            return new GeoPoint(_lastKnownLatitude, _lastKnownLongitude);
+        }
+
+        return ViewportCenterProvider?.Invoke() ?? GeoPoint.None;
+    }
+
+    /// <summary>캐스터에 마운트포인트 목록(sourcetable, GET /)을 청해 <see cref="MountPoints"/> 를 채우고 고르기를 다시 맞춘다.</summary>
+    [RelayCommand]
+    private async Task LoadMountPointsAsync()
+    {
+        if (IsLoadingMountPoints || string.IsNullOrWhiteSpace(NtripHost))
+        {
+            return;
+        }
+
+        IsLoadingMountPoints = true;
+        MountPointStatusText = "마운트포인트 목록을 받는 중…";
+        try
+        {
+            var config = new NtripConfig(NtripHost, NtripPort, "", NtripUsername, NtripPassword);
+            var mountPoints = await NtripSourceTable.FetchAsync(config, CancellationToken.None);
+            MountPoints.Clear();
+            foreach (var mountPoint in mountPoints)
+            {
+                MountPoints.Add(mountPoint);
+            }
+
+            // The typed mount point stays chosen when the caster lists it.
+            SelectedMountPoint = MountPoints.Where(m => m.MountPoint == NtripMountPoint)
+                .Select(m => (NtripMountPoint?)m).FirstOrDefault();
+            AppLogger.Info("NTRIP", $"마운트포인트 목록 {MountPoints.Count}개를 받았습니다 ({NtripHost}:{NtripPort})");
+            ApplyMountPointChoice(true);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warn("NTRIP", "마운트포인트 목록을 받지 못했습니다: " + ex.Message);
+            MountPointStatusText = "마운트포인트 목록을 받지 못했습니다 — " + ex.Message;
+        }
+        finally
+        {
+            IsLoadingMountPoints = false;
         }
     }
 

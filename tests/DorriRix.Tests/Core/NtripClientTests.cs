@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Abstractions.Gnss;
@@ -16,7 +13,7 @@ public class NtripClientTests
     [Fact]
     public async Task Rev1CasterStreamsRtcmToLinkAndGetsGga()
     {
-        using var caster = new Caster();
+        using var caster = new NtripCaster();
         await using var client = new NtripClient();
         var link = new RecordingLink();
         client.Start(new NtripConfig("127.0.0.1", caster.Port, "MNT", "user", "pass"), link, () => Gga);
@@ -36,9 +33,33 @@ public class NtripClientTests
     }
 
     [Fact]
+    public async Task RestartsLeaveLastSessionStreamingWithoutErrors()
+    {
+        using var caster = new NtripCaster();
+        await using var client = new NtripClient();
+        var errors = new List<string>();
+        client.ErrorOccurred += (_, text) => { lock (errors) errors.Add(text); };
+        var link = new RecordingLink();
+        // Restarts (settings applied, receiver connected) land anywhere in the handshake or the stream: a stopped
+        // session must neither close the new one's socket nor report its own shutdown.
+        for (var i = 0; i < 100; i++)
+        {
+            client.Start(new NtripConfig("127.0.0.1", caster.Port, "MNT", "user", "pass"), link, () => Gga);
+            await Task.Delay(i % 4);
+        }
+
+        await Until(() => client.State == NtripConnectionState.Streaming);
+        var rtcm = RtcmFrameFilterTests.Frame(1005);
+        await caster.Input.GetStream().WriteAsync(rtcm);
+        await Until(() => link.Written.Length >= rtcm.Length);
+        Assert.Equal(NtripConnectionState.Streaming, client.State);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public async Task WrongPasswordReportsBadCredentials()
     {
-        using var caster = new Caster();
+        using var caster = new NtripCaster();
         await using var client = new NtripClient();
         var error = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.ErrorOccurred += (_, text) => error.TrySetResult(text);
@@ -52,7 +73,7 @@ public class NtripClientTests
     [Fact]
     public async Task Rev1SourcetableGivesMountPointFields()
     {
-        using var caster = new Caster();
+        using var caster = new NtripCaster();
         var table = await NtripSourceTable.FetchAsync(
             new NtripConfig("127.0.0.1", caster.Port, "", "user", "pass"), CancellationToken.None);
 
@@ -86,71 +107,6 @@ public class NtripClientTests
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    /// <summary>rtklib str2str as an NTRIP caster on 127.0.0.1; the test writes RTCM into its TCP input.</summary>
-    private sealed class Caster : IDisposable
-    {
-        private readonly Process _process;
-
-        public Caster()
-        {
-            var inputPort = FreePort();
-            _process = Process.Start(new ProcessStartInfo("str2str")
-            {
-                ArgumentList =
-                {
-                    "-in", $"tcpsvr://:{inputPort}",
-                    "-out", $"ntripc://user:pass@:{Port}/MNT:Gangneung;RTCM 3.3;1005(10),1077(1);2;GPS+GLO;NET;KOR;37.75;128.90;1;0",
-                    "-b", "1",
-                },
-                RedirectStandardError = true,
-                RedirectStandardOutput = true,
-            })!;
-            _process.BeginErrorReadLine();
-            _process.BeginOutputReadLine();
-            Connect(Port).Dispose();
-            Input = Connect(inputPort);
-        }
-
-        public int Port { get; } = FreePort();
-
-        public TcpClient Input { get; }
-
-        private static TcpClient Connect(int port)
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                var client = new TcpClient();
-                try
-                {
-                    client.Connect(IPAddress.Loopback, port);
-                    return client;
-                }
-                catch (SocketException) when (attempt < 100)
-                {
-                    client.Dispose();
-                    Thread.Sleep(50);
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            Input.Dispose();
-            _process.Kill();
-            _process.WaitForExit();
-            _process.Dispose();
-        }
     }
 
     private sealed class RecordingLink : IGnssLink

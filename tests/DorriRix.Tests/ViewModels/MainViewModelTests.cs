@@ -10,7 +10,7 @@ namespace DorriRix.Tests.ViewModels;
 public class MainViewModelTests
 {
     /// <summary>A view model as the app makes it, started from no saved settings and no points.</summary>
-    private static MainViewModel Fresh()
+    internal static MainViewModel Fresh()
     {
         Directory.CreateDirectory(TestApp.DataDirectory);
         File.Delete(Path.Combine(TestApp.DataDirectory, "settings.json"));
@@ -19,7 +19,7 @@ public class MainViewModelTests
     }
 
     /// <summary>Lets the UI thread run until <paramref name="done"/> holds (the dispatcher works while this waits).</summary>
-    private static async Task Until(Func<bool> done, int timeoutMs = 10_000)
+    internal static async Task Until(Func<bool> done, int timeoutMs = 10_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!done())
@@ -29,7 +29,7 @@ public class MainViewModelTests
         }
     }
 
-    private static async Task<MainViewModel> ConnectedToReplay()
+    internal static async Task<MainViewModel> ConnectedToReplay()
     {
         var vm = Fresh();
         Assert.Equal(MainViewModel.ReplayPortName, vm.SelectedPort);

@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace DorriRix.Tests;
+
+/// <summary>
+/// rtklib str2str as an NTRIP caster on 127.0.0.1: mount point MNT, user "user", password "pass", one sourcetable
+/// line (Gangneung, 37.75/128.90, GGA required). The test writes RTCM into <see cref="Input"/>; with -b 1 what a
+/// client sends to the caster (its GGA) comes back on the same connection.
+/// </summary>
+internal sealed class NtripCaster : IDisposable
+{
+    private readonly Process _process;
+
+    public NtripCaster()
+    {
+        var inputPort = FreePort();
+        _process = Process.Start(new ProcessStartInfo("str2str")
+        {
+            ArgumentList =
+            {
+                "-in", $"tcpsvr://:{inputPort}",
+                "-out", $"ntripc://user:pass@:{Port}/MNT:Gangneung;RTCM 3.3;1005(10),1077(1);2;GPS+GLO;NET;KOR;37.75;128.90;1;0",
+                "-b", "1",
+            },
+            RedirectStandardError = true,
+            RedirectStandardOutput = true,
+        })!;
+        _process.BeginErrorReadLine();
+        _process.BeginOutputReadLine();
+        Connect(Port).Dispose();
+        Input = Connect(inputPort);
+    }
+
+    public int Port { get; } = FreePort();
+
+    public TcpClient Input { get; }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static TcpClient Connect(int port)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var client = new TcpClient();
+            try
+            {
+                client.Connect(IPAddress.Loopback, port);
+                return client;
+            }
+            catch (SocketException) when (attempt < 100)
+            {
+                client.Dispose();
+                Thread.Sleep(50);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        Input.Dispose();
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
