@@ -47,8 +47,13 @@ public class MapCanvasControlTests
 
     private static WriteableBitmap Frame(Window window)
     {
-        Dispatcher.UIThread.RunJobs();
-        return window.CaptureRenderedFrame() ?? throw new InvalidOperationException("no frame");
+        // With one app for the whole run, the first frame of a new window can take another render tick.
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (window.CaptureRenderedFrame() is { } frame) return frame;
+        }
+        throw new InvalidOperationException("no frame");
     }
 
     /// <summary>The frame's pixel as 0xAARRGGBB, whichever byte order the frame has.</summary>
