@@ -1,4 +1,3 @@
-using System.Net;
 using Avalonia.Headless.XUnit;
 using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Settings;
@@ -10,7 +9,7 @@ namespace DorriRix.Tests.ViewModels;
 public class MainViewModelTests
 {
     /// <summary>A view model as the app makes it, started from no saved settings and no points.</summary>
-    private static MainViewModel Fresh()
+    internal static MainViewModel Fresh()
     {
         Directory.CreateDirectory(TestApp.DataDirectory);
         File.Delete(Path.Combine(TestApp.DataDirectory, "settings.json"));
@@ -19,7 +18,7 @@ public class MainViewModelTests
     }
 
     /// <summary>Lets the UI thread run until <paramref name="done"/> holds (the dispatcher works while this waits).</summary>
-    private static async Task Until(Func<bool> done, int timeoutMs = 10_000)
+    internal static async Task Until(Func<bool> done, int timeoutMs = 10_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!done())
@@ -158,42 +157,9 @@ public class MainViewModelTests
 
         AppLogger.Warn("TEST", "패널을 연 뒤에 남긴 줄");
         await Until(() => vm.LogLines.Any(line => line.Contains("패널을 연 뒤에 남긴 줄")));
+
+        vm.ClearLogsCommand.Execute(null);
+        Assert.Empty(vm.LogLines);
         await vm.DisposeAsync();
-    }
-
-    [AvaloniaFact]
-    public async Task ProblemReportReachesBackendWithLog()
-    {
-        string? key = null, body = null;
-        using var backend = new LocalHttpServer(context =>
-        {
-            key = context.Request.Headers["X-Product-Key"];
-            body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            context.Response.StatusCode = (int)HttpStatusCode.Created;
-            using var writer = new StreamWriter(context.Response.OutputStream);
-            writer.Write("{\"reportId\":\"R-42\"}");
-        });
-        Environment.SetEnvironmentVariable("XLAB_REPORT_PRODUCT_KEY", "test-key");
-        Environment.SetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT", backend.Url("/report-api/"));
-        try
-        {
-            var vm = Fresh();
-            Assert.True(vm.IsProblemReportingAvailable);
-            AppLogger.Info("TEST", "보고에 실릴 줄");
-
-            await vm.SendProblemReportCommand.ExecuteAsync(null);
-
-            Assert.Equal("문제 로그를 보냈습니다 (접수번호 R-42)", vm.CustomStatusMessage);
-            Assert.Equal("test-key", key);
-            Assert.Contains("name=product", body);
-            Assert.Contains("사용자가 직접 보낸 진단 로그입니다.", body);
-            Assert.Contains("name=log", body);
-            await vm.DisposeAsync();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XLAB_REPORT_PRODUCT_KEY", null);
-            Environment.SetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT", null);
-        }
     }
 }
