@@ -111,6 +111,8 @@ public class ProblemReportTests
                 start.ArgumentList.Add(argument);
             }
             _process = Process.Start(start)!;
+            // A test that never ends (its dispatcher gone) must not leave the server behind the test run.
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
 
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (true)
