@@ -3,6 +3,10 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(DorriRix.Tests.TestApp))]
+// One app and dispatcher for the whole run. With one per test, a view model's background post that
+// lands while the next test sets up makes a dispatcher that is not the headless one, and that test
+// fails in Dispatcher.PushFrame (PlatformNotSupportedException).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DorriRix.Tests;
 
