@@ -59,6 +59,18 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(BasemapButtonText));
     }
 
+    /// <summary>
+    /// 설정의 "배경지도 깔기" 칸이 ShowBasemap 을 바로 바꾸면 지도 단추와 같은 길로 켜고 끈다(켜면 기본 30 %).
+    /// ToggleBasemap 이 바꾼 것은 단계와 맞으므로 그냥 지나간다.
+    /// </summary>
+    partial void OnShowBasemapChanged(bool value)
+    {
+        if (value == (_basemapStep != BasemapStep.Off))
+            return;
+        _basemapStep = value ? BasemapStep.Off : BasemapStep.Full;
+        ToggleBasemap();
+    }
+
     partial void OnBasemapCustomOpacityChanged(double value)
     {
         OnPropertyChanged(nameof(BasemapCustomPercent));

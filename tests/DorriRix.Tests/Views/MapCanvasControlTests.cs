@@ -45,14 +45,14 @@ public class MapCanvasControlTests
         return (window, canvas, image);
     }
 
-    private static WriteableBitmap Frame(Window window)
+    internal static WriteableBitmap Frame(Window window)
     {
         Dispatcher.UIThread.RunJobs();
         return window.CaptureRenderedFrame() ?? throw new InvalidOperationException("no frame");
     }
 
     /// <summary>The frame's pixel as 0xAARRGGBB, whichever byte order the frame has.</summary>
-    private static uint PixelAt(WriteableBitmap frame, int x, int y)
+    internal static uint PixelAt(WriteableBitmap frame, int x, int y)
     {
         using var buffer = frame.Lock();
         var value = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(buffer.Address, y * buffer.RowBytes + x * 4);
