@@ -32,8 +32,9 @@ public sealed class BasemapTileCache : IDisposable
     }
 
     /// <summary>디스크에 캐시해 둘 자리. 로컬 응용 데이터 폴더 아래에 둔다.</summary>
+    // Create: on Linux a missing ~/.local/share would otherwise give "" and a path under the current directory.
     public static string CacheDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "dorririx", "basemap");
 
     private const int MaxTiles = 200;
