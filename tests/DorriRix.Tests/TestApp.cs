@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(DorriRix.Tests.TestApp))]
+// One headless UI thread serves every [AvaloniaFact]; classes running at once on it interleave (failures, hangs).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DorriRix.Tests;
 
