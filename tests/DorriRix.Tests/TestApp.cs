@@ -6,6 +6,8 @@ using Avalonia.Headless;
 // One app for the whole run: with a fresh app per test, a test that starts right after another failed now and then
 // with PlatformNotSupportedException from Dispatcher.PushFrame (Avalonia.Headless.XUnit, AvaloniaUI/Avalonia#12588).
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+// One headless UI thread serves every [AvaloniaFact]; classes running at once on it interleave (failures, hangs).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DorriRix.Tests;
 

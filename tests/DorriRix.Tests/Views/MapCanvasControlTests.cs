@@ -45,7 +45,7 @@ public class MapCanvasControlTests
         return (window, canvas, image);
     }
 
-    private static WriteableBitmap Frame(Window window)
+    internal static WriteableBitmap Frame(Window window)
     {
         // With one app for the whole run, the first frame of a new window can take another render tick.
         for (int attempt = 0; attempt < 5; attempt++)
@@ -57,7 +57,7 @@ public class MapCanvasControlTests
     }
 
     /// <summary>The frame's pixel as 0xAARRGGBB, whichever byte order the frame has.</summary>
-    private static uint PixelAt(WriteableBitmap frame, int x, int y)
+    internal static uint PixelAt(WriteableBitmap frame, int x, int y)
     {
         using var buffer = frame.Lock();
         var value = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(buffer.Address, y * buffer.RowBytes + x * 4);
