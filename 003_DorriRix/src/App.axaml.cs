@@ -1,17 +1,18 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Styling;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using Avalonia.Themes.Fluent;
 using DorriRix.Abstractions.Gnss;
 using DorriRix.Abstractions.Platform;
 using DorriRix.ViewModels;
+using DorriRix.Views;
 
 namespace DorriRix;
 
 /// <summary>
 /// 앱 본체. 플랫폼 쪽(데스크톱 Program 등)이 켜기 전에 채워 두는 기기 연결 지점을 정적 속성으로 들고,
-/// 화면 모델(<see cref="MainViewModel"/>)을 만들어 앱이 닫힐 때 정리한다.
+/// 화면 모델(<see cref="MainViewModel"/>)과 주 창을 만들고, 앱이 닫힐 때 화면 모델을 정리한다.
 /// </summary>
 public partial class App : Application
 {
@@ -41,13 +42,18 @@ public partial class App : Application
 
     public override void Initialize()
     {
-        // App.axaml 이 들어오면 테마와 자원은 AvaloniaXamlLoader.Load(this) 가 싣는다.
-        RequestedThemeVariant = ThemeVariant.Dark;
-        Styles.Add(new FluentTheme());
+        AvaloniaXamlLoader.Load(this);
+        // 글자·단추 크기 한 벌을 붙인다. 화면이 만들어지기 전이어야 처음부터 맞는 크기로 그린다.
+        var densityKey = Density == DensityProfile.Comfortable ? "DensityComfortable" : "DensityCompact";
+        if (Resources.TryGetResource(densityKey, null, out var density) && density is IResourceProvider densityResources)
+            Resources.MergedDictionaries.Add(densityResources);
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var viewModel = CreateMainViewModel();
+            // 창은 여기서 만든다: 데스크톱 Program 의 AfterSetup(아이콘·휴대폰 크기·업데이트 알림)은
+            // OnFrameworkInitializationCompleted 보다 먼저 돌아서, 그때 창이 있어야 한다.
+            desktop.MainWindow = new MainWindow { DataContext = viewModel };
             // 닫을 때 수신기·NTRIP·받기를 멈추고 파일을 놓는다. 정리하는 동안에도 UI 스레드의 일이 돌도록
             // 디스패처를 정리가 끝날 때까지 더 돌린다.
             desktop.Exit += (_, _) =>

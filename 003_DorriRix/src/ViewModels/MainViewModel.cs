@@ -125,6 +125,14 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         new(ImageFilterMode.SmoothSharpen, "부드럽게 + 선명하게"),
     ];
 
+    /// <summary>수신기 종류 고르기 목록.</summary>
+    public IReadOnlyList<ReceiverProfileChoice> ReceiverProfileChoices { get; } =
+    [
+        new(ReceiverProfile.Ublox, "u-blox"),
+        new(ReceiverProfile.UnicoreBinary, "Unicore (바이너리)"),
+        new(ReceiverProfile.UnicoreNmea, "Unicore (NMEA)"),
+    ];
+
     /// <summary>포트 이름으로 수신기 연결을 만든다(기본: App.GnssLinkFactory). 테스트에서 바꿔 끼운다.</summary>
     public Func<string, IGnssLink>? GnssLinkFactory
     {

@@ -48,9 +48,10 @@ public sealed partial class MainView : UserControl
 		try
 		{
 			// ① 원본 픽셀 추출(백그라운드)
-			HighResPatchResult? result = await vm.ReadHighResPatchAsync(
+			HighResPatchResult? result = await vm.CreateHighResPatchAsync(
+				args.Source,
 				args.ContentX, args.ContentY, args.ContentWidth, args.ContentHeight,
-				args.ViewportWidth, args.ViewportHeight, token, args.Source);
+				args.ViewportWidth, args.ViewportHeight, token);
 			// A null result or a cancellation that arrives after the read ends the request without
 			// touching the canvas.
 			if (result is null || token.IsCancellationRequested)
@@ -59,7 +60,7 @@ public sealed partial class MainView : UserControl
 			}
 
 			HighResPatchData patch = result.Value.Data;
-			Bitmap uiSource = result.Value.Source;
+			Bitmap? uiSource = result.Value.Source;
 			// ② WriteableBitmap 조립 — 픽셀 포맷은 Bgra8888 그대로 사용합니다.
 			WriteableBitmap bitmap = await Task.Run(() =>
 			{
@@ -142,6 +143,15 @@ public sealed partial class MainView : UserControl
 			vm.CustomStatusMessage = "클립보드에 넣지 못했습니다";
 			AppLogger.Warn("STAKE", $"점 좌표 복사 실패: {ex.Message}");
 		}
+	}
+
+	/// <summary>
+	/// 화면이 VM 에 넘기는 연결을 지금 DataContext 에 잇습니다. 생성자와 DataContext 가 바뀔 때마다 불리며,
+	/// 같은 VM 에 다시 불려도 값을 덮어쓸 뿐이라 겹치지 않습니다.
+	/// </summary>
+	private void WirePanelFixes()
+	{
+		WireUserMovedMapProvider();
 	}
 
 	/// <summary>맵 위젯(MapCanvasControl)의 이동 여부를 VM에 연결합니다.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,21 +16,13 @@ using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Styling;
 using System.Text.Json.Nodes;
-using DorriRix.Core.Auth;
-using DorriRix.Core.Config;
-using DorriRix.Core.Data;
 using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Geo;
 using DorriRix.Core.Gnss;
-using DorriRix.Core.Gnss.Models;
-using DorriRix.Core.Map;
-using DorriRix.Core.Security;
-using DorriRix.Services.Plugins;
 using DorriRix.ViewModels;
 using DorriRix.Views.Panels;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Storage;
-using DorriRix.Core.Map.ArcGis;
 
 namespace DorriRix.Views;
 
@@ -57,6 +50,8 @@ public sealed partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        AddHandler(DragDrop.DropEvent, OnFileDrop);
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
         SetUpControlBarFade();
         if (this.FindControl<ItemsControl>("StakePointList")
                 is { } stakeList)
@@ -138,7 +133,7 @@ public sealed partial class MainView : UserControl
                     if (!vm.Fix.CanDisplay
                         && App.PhoneLocation is { IsSupported: true })
                     {
-                        _ = vm.LocatePhoneAsync(explicitRequest: true);
+                        _ = vm.LocatePhoneAsync(userRequested: true);
                         return;
                     }
                 }
@@ -396,8 +391,8 @@ public sealed partial class MainView : UserControl
         // 새로 고를 때 이전에 가져온 지도는 화면에서 빼고, 이전에 받아 둔 파일은 정리한다.
         viewModel?.CloseLocalImports();
         // Earlier imports are cleared before the new files are copied, so a pick where every file
-        // fails still leaves no previous map open.
-        PickedFileImporter.ClearPreviousImports();
+        // fails still leaves no previous map open; files of layers still on screen are kept.
+        PickedFileImporter.ClearPreviousImports(viewModel?.Layers.Select(layer => layer.FilePath).ToList() ?? []);
 
         var paths = new List<string>(files.Count);
         var failures = new List<string>();
