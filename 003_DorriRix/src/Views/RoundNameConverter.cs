@@ -13,7 +13,7 @@ public sealed class RoundNameConverter : IValueConverter
     public static RoundNameConverter Instance { get; } = new();
 
     public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
-        => MapCatalog.DescribeFolder(value as string);
+        => MapCatalog.DescribeFolder(value as string ?? "");
 
     /// <summary>
     /// One-way display only, so binding back to the key is refused.

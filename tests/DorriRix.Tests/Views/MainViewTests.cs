@@ -1,0 +1,178 @@
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DorriRix.Core.Settings;
+using DorriRix.Tests.Core;
+using DorriRix.ViewModels;
+using DorriRix.Views;
+using DorriRix.Views.Panels;
+
+namespace DorriRix.Tests.Views;
+
+/// <summary>The main window as App builds it, driven through its buttons.</summary>
+public class MainViewTests
+{
+    private static (Window Window, MainView View, MainViewModel Vm) Shown()
+    {
+        Directory.CreateDirectory(TestApp.DataDirectory);
+        File.Delete(Path.Combine(TestApp.DataDirectory, "settings.json"));
+        File.Delete(Path.Combine(TestApp.DataDirectory, "points.json"));
+        var vm = App.CreateMainViewModel();
+        NoBasemap(vm);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, (MainView)window.Content!, vm);
+    }
+
+    /// <summary>
+    /// The map would fetch basemap tiles from the internet; their late answers reach the dispatcher
+    /// after the test has ended and the next test's dispatcher is being set up.
+    /// </summary>
+    private static void NoBasemap(MainViewModel vm) => vm.ShowBasemap = false;
+
+    private static async Task Until(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Presses a button the way a user does: click event and command.</summary>
+    private static void Press(Button button) =>
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+
+    private static Button VisibleButton(Visual root, string text) =>
+        root.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && Equals(b.Content, text));
+
+    [AvaloniaFact]
+    public async Task AppBuildsMainWindowWithMainViewBoundWithoutBindingErrors()
+    {
+        var errors = new BindingErrors();
+        var oldSink = Logger.Sink;
+        Logger.Sink = errors;
+        // A second App with a desktop lifetime starts as the desktop program does; its window is
+        // styled by the running test App, which loaded the same App.axaml. The lifetime watches
+        // every window, so closing windows in later tests must not shut it down.
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = lifetime }.Initialize();
+
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        NoBasemap((MainViewModel)window.DataContext!);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Logger.Sink = oldSink;
+
+        var vm = Assert.IsType<MainViewModel>(window.DataContext);
+        var view = Assert.IsType<MainView>(window.Content);
+        Assert.NotNull(view.FindControl<MapCanvasControl>("MapCanvas"));
+        Assert.NotNull(view.FindControl<SettingsPanel>("SettingsPanelView"));
+        Assert.NotNull(view.FindControl<ItemsControl>("StakePointList"));
+        Assert.Empty(errors.Messages);
+        window.Close();
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task TypedPathInSettingsOpensImage()
+    {
+        var (window, view, vm) = Shown();
+        var tiff = TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Directory.CreateTempSubdirectory().FullName, "map.tif"));
+        vm.ShowSettings = true;
+        Dispatcher.UIThread.RunJobs();
+
+        var settings = view.FindControl<SettingsPanel>("SettingsPanelView")!;
+        settings.PathText = tiff;
+        Press(settings.FindControl<Button>("BtnLoadImage")!);
+
+        await Until(() => vm.Layers.Count == 1);
+        Assert.Equal(tiff, vm.Layers[0].FilePath);
+        window.Close();
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task DroppedFileOpensImage()
+    {
+        var (window, _, vm) = Shown();
+        var tiff = TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Directory.CreateTempSubdirectory().FullName, "dropped.tif"));
+        var file = await window.StorageProvider.TryGetFileFromPathAsync(new Uri(tiff));
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(file!));
+
+        window.DragDrop(new Point(300, 300), RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
+        window.DragDrop(new Point(300, 300), RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+
+        await Until(() => vm.Layers.Count == 1);
+        Assert.Equal(tiff, vm.Layers[0].FilePath);
+        window.Close();
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task MoreItemRunsItsCommandAndClosesTheFlyout()
+    {
+        var (window, view, vm) = Shown();
+        var more = view.FindControl<Button>("BtnMore")!;
+        Press(more);
+        Dispatcher.UIThread.RunJobs();
+        var flyout = Assert.IsType<Flyout>(more.Flyout);
+        Assert.True(flyout.IsOpen);
+
+        var settingsItem = ((Panel)flyout.Content!).Children.OfType<Button>().Single(b => Equals(b.Content, "설정"));
+        Press(settingsItem);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(vm.ShowSettings);
+        Assert.False(flyout.IsOpen);
+        window.Close();
+        await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task ResetPromptConfirmResetsSettings()
+    {
+        var (window, view, vm) = Shown();
+        vm.ShowHelpPrompt = false;
+        vm.NtripHost = "caster.test";
+        vm.AskResetSettingsCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Press(VisibleButton(view, "되돌리기"));
+
+        Assert.False(vm.ShowResetPrompt);
+        Assert.Equal(new AppSettings().NtripHost, vm.NtripHost);
+        window.Close();
+        await vm.DisposeAsync();
+    }
+
+    /// <summary>Collects what Avalonia logs about bindings (a path the view model lacks, a wrong type).</summary>
+    private sealed class BindingErrors : ILogSink
+    {
+        public List<string> Messages { get; } = [];
+
+        public bool IsEnabled(LogEventLevel level, string area) =>
+            level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, []);
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (IsEnabled(level, area))
+                Messages.Add($"{source}: {messageTemplate} {string.Join(", ", propertyValues)}");
+        }
+    }
+}
