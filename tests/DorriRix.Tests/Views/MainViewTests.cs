@@ -50,6 +50,18 @@ public class MainViewTests
         }
     }
 
+    /// <summary>
+    /// Closes the window and the view model, then waits for the start-up server listing to answer:
+    /// it answers from a worker thread through the UI dispatcher, which must not happen while the
+    /// next test's dispatcher is being set up.
+    /// </summary>
+    private static async Task Finish(Window window, MainViewModel vm)
+    {
+        window.Close();
+        await vm.DisposeAsync();
+        await Until(() => vm.ServerMapStatusText.Length > 0);
+    }
+
     /// <summary>Presses a button the way a user does: click event and command.</summary>
     private static void Press(Button button) =>
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
@@ -81,8 +93,7 @@ public class MainViewTests
         Assert.NotNull(view.FindControl<SettingsPanel>("SettingsPanelView"));
         Assert.NotNull(view.FindControl<ItemsControl>("StakePointList"));
         Assert.Empty(errors.Messages);
-        window.Close();
-        await vm.DisposeAsync();
+        await Finish(window, vm);
     }
 
     [AvaloniaFact]
@@ -99,8 +110,7 @@ public class MainViewTests
 
         await Until(() => vm.Layers.Count == 1);
         Assert.Equal(tiff, vm.Layers[0].FilePath);
-        window.Close();
-        await vm.DisposeAsync();
+        await Finish(window, vm);
     }
 
     [AvaloniaFact]
@@ -117,8 +127,7 @@ public class MainViewTests
 
         await Until(() => vm.Layers.Count == 1);
         Assert.Equal(tiff, vm.Layers[0].FilePath);
-        window.Close();
-        await vm.DisposeAsync();
+        await Finish(window, vm);
     }
 
     [AvaloniaFact]
@@ -137,8 +146,7 @@ public class MainViewTests
 
         Assert.True(vm.ShowSettings);
         Assert.False(flyout.IsOpen);
-        window.Close();
-        await vm.DisposeAsync();
+        await Finish(window, vm);
     }
 
     [AvaloniaFact]
@@ -154,8 +162,7 @@ public class MainViewTests
 
         Assert.False(vm.ShowResetPrompt);
         Assert.Equal(new AppSettings().NtripHost, vm.NtripHost);
-        window.Close();
-        await vm.DisposeAsync();
+        await Finish(window, vm);
     }
 
     /// <summary>Collects what Avalonia logs about bindings (a path the view model lacks, a wrong type).</summary>
