@@ -10,10 +10,7 @@ public sealed class LocalHttpServer : IDisposable
 
     public LocalHttpServer(Action<HttpListenerContext> handle)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
         _ = Task.Run(async () =>
@@ -28,6 +25,16 @@ public sealed class LocalHttpServer : IDisposable
     }
 
     public int Port { get; }
+
+    /// <summary>A TCP port on 127.0.0.1 that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public string Url(string path) => $"http://127.0.0.1:{Port}{path}";
 

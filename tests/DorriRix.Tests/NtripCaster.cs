@@ -15,7 +15,7 @@ internal sealed class NtripCaster : IDisposable
 
     public NtripCaster()
     {
-        var inputPort = FreePort();
+        var inputPort = LocalHttpServer.FreePort();
         _process = Process.Start(new ProcessStartInfo("str2str")
         {
             ArgumentList =
@@ -33,18 +33,10 @@ internal sealed class NtripCaster : IDisposable
         Input = Connect(inputPort);
     }
 
-    public int Port { get; } = FreePort();
+    public int Port { get; } = LocalHttpServer.FreePort();
 
     public TcpClient Input { get; }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     private static TcpClient Connect(int port)
     {

@@ -4,6 +4,8 @@ using DorriRix.Abstractions.Gnss;
 using DorriRix.Abstractions.Ntrip;
 using DorriRix.Core.Ntrip;
 
+using static DorriRix.Tests.ViewModels.MainViewModelTests;
+
 namespace DorriRix.Tests.Core;
 
 public class NtripClientTests
@@ -103,11 +105,6 @@ public class NtripClientTests
         Assert.Equal("GANG", NtripSourceTable.Nearest(table, new GeoPoint(37.70, 128.80))?.MountPoint);
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
 
     private sealed class RecordingLink : IGnssLink
     {

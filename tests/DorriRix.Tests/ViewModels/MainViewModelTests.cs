@@ -18,7 +18,7 @@ public class MainViewModelTests
     }
 
     /// <summary>Lets the UI thread run until <paramref name="done"/> holds (the dispatcher works while this waits).</summary>
-    internal static async Task Until(Func<bool> done, int timeoutMs = 10_000)
+    internal static async Task Until(Func<bool> done, int timeoutMs = 15_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!done())

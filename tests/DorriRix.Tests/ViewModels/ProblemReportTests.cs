@@ -94,10 +94,7 @@ public class ProblemReportTests
 
         public ReportBackend()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = LocalHttpServer.FreePort();
 
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!Directory.Exists(Path.Combine(root.FullName, "stubs")))

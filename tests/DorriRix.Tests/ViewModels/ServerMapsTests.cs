@@ -7,6 +7,8 @@ using DorriRix.Storage;
 using DorriRix.Tests.Core;
 using DorriRix.ViewModels;
 
+using static DorriRix.Tests.ViewModels.MainViewModelTests;
+
 namespace DorriRix.Tests.ViewModels;
 
 /// <summary>
@@ -27,7 +29,7 @@ public sealed class MapFtpServer : IDisposable
         TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "03", "안반데기-08_176.46-deskew.tif"));
         TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "03", "field-09_12.00.tif"));
 
-        Port = FreePort();
+        Port = LocalHttpServer.FreePort();
         _server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
             ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(), "-d", root])
         {
@@ -55,14 +57,6 @@ public sealed class MapFtpServer : IDisposable
     public string Maps { get; }
     public int Port { get; }
 
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     public void Dispose()
     {
@@ -83,15 +77,6 @@ public class ServerMapsTests(MapFtpServer server) : IClassFixture<MapFtpServer>
         return App.CreateMainViewModel();
     }
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 15_000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
 
     [AvaloniaFact]
     public async Task RoundsAndMapsAreListedTickedMapOpensAsLayerAndSecondPressDeletesIt()
@@ -157,7 +142,7 @@ public class ServerMapsTests(MapFtpServer server) : IClassFixture<MapFtpServer>
     [AvaloniaFact]
     public async Task ServerDownIsReportedAndOpeningTheSheetTriesAgain()
     {
-        var vm = Fresh(MapFtpServer.FreePort());
+        var vm = Fresh(LocalHttpServer.FreePort());
         await Until(() => vm.ServerMapStatusText.StartsWith("서버에 닿지 못했습니다"));
         Assert.Empty(vm.ServerRounds);
 

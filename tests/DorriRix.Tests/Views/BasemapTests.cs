@@ -14,6 +14,8 @@ using DorriRix.ViewModels;
 using DorriRix.Views;
 using static DorriRix.Tests.Views.MapCanvasControlTests;
 
+using static DorriRix.Tests.ViewModels.MainViewModelTests;
+
 namespace DorriRix.Tests.Views;
 
 /// <summary>
@@ -29,7 +31,7 @@ public class BasemapTests
     [ModuleInitializer]
     internal static void PointTilesAtStandIn()
     {
-        TilePort = MapFtpServer.FreePort();
+        TilePort = LocalHttpServer.FreePort();
         Environment.SetEnvironmentVariable("DORRIRIX_BASEMAP_URL", $"http://127.0.0.1:{TilePort}/{{id}}/{{z}}/{{x}}/{{y}}.png");
     }
 
@@ -61,11 +63,6 @@ public class BasemapTests
         }
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !done(); await Task.Delay(20))
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-    }
 
     private static string TilePath(string sourceId, TileIndex t) =>
         Path.Combine(BasemapTileCache.CacheDirectory, sourceId, $"{t.Z}", $"{t.X}", $"{t.Y}.tile");

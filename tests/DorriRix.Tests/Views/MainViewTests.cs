@@ -16,6 +16,8 @@ using DorriRix.ViewModels;
 using DorriRix.Views;
 using DorriRix.Views.Panels;
 
+using static DorriRix.Tests.ViewModels.MainViewModelTests;
+
 namespace DorriRix.Tests.Views;
 
 /// <summary>The main window as App builds it, driven through its buttons.</summary>
@@ -40,15 +42,6 @@ public class MainViewTests
     /// </summary>
     private static void NoBasemap(MainViewModel vm) => vm.ShowBasemap = false;
 
-    private static async Task Until(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
 
     /// <summary>
     /// Closes the window and the view model, then waits for the start-up server listing to answer:
