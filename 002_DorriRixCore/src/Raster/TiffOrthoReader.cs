@@ -414,7 +414,6 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
             height = h;
         }
 
-        OrthoPixels.MakeNoDataTransparent(bgra);
         var r = _info.Reference;
         double sx0 = (double)_info.Width / width, sy0 = (double)_info.Height / height;
         overviewReference = r.IsKnown
