@@ -158,7 +158,7 @@ public sealed class NtripClient : IAsyncDisposable
         CleanupSocket();
 
         // The worker may still be unwinding and can set State after this line; RunLoopAsync only
-        // keeps Error and otherwise ends at Off, unless a newer Start has begun a session.
+        // keeps Failed and otherwise ends at Disconnected, unless a newer Start has begun a session.
         State = NtripConnectionState.Disconnected;
         const string cat = "NTRIP";
         AppLogger.Info(cat, "NTRIP 클라이언트 중지됨");
@@ -258,8 +258,8 @@ public sealed class NtripClient : IAsyncDisposable
                     ErrorOccurred?.Invoke(this, error);
                     State = NtripConnectionState.Failed;
                     ReleaseSocket(socket);
-                    // Leaves the loop with State still Error, so the final line of RunLoopAsync
-                    // does not overwrite it with Off.
+                    // Leaves the loop with State still Failed, so the final line of RunLoopAsync
+                    // does not overwrite it with Disconnected.
                     break; // 인증/존재 오류는 재시도 무의미
                 }
 
