@@ -22,7 +22,6 @@ using DorriRix.Core.Maps;
 using DorriRix.Core.Staking;
 using DorriRix.Diagnostics;
 using DorriRix.Services;
-using DorriRix.Storage;
 
 namespace DorriRix.ViewModels;
 

@@ -9,7 +9,6 @@ using Avalonia.Headless.XUnit;
 using DorriRix.Core.Maps;
 using DorriRix.Services;
 using DorriRix.Tests.Core;
-using DorriRix.Tests.ViewModels;
 using DorriRix.ViewModels;
 using DorriRix.Views;
 using static DorriRix.Tests.Views.MapCanvasControlTests;
