@@ -9,7 +9,7 @@ namespace DorriRix.Core.Geo;
 public static class DjiPhotoGeoreferencer
 {
     /// <summary>짐벌 피치가 -90°에서 이만큼(도) 안쪽이어야 수직 촬영으로 본다.</summary>
-    public const double NadirToleranceDegrees = 5;
+    private const double NadirToleranceDegrees = 5;
 
     /// <summary>
     /// 경도로 Korea 2000 원점을 고른다: 서부 125°, 중부 127°, 동부 129°, 동해 131°. A boundary

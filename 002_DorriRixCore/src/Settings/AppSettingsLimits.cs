@@ -3,11 +3,11 @@ namespace DorriRix.Core.Settings;
 /// <summary>설정값이 허용 범위를 벗어나지 않게 자르는 규칙.</summary>
 public static class AppSettingsLimits
 {
-    public const int MinMeasurementRateHz = 1;
-    public const int MaxMeasurementRateHz = 20;
-    public const int MaxTrailSeconds = 600;
-    public const double MinBasemapOpacity = 0.05;
-    public const double MaxBasemapOpacity = 0.80;
+    private const int MinMeasurementRateHz = 1;
+    private const int MaxMeasurementRateHz = 20;
+    private const int MaxTrailSeconds = 600;
+    private const double MinBasemapOpacity = 0.05;
+    private const double MaxBasemapOpacity = 0.80;
 
     public static int ClampMeasurementRateHz(int hz) => Math.Clamp(hz, MinMeasurementRateHz, MaxMeasurementRateHz);
 
