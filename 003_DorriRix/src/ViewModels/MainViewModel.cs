@@ -491,14 +491,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>다른 앱에서 받은 자리로 만든 점: 높이·품질·정확도는 모른다.</summary>
-    private static StakePoint CreateSharedStakePoint(int number, GeoPoint position) => new StakePoint(
-        number, position,
-        double.NaN,
-        FixQuality.Invalid,
-        double.NaN,
-        DateTime.UtcNow,
-        StakePointOrigin.Shared,
-        "");
+    private static StakePoint CreateSharedStakePoint(int number, GeoPoint position) =>
+        CreateImagePoint(number, position) with { Origin = StakePointOrigin.Shared };
 
     /// <summary>수신기·NTRIP·살피기·받기를 멈추고, 층과 파일·로그 구독을 놓는다.</summary>
     public async ValueTask DisposeAsync()
