@@ -36,6 +36,24 @@ public sealed class LocalHttpServer : IDisposable
         return port;
     }
 
+    /// <summary>Connects to a server on 127.0.0.1 that may still be starting, trying for up to ten seconds.</summary>
+    public static TcpClient Connect(int port)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            var client = new TcpClient();
+            try
+            {
+                client.Connect(IPAddress.Loopback, port);
+                return client;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline)
+            {
+                client.Dispose();
+            }
+        }
+    }
+
     public string Url(string path) => $"http://127.0.0.1:{Port}{path}";
 
     public void Dispose() => _listener.Close();

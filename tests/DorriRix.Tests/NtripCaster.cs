@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 
 namespace DorriRix.Tests;
@@ -29,32 +28,14 @@ internal sealed class NtripCaster : IDisposable
         })!;
         _process.BeginErrorReadLine();
         _process.BeginOutputReadLine();
-        Connect(Port).Dispose();
-        Input = Connect(inputPort);
+        LocalHttpServer.Connect(Port).Dispose();
+        Input = LocalHttpServer.Connect(inputPort);
     }
 
     public int Port { get; } = LocalHttpServer.FreePort();
 
     public TcpClient Input { get; }
 
-
-    private static TcpClient Connect(int port)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var client = new TcpClient();
-            try
-            {
-                client.Connect(IPAddress.Loopback, port);
-                return client;
-            }
-            catch (SocketException) when (attempt < 100)
-            {
-                client.Dispose();
-                Thread.Sleep(50);
-            }
-        }
-    }
 
     public void Dispose()
     {

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using DorriRix.Core.Diagnostics;
@@ -110,21 +108,7 @@ public class ProblemReportTests
             _process = Process.Start(start)!;
             // A test that never ends (its dispatcher gone) must not leave the server behind the test run.
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
-
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (true)
-            {
-                try
-                {
-                    using var client = new TcpClient();
-                    client.Connect(IPAddress.Loopback, port);
-                    break;
-                }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-                {
-                    Thread.Sleep(50);
-                }
-            }
+            LocalHttpServer.Connect(port).Dispose();
 
             Environment.SetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT", $"http://127.0.0.1:{port}/report-api/");
             Environment.SetEnvironmentVariable("XLAB_REPORT_PRODUCT_KEY", "test-key");

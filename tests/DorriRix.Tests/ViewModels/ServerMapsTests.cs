@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using DorriRix.Services;
 using DorriRix.Storage;
@@ -38,20 +36,7 @@ public sealed class MapFtpServer : IDisposable
         })!;
         _server.BeginErrorReadLine();
         _server.BeginOutputReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            try
-            {
-                using var probe = new TcpClient();
-                probe.Connect(IPAddress.Loopback, Port);
-                break;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        LocalHttpServer.Connect(Port).Dispose();
     }
 
     public string Maps { get; }

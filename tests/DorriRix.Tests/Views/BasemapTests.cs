@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -47,11 +45,7 @@ public class BasemapTests
                 dir = dir.Parent!;
             _process = Process.Start("python3", new[] { Path.Combine(dir.FullName, "stubs", "tile-server", "tile_server.py"),
                 "--port", TilePort.ToString(), "--log", log }.Concat(refuse.SelectMany(t => new[] { "--refuse", t })));
-            for (var deadline = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
-            {
-                try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, TilePort); return; }
-                catch (SocketException) when (DateTime.UtcNow < deadline) { }
-            }
+            LocalHttpServer.Connect(TilePort).Dispose();
         }
 
         public void Dispose()
