@@ -75,6 +75,8 @@ public class MainViewTests
         new App { ApplicationLifetime = lifetime }.Initialize();
 
         var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        // Binding the settings panel's basemap list writes no source back, so start-up announces no change.
+        Assert.DoesNotContain("배경지도를", ((MainViewModel)window.DataContext!).CustomStatusMessage);
         NoBasemap((MainViewModel)window.DataContext!);
         window.Show();
         Dispatcher.UIThread.RunJobs();
