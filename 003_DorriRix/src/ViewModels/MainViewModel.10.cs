@@ -7,9 +7,7 @@ namespace DorriRix.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    /// <summary>설정 판이 열릴 때 받아 둔 타일 크기를 다시 센다.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BasemapCacheSizeText))]
     private bool _showSettings;
 
     /// <summary>연결 실패 안내 창 표시.</summary>

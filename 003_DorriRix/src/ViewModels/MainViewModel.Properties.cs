@@ -128,11 +128,14 @@ public sealed partial class MainViewModel
         ApplyMountPointChoice(false);
     }
 
-    /// <summary>설정 창을 열 때마다 캐스터의 마운트포인트 목록을 새로 받는다(캐스터 주소가 있을 때).</summary>
+    /// <summary>
+    /// 설정 창을 열 때마다 받아 둔 타일 크기를 다시 세고, 캐스터의 마운트포인트 목록을 새로 받는다(캐스터 주소가 있을 때).
+    /// </summary>
     partial void OnShowSettingsChanged(bool value)
     {
         if (value)
         {
+            OnPropertyChanged(nameof(BasemapCacheSizeText));
             _ = LoadMountPointsAsync();
         }
     }
