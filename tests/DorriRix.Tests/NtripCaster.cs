@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Sockets;
 
 namespace DorriRix.Tests;
@@ -10,25 +9,17 @@ namespace DorriRix.Tests;
 /// </summary>
 internal sealed class NtripCaster : IDisposable
 {
-    private readonly Process _process;
+    private readonly ServerProcess _process;
 
     public NtripCaster()
     {
         var inputPort = LocalHttpServer.FreePort();
-        _process = Process.Start(new ProcessStartInfo("str2str")
-        {
-            ArgumentList =
-            {
-                "-in", $"tcpsvr://:{inputPort}",
-                "-out", $"ntripc://user:pass@:{Port}/MNT:Gangneung;RTCM 3.3;1005(10),1077(1);2;GPS+GLO;NET;KOR;37.75;128.90;1;0",
-                "-b", "1",
-            },
-            RedirectStandardError = true,
-            RedirectStandardOutput = true,
-        })!;
-        _process.BeginErrorReadLine();
-        _process.BeginOutputReadLine();
-        LocalHttpServer.Connect(Port).Dispose();
+        _process = new ServerProcess("str2str", Port,
+        [
+            "-in", $"tcpsvr://:{inputPort}",
+            "-out", $"ntripc://user:pass@:{Port}/MNT:Gangneung;RTCM 3.3;1005(10),1077(1);2;GPS+GLO;NET;KOR;37.75;128.90;1;0",
+            "-b", "1",
+        ]);
         Input = LocalHttpServer.Connect(inputPort);
     }
 
@@ -40,8 +31,6 @@ internal sealed class NtripCaster : IDisposable
     public void Dispose()
     {
         Input.Dispose();
-        _process.Kill();
-        _process.WaitForExit();
         _process.Dispose();
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using DorriRix.Core.Diagnostics;
@@ -87,28 +86,15 @@ public class ProblemReportTests
     /// </summary>
     private sealed class ReportBackend : IDisposable
     {
-        private readonly Process _process;
+        private readonly ServerProcess _process;
         private readonly string _folder = Directory.CreateTempSubdirectory("dorririx-reports-").FullName;
 
         public ReportBackend()
         {
             var port = LocalHttpServer.FreePort();
 
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(root.FullName, "stubs")))
-            {
-                root = root.Parent!;
-            }
-            var start = new ProcessStartInfo("python3") { UseShellExecute = false };
-            foreach (var argument in new[] { Path.Combine(root.FullName, "stubs", "report-backend", "report_backend.py"),
-                         "--port", port.ToString(), "--dir", _folder })
-            {
-                start.ArgumentList.Add(argument);
-            }
-            _process = Process.Start(start)!;
-            // A test that never ends (its dispatcher gone) must not leave the server behind the test run.
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
-            LocalHttpServer.Connect(port).Dispose();
+            _process = new ServerProcess("python3", port,
+                [ServerProcess.Stub("report-backend/report_backend.py"), "--port", port.ToString(), "--dir", _folder]);
 
             Environment.SetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT", $"http://127.0.0.1:{port}/report-api/");
             Environment.SetEnvironmentVariable("XLAB_REPORT_PRODUCT_KEY", "test-key");
@@ -127,11 +113,7 @@ public class ProblemReportTests
         {
             Environment.SetEnvironmentVariable("DORRIRIX_REPORT_ENDPOINT", null);
             Environment.SetEnvironmentVariable("XLAB_REPORT_PRODUCT_KEY", null);
-            if (!_process.HasExited)
-            {
-                _process.Kill();
-                _process.WaitForExit();
-            }
+            _process.Dispose();
         }
     }
 }

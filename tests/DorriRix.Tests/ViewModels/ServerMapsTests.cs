@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using DorriRix.Services;
 using DorriRix.Storage;
@@ -15,7 +14,7 @@ namespace DorriRix.Tests.ViewModels;
 /// </summary>
 public sealed class MapFtpServer : IDisposable
 {
-    private readonly Process _server;
+    private readonly ServerProcess _server;
 
     public MapFtpServer()
     {
@@ -28,15 +27,7 @@ public sealed class MapFtpServer : IDisposable
         TiffOrthoReaderTests.WriteGeoTiff(Path.Combine(Maps, "03", "field-09_12.00.tif"));
 
         Port = LocalHttpServer.FreePort();
-        _server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-            ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(), "-d", root])
-        {
-            RedirectStandardError = true,
-            RedirectStandardOutput = true,
-        })!;
-        _server.BeginErrorReadLine();
-        _server.BeginOutputReadLine();
-        LocalHttpServer.Connect(Port).Dispose();
+        _server = new ServerProcess("/usr/bin/python3", Port, ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(), "-d", root]);
     }
 
     public string Maps { get; }
@@ -46,8 +37,6 @@ public sealed class MapFtpServer : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("DORRIRIX_MAP_SERVER", null);
-        _server.Kill();
-        _server.WaitForExit();
         _server.Dispose();
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -35,23 +34,17 @@ public class BasemapTests
     /// <summary>stubs/tile-server/tile_server.py on <see cref="TilePort"/>, every request logged.</summary>
     private sealed class TileServer(string log) : IDisposable
     {
-        private Process? _process;
+        private ServerProcess? _process;
 
         public void Start(params string[] refuse)
         {
             Dispose();
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tile-server", "tile_server.py")))
-                dir = dir.Parent!;
-            _process = Process.Start("python3", new[] { Path.Combine(dir.FullName, "stubs", "tile-server", "tile_server.py"),
+            _process = new ServerProcess("python3", TilePort, new[] { ServerProcess.Stub("tile-server/tile_server.py"),
                 "--port", TilePort.ToString(), "--log", log }.Concat(refuse.SelectMany(t => new[] { "--refuse", t })));
-            LocalHttpServer.Connect(TilePort).Dispose();
         }
 
         public void Dispose()
         {
-            _process?.Kill();
-            _process?.WaitForExit();
             _process?.Dispose();
         }
     }
