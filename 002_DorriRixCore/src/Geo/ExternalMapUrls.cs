@@ -8,7 +8,6 @@ namespace DorriRix.Core.Geo;
 /// </summary>
 public static class ExternalMapUrls
 {
-    private const double InitialResolution = 156543.03392804097; // 적도, 줌 0 의 m/px
     private const double DefaultZoom = 18;
 
     /// <summary>
@@ -20,11 +19,8 @@ public static class ExternalMapUrls
         {
             return DefaultZoom;
         }
-        var latRad = Math.Clamp(latitude, -85.0, 85.0) * Math.PI / 180.0;
-        // Same Web Mercator ground resolution as WebMercatorProjection.CalculateZoomLevel, kept
-        // fractional so the external map opens at the scale on screen.
-        var zoom = Math.Log2(InitialResolution * Math.Cos(latRad) / metersPerPixel);
-        return Math.Clamp(zoom, 2, 21);
+        // Kept fractional so the external map opens at the scale on screen.
+        return Math.Clamp(WebMercatorProjection.IdealZoom(metersPerPixel, latitude), 2, 21);
     }
 
     /// <summary>구글 지도 위성 보기 주소. m/px 를 주지 않으면 기본 줌.</summary>

@@ -70,12 +70,18 @@ public static class WebMercatorProjection
         {
             return 18;
         }
-        var latRad = Math.Clamp(latitude, -85.0, 85.0) * Math.PI / 180.0;
         // Example: 0.3 m/px at 37.5° gives log2(156543 × 0.793 / 0.3) ≈ 18.66, which rounds to
         // zoom 19.
-        var ideal = Math.Log2(InitialResolution * Math.Cos(latRad) / metersPerPixel);
+        var ideal = IdealZoom(metersPerPixel, latitude);
         // The result is rounded, not floored, so the tile resolution may end up slightly coarser
         // or finer than the image.
         return Math.Clamp((int)Math.Round(ideal), 2, 20);
+    }
+
+    /// <summary>m/px 가 지면 해상도와 같아지는 줌(소수, 자르지 않음). 위도는 ±85° 로 묶는다.</summary>
+    internal static double IdealZoom(double metersPerPixel, double latitude)
+    {
+        var latRad = Math.Clamp(latitude, -85.0, 85.0) * Math.PI / 180.0;
+        return Math.Log2(InitialResolution * Math.Cos(latRad) / metersPerPixel);
     }
 }
