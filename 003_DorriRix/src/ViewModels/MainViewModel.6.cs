@@ -648,6 +648,26 @@ public sealed partial class MainViewModel
     [RelayCommand]
     public void DismissResetPrompt() => ShowResetPrompt = false;
 
+    /// <summary>설정 창에서 고치는 값들. 켤 때의 복원(ApplySettings)과 기본값 되돌리기가 함께 쓴다.</summary>
+    private void ApplyUserSettings(AppSettings settings)
+    {
+        NtripHost = settings.NtripHost;
+        NtripPort = settings.NtripPort;
+        NtripMountPoint = settings.NtripMountPoint;
+        NtripUsername = settings.NtripUsername;
+        NtripPassword = settings.NtripPassword;
+        MeasurementRateHz = settings.MeasurementRateHz;
+        TrailSeconds = settings.TrailSeconds;
+        SwitchReceiverToUbx = settings.SwitchReceiverToUbx;
+        ReceiverProfile = settings.ReceiverProfile;
+        SerialBaudRate = settings.SerialBaudRate;
+        SendProblemReports = settings.SendProblemReports;
+        AutoStartNtrip = settings.AutoStartNtrip;
+        AutoSelectMountPoint = settings.AutoSelectMountPoint;
+        // An unknown stored id falls back to the default source.
+        BasemapSourceId = BasemapSources.Get(settings.BasemapSourceId).Id;
+    }
+
     [RelayCommand]
     public void ResetSettings()
     {
@@ -662,21 +682,7 @@ public sealed partial class MainViewModel
             ToggleNtrip();
         }
 
-        var defaults = new AppSettings();
-        NtripHost = defaults.NtripHost;
-        NtripPort = defaults.NtripPort;
-        NtripMountPoint = defaults.NtripMountPoint;
-        NtripUsername = defaults.NtripUsername;
-        NtripPassword = defaults.NtripPassword;
-        MeasurementRateHz = defaults.MeasurementRateHz;
-        TrailSeconds = defaults.TrailSeconds;
-        SwitchReceiverToUbx = defaults.SwitchReceiverToUbx;
-        ReceiverProfile = defaults.ReceiverProfile;
-        SerialBaudRate = defaults.SerialBaudRate;
-        SendProblemReports = defaults.SendProblemReports;
-        AutoStartNtrip = defaults.AutoStartNtrip;
-        AutoSelectMountPoint = defaults.AutoSelectMountPoint;
-        BasemapSourceId = defaults.BasemapSourceId;
+        ApplyUserSettings(new AppSettings());
         // Saved once, after all fields hold their defaults.
         PersistSettings();
 

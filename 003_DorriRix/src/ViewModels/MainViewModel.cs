@@ -189,22 +189,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     private void ApplySettings(AppSettings settings)
     {
-        NtripHost = settings.NtripHost;
-        NtripPort = settings.NtripPort;
-        NtripMountPoint = settings.NtripMountPoint;
-        NtripUsername = settings.NtripUsername;
-        NtripPassword = settings.NtripPassword;
-        MeasurementRateHz = settings.MeasurementRateHz;
-        TrailSeconds = settings.TrailSeconds;
-        SwitchReceiverToUbx = settings.SwitchReceiverToUbx;
-        SerialBaudRate = settings.SerialBaudRate;
-        SendProblemReports = settings.SendProblemReports;
-        AutoStartNtrip = settings.AutoStartNtrip;
-        AutoSelectMountPoint = settings.AutoSelectMountPoint;
-        ReceiverProfile = settings.ReceiverProfile;
+        ApplyUserSettings(settings);
         ImageFilter = settings.ImageFilter;
         ShowPointCoordinates = settings.ShowPointCoordinates;
-        BasemapSourceId = BasemapSources.Get(settings.BasemapSourceId).Id;
         BasemapCustomOpacity = AppSettingsLimits.ClampBasemapOpacity(settings.BasemapOpacity);
         // First run (nothing chosen yet) opens with the basemap at its default step.
         if (settings.ShowBasemap || !settings.BasemapDefaultApplied)
