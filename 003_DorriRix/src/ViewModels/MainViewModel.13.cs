@@ -165,8 +165,12 @@ public sealed partial class MainViewModel
         }
 
         // Acknowledgements left from an earlier attempt are dropped so they cannot satisfy this
-        // one.
-        _pendingUbxAcks.Clear();
+        // one, and so is a refusal seen then.
+        lock (_pendingUbxAcks)
+        {
+            _pendingUbxAcks.Clear();
+            _ubxNakSeen = false;
+        }
 
         UbxReceiverVersion? version = await IdentifyUbloxReceiverAsync();
         int rateHz = MeasurementRateHz;
@@ -182,9 +186,12 @@ public sealed partial class MainViewModel
         // Sending runs off the UI thread; only the commands that actually went out are awaited as
         // acknowledgements.
         List<(byte, byte)> sent = await Task.Run(() => SendUbxCommandsAsync(link, commands));
-        foreach (var ack in sent)
+        lock (_pendingUbxAcks)
         {
-            _pendingUbxAcks.Add(ack);
+            foreach (var ack in sent)
+            {
+                _pendingUbxAcks.Add(ack);
+            }
         }
 
         int count = sent.Count;
