@@ -68,6 +68,8 @@ internal sealed class FilteredImageCache
         {
             using var pixels = new SKBitmap(new SKImageInfo(size.Width, size.Height, colorType, alpha));
             bitmap.CopyPixels(new PixelRect(size), pixels.GetPixels(), pixels.ByteCount, pixels.RowBytes);
+            // An immutable bitmap lends its pixels to the image instead of being copied a second time.
+            pixels.SetImmutable();
             return SKImage.FromBitmap(pixels);
         }
         catch (Exception ex) when (ex is NotSupportedException or ObjectDisposedException)
