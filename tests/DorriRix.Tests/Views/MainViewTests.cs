@@ -10,6 +10,7 @@ using Avalonia.Input.Raw;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DorriRix.Core.Geo;
 using DorriRix.Core.Settings;
 using DorriRix.Tests.Core;
 using DorriRix.ViewModels;
@@ -105,6 +106,20 @@ public class MainViewTests
 
         await Until(() => vm.Layers.Count == 1);
         Assert.Equal(tiff, vm.Layers[0].FilePath);
+
+        // The first image on a basemap-only view is fitted: the canvas's corners lie on or outside it.
+        Dispatcher.UIThread.RunJobs();
+        var canvas = view.FindControl<MapCanvasControl>("MapCanvas")!;
+        Assert.True(ProjectedCrs.TryGet(vm.ProjectedEpsg, out var projection));
+        Point PixelAt(double x, double y)
+        {
+            Assert.True(canvas.TryScreenToGeoPoint(new Point(x, y), out var geo));
+            Assert.True(vm.GeoRef.TryToPixel(projection.ToPlane(geo), out var px, out var py));
+            return new Point(px, py);
+        }
+        var (topLeft, bottomRight, size) = (PixelAt(0, 0), PixelAt(canvas.Bounds.Width, canvas.Bounds.Height), vm.OrthoBitmap!.PixelSize);
+        Assert.True(topLeft.X < 0.5 && topLeft.Y < 0.5 && bottomRight.X > size.Width - 0.5 && bottomRight.Y > size.Height - 0.5,
+            $"{topLeft} {bottomRight} {size}");
         await Finish(window, vm);
     }
 
