@@ -156,6 +156,22 @@ public class MainViewTests
 
         Assert.True(vm.ShowSettings);
         Assert.False(flyout.IsOpen);
+
+        // A sheet opened from the settings panel is drawn above it: a tap on its close button hits that button.
+        vm.ShowHelpPrompt = false;
+        var panel = view.FindControl<SettingsPanel>("SettingsPanelView")!;
+        foreach (var (opener, toggle) in new[] { ("로그 보기", vm.ToggleLogsCommand), ("바뀐 점", vm.ToggleReleaseNotesCommand) })
+        {
+            Press(VisibleButton(panel, opener));
+            // Hit tests read the rendered scene.
+            MapCanvasControlTests.Frame(window);
+            var close = view.GetVisualDescendants().OfType<Button>()
+                .Single(b => b.IsEffectivelyVisible && Equals(b.Content, "닫기") && b.Command == toggle);
+            var centre = close.TranslatePoint(close.Bounds.Center - close.Bounds.Position, window)!.Value;
+            Assert.Same(close, (window.InputHitTest(centre) as Visual)?.FindAncestorOfType<Button>(includeSelf: true));
+            Press(close);
+            Dispatcher.UIThread.RunJobs();
+        }
         await Finish(window, vm);
     }
 
