@@ -145,8 +145,6 @@ public sealed partial class MainViewModel
 
         StakePoint point = Store.Add(number => CreateSharedStakePoint(number, position));
         RefreshStakePoints();
-        // The shared place is where the user means to go, so it becomes the target.
-        SetTarget(point.Number);
         CenterRequested?.Invoke(this, position);
         CustomStatusMessage = point.DisplayName + " — 다른 지도에서 받은 자리를 찍었습니다";
         AppLogger.Info("SHARE", point.CoordinateLine + " 을 받은 자리로 찍었습니다.");

@@ -484,7 +484,7 @@ public sealed partial class MainViewModel
     {
         // A default start time means streaming has not begun for this link, because
         // MarkWitRtcmStart sets it and the reset clears it.
-        if (!_isWitMotion || _witRtcmStartedUtc == default || NtripState != NtripConnectionState.Connected)
+        if (!_isWitMotion || _witRtcmStartedUtc == default || NtripState != NtripConnectionState.Streaming)
         {
             return;
         }

@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
+using DorriRix.Abstractions.Geo;
 using DorriRix.Core.Diagnostics;
 using DorriRix.Core.Settings;
+using DorriRix.Core.Staking;
 using DorriRix.Tests.Core;
 using DorriRix.ViewModels;
 
@@ -129,16 +131,19 @@ public class MainViewModelTests
     }
 
     [AvaloniaFact]
-    public async Task SharedCoordinateBecomesTarget()
+    public async Task SharedCoordinateBecomesStakePointAndCentresTheMap()
     {
         var vm = Fresh();
+        var centred = new List<GeoPoint>();
+        vm.CenterRequested += (_, where) => centred.Add(where);
 
         await vm.ReceiveSharedTextAsync("여기서 만나요 37.6148874, 128.7419226");
 
         var point = Assert.Single(vm.StakePoints);
+        Assert.Equal(StakePointOrigin.Shared, point.Origin);
         Assert.Equal(37.6148874, point.Position.Latitude, 6);
         Assert.Equal(128.7419226, point.Position.Longitude, 6);
-        Assert.Equal(point.Number, vm.TargetNumber);
+        Assert.Equal(point.Position, Assert.Single(centred));
 
         await vm.ReceiveSharedTextAsync("좌표가 없는 글");
         Assert.Single(vm.StakePoints);
