@@ -59,7 +59,7 @@ public static class AppLogger
         // Windows: C:\Users\<user>\AppData\Local
         // Android: /data/data/<package>/files (or similar sandbox)
         // We use LocalApplicationData and create dorririx/logs under it
-        var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         if (string.IsNullOrWhiteSpace(appDataPath))
         {

@@ -13,7 +13,7 @@ public static class PickedFileImporter
 {
     /// <summary>앱이 이미지를 두는 로컬 폴더.</summary>
     public static string ImageDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "dorririx", "images");
 
     /// <summary>
