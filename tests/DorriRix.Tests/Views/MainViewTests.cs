@@ -111,13 +111,9 @@ public class MainViewTests
         Dispatcher.UIThread.RunJobs();
         var canvas = view.FindControl<MapCanvasControl>("MapCanvas")!;
         Assert.True(ProjectedCrs.TryGet(vm.ProjectedEpsg, out var projection));
-        Point PixelAt(double x, double y)
-        {
-            Assert.True(canvas.TryScreenToGeoPoint(new Point(x, y), out var geo));
-            Assert.True(vm.GeoRef.TryToPixel(projection.ToPlane(geo), out var px, out var py));
-            return new Point(px, py);
-        }
-        var (topLeft, bottomRight, size) = (PixelAt(0, 0), PixelAt(canvas.Bounds.Width, canvas.Bounds.Height), vm.OrthoBitmap!.PixelSize);
+        var topLeft = MapCanvasControlTests.ContentAt(canvas, vm.GeoRef, projection, 0, 0);
+        var bottomRight = MapCanvasControlTests.ContentAt(canvas, vm.GeoRef, projection, canvas.Bounds.Width, canvas.Bounds.Height);
+        var size = vm.OrthoBitmap!.PixelSize;
         Assert.True(topLeft.X < 0.5 && topLeft.Y < 0.5 && bottomRight.X > size.Width - 0.5 && bottomRight.Y > size.Height - 0.5,
             $"{topLeft} {bottomRight} {size}");
         await Finish(window, vm);

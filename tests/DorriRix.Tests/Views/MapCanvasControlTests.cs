@@ -68,11 +68,13 @@ public class MapCanvasControlTests
 
     private static GeoPoint GeoOfContent(double x, double y) => Projection.ToGeographic(GeoRef.ToModel(x, y));
 
+    private static Point ContentAt(MapCanvasControl canvas, double x, double y) => ContentAt(canvas, GeoRef, Projection, x, y);
+
     /// <summary>The content pixel under a screen point, read back through the control's own geo lookup.</summary>
-    private static Point ContentAt(MapCanvasControl canvas, double x, double y)
+    internal static Point ContentAt(MapCanvasControl canvas, GeoReference geoRef, TransverseMercatorProjection projection, double x, double y)
     {
         Assert.True(canvas.TryScreenToGeoPoint(new Point(x, y), out var geo));
-        Assert.True(GeoRef.TryToPixel(Projection.ToPlane(geo), out var px, out var py));
+        Assert.True(geoRef.TryToPixel(projection.ToPlane(geo), out var px, out var py));
         return new Point(px, py);
     }
 
