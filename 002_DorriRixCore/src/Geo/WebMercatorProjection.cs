@@ -13,9 +13,9 @@ public static class WebMercatorProjection
     public static int LonToTileX(double lon, int zoom)
     {
         var n = Math.Pow(2, zoom);
-        // The clamp keeps longitude inside ±180. Longitude exactly 180 gives X = 2^zoom, one past
-        // the last tile.
-        return (int)Math.Floor((Math.Clamp(lon, -180, 180) + 180.0) / 360.0 * n);
+        // The clamp keeps longitude inside ±180; longitude exactly 180 would give X = 2^zoom, so X
+        // is held at the last tile.
+        return Math.Min((int)n - 1, (int)Math.Floor((Math.Clamp(lon, -180, 180) + 180.0) / 360.0 * n));
     }
 
     /// <summary>위도(-85~85) → 타일 Y. 북쪽이 Y=0.</summary>

@@ -139,12 +139,12 @@ public sealed class ReplayGnssLink : IGnssLink, IAsyncDisposable
         double lon = _centerLon + (Math.Cos(_angle) * LonRadius);
 
         // 위도, 경도를 NMEA ddmm.mmmmm / dddmm.mmmmm 문자열로 변환
-        int latDeg = (int)lat;
+        int latDeg = (int)Math.Abs(lat);
         // Whole degrees are kept and the fraction becomes minutes. For example, 37.618429 gives 37
-        // and 37.10574, written as 3737.10574.
-        double latMin = (lat - latDeg) * 60.0;
-        int lonDeg = (int)lon;
-        double lonMin = (lon - lonDeg) * 60.0;
+        // and 37.10574, written as 3737.10574; the sign goes to the hemisphere letter.
+        double latMin = (Math.Abs(lat) - latDeg) * 60.0;
+        int lonDeg = (int)Math.Abs(lon);
+        double lonMin = (Math.Abs(lon) - lonDeg) * 60.0;
 
         string timestamp = DateTime.UtcNow.ToString("HHmmss.ff", CultureInfo.InvariantCulture);
         string latStr = $"{latDeg:00}{latMin:00.00000}";
@@ -154,7 +154,7 @@ public sealed class ReplayGnssLink : IGnssLink, IAsyncDisposable
         int fixQuality = Interlocked.Read(ref _rtcmBytesReceived) > 0 ? 4 : 5;
 
         // GNGGA 문장 구성
-        string gga = $"GNGGA,{timestamp},{latStr},N,{lonStr},E,{fixQuality},18,0.72,1024.3,M,25.1,M,1.0,0000";
+        string gga = $"GNGGA,{timestamp},{latStr},{(lat < 0 ? 'S' : 'N')},{lonStr},{(lon < 0 ? 'W' : 'E')},{fixQuality},18,0.72,1024.3,M,25.1,M,1.0,0000";
 
         // NMEA Checksum 계산 (XOR)
         int checksum = 0;

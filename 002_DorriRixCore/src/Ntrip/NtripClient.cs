@@ -234,6 +234,8 @@ public sealed class NtripClient : IAsyncDisposable
                 if (!responseUpper.StartsWith("ICY 200") && !(headerResponse.Contains("200 OK", StringComparison.OrdinalIgnoreCase) && !responseUpper.Contains("SOURCETABLE")))
                 {
                     string error;
+                    // 혼잡·서버 오류·빈 응답은 잠시 뒤 다시 붙으면 풀릴 수 있다.
+                    var retryable = false;
                     if (responseUpper.Contains("SOURCETABLE") || responseUpper.Contains("404 NOT FOUND"))
                     {
                         error = $"마운트포인트 '{mount}'를 찾을 수 없습니다 (SOURCETABLE 수신)";
@@ -247,10 +249,18 @@ public sealed class NtripClient : IAsyncDisposable
                     else if (responseUpper.Contains("503") || responseUpper.Contains("BUSY"))
                     {
                         error = "캐스터가 접속을 거부했습니다 (동시 접속 수 초과 또는 서버 혼잡)";
+                        retryable = true;
                     }
                     else
                     {
                         error = "NTRIP 캐스터 오류: " + statusLine;
+                        retryable = true;
+                    }
+
+                    if (retryable && hasEverStreamed)
+                    {
+                        // 재접속 중이면 아래 catch 가 다른 통신 오류처럼 기다렸다가 다시 붙는다.
+                        throw new IOException(error);
                     }
 
                     LastError = error;
@@ -260,7 +270,7 @@ public sealed class NtripClient : IAsyncDisposable
                     ReleaseSocket(socket);
                     // Leaves the loop with State still Failed, so the final line of RunLoopAsync
                     // does not overwrite it with Disconnected.
-                    break; // 인증/존재 오류는 재시도 무의미
+                    break; // 인증/존재 오류와 첫 접속의 거절은 재시도하지 않는다
                 }
 
                 // 청크 전송 여부는 상태 줄이 아니라 헤더에 나온다(issues/211).

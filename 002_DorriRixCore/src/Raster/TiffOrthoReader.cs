@@ -53,13 +53,14 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
             return null;
         }
 
+        Tiff? tiff = null;
         try
         {
             var fi = new FileInfo(filePath);
             AppLogger.Info("TIFF", $"파일 열기 시도: {filePath} ({fi.Length / (1024 * 1024):N0} MB)");
 
             // LibTiff.NET을 통해 읽기 전용 모드로 GeoTIFF 엽니다.
-            var tiff = Tiff.Open(filePath, "r");
+            tiff = Tiff.Open(filePath, "r");
             if (tiff == null)
             {
                 AppLogger.Error("TIFF", "LibTiff.Open 실패 (파일 손상 또는 지원하지 않는 형식): " + filePath);
@@ -146,6 +147,7 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
         catch (Exception ex)
         {
             AppLogger.Error("TIFF", "파일 열기 중 예외 발생: " + filePath, ex);
+            tiff?.Dispose();
             return null;
         }
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DorriRix.Abstractions.Geo;
 using DorriRix.Abstractions.Gnss;
@@ -70,6 +72,37 @@ public class NtripClientTests
         Assert.Equal("NTRIP 아이디 또는 비밀번호가 맞지 않습니다 (캐스터가 'user' 계정을 거절했습니다)",
             await error.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         await Until(() => client.State == NtripConnectionState.Failed);
+    }
+
+    [Fact]
+    public async Task BusyOrEmptyAnswerOnReconnectIsRetried()
+    {
+        // Streams, drops, then answers busy and then nothing at all before it streams again.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        string[] answers = ["ICY 200 OK\r\n", "HTTP/1.1 503 Service Unavailable\r\n\r\n", "", "ICY 200 OK\r\n"];
+        TcpClient? last = null;
+        var serving = Task.Run(async () =>
+        {
+            for (var i = 0; i < answers.Length; i++)
+            {
+                var connection = await listener.AcceptTcpClientAsync();
+                var reader = new StreamReader(connection.GetStream(), Encoding.ASCII);
+                while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                await connection.GetStream().WriteAsync(Encoding.ASCII.GetBytes(answers[i]));
+                if (i < answers.Length - 1) connection.Dispose(); else last = connection;
+            }
+        });
+        await using var client = new NtripClient();
+        var states = new List<NtripConnectionState>();
+        client.StateChanged += (_, state) => { lock (states) states.Add(state); };
+        client.Start(new NtripConfig("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "MNT", "", ""), null, () => null);
+
+        await serving.WaitAsync(TimeSpan.FromSeconds(20));
+        await Until(() => client.State == NtripConnectionState.Streaming);
+        lock (states) Assert.DoesNotContain(NtripConnectionState.Failed, states);
+        last?.Dispose();
+        listener.Stop();
     }
 
     [Fact]

@@ -159,7 +159,7 @@ public sealed class UnicoreBinaryParser
         float geoid = BinaryPrimitives.ReadSingleLittleEndian(body[32..36]);
         float stdLatitude = BinaryPrimitives.ReadSingleLittleEndian(body[40..44]);
         float stdLongitude = BinaryPrimitives.ReadSingleLittleEndian(body[44..48]);
-        float stdHeight = BinaryPrimitives.ReadSingleLittleEndian(body[56..60]);
+        float differentialAge = BinaryPrimitives.ReadSingleLittleEndian(body[56..60]);
         // Only one byte is read for the satellite count, so values run from 0 to 255.
         int satsInSolution = body[65];
 
@@ -203,7 +203,7 @@ public sealed class UnicoreBinaryParser
             double.NaN,
             height,
             float.IsFinite(geoid) ? geoid : double.NaN,
-            float.IsFinite(stdHeight) && stdHeight >= 0 ? stdHeight : double.NaN,
+            float.IsFinite(differentialAge) && differentialAge >= 0 ? differentialAge : double.NaN,
             null,
             horizontal,
             double.NaN);
