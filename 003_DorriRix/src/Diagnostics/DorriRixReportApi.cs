@@ -82,11 +82,12 @@ public sealed class DorriRixReportApi : IDisposable
                 .ConfigureAwait(false);
         }
 
-        // Second-resolution UTC stamp: two sends within the same second would reuse the same temp
-        // file name.
+        // Second-resolution UTC stamp: each send gets its own temp folder, so two sends within the
+        // same second don't share one copy.
         var stamp = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss");
         var fileName = $"dorririx-{stamp}-redacted.log";
-        var redacted = Path.Combine(Path.GetTempPath(), fileName);
+        var folder = Directory.CreateTempSubdirectory("dorririx-report-").FullName;
+        var redacted = Path.Combine(folder, fileName);
         try
         {
             // The copy holds at most 2000 redacted lines; the original log is only read.
@@ -105,6 +106,7 @@ public sealed class DorriRixReportApi : IDisposable
             try
             {
                 File.Delete(redacted);
+                Directory.Delete(folder);
             }
             catch
             {

@@ -150,11 +150,23 @@ public sealed class ProblemReporter : IDisposable
         }
         finally
         {
+            bool again;
             using (_gate.EnterScope())
             {
-                // Clearing the field lets the next error open a fresh window.
+                // Clearing the field lets the next error open a fresh window; errors that came in
+                // during the upload open it now.
                 _pendingSend?.Dispose();
                 _pendingSend = null;
+                again = !_disposed && _pending.Count > 0 && _sentCount < MaximumReportsPerSession;
+                if (again)
+                {
+                    _pendingSend = new CancellationTokenSource();
+                }
+            }
+
+            if (again)
+            {
+                _ = SendAfterWindowAsync();
             }
         }
     }

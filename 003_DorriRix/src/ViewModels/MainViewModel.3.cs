@@ -224,7 +224,8 @@ public sealed partial class MainViewModel
         // cannot bring back a position.
         IsConnected = false;
         LinkPhase = GnssLinkPhase.Disconnected;
-        StopLinkWatch();
+        // An NTRIP session started without the receiver keeps the watch for its status.
+        if (!IsNtripActive) StopLinkWatch();
         Fix = GnssFix.None;
         var screenWake = ScreenWake;
         if (screenWake is not null && screenWake.IsSupported)

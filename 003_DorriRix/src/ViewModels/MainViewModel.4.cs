@@ -39,6 +39,9 @@ public sealed partial class MainViewModel
     private static OrthoLayerViewModel? TryLoadLayer(string path, bool isBase, int baseEpsg, out string? failure)
     {
         failure = null;
+        TiffOrthoReader? reader = null;
+        WriteableBitmap? bitmap = null;
+        WriteableBitmap? coarseBitmap = null;
         try
         {
             AppLogger.Info("IMG", $"이미지 파일 로드 시작: {path}");
@@ -48,7 +51,7 @@ public sealed partial class MainViewModel
                 return LoadPhoto(path, baseEpsg);
             }
 
-            var reader = TiffOrthoReader.TryOpen(path);
+            reader = TiffOrthoReader.TryOpen(path);
             if (reader is null)
             {
                 failure = "TIFF 를 열 수 없습니다";
@@ -69,7 +72,7 @@ public sealed partial class MainViewModel
                 return null;
             }
 
-            var bitmap = new WriteableBitmap(new Avalonia.PixelSize(pw, ph), new Avalonia.Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+            bitmap = new WriteableBitmap(new Avalonia.PixelSize(pw, ph), new Avalonia.Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
             using (var locked = bitmap.Lock())
             {
                 Marshal.Copy(bgra, 0, locked.Address, bgra.Length);
@@ -80,7 +83,6 @@ public sealed partial class MainViewModel
             var gsd = GroundSampleDistance(reader.Info.Reference);
             var overview = reader.Info with { Width = pw, Height = ph, Reference = overviewReference };
             AppLogger.Info("IMG", $"정사영상 비트맵 생성: {Path.GetFileName(path)} ({pw}×{ph}, {ProjectedCrs.Describe(overview.ProjectedEpsg)}, 원점 {overview.Reference.OriginX:F1},{overview.Reference.OriginY:F1})");
-            WriteableBitmap? coarseBitmap = null;
             // A smaller copy is made only when the overview is larger than CoarseLayerMaxDimension
             // on either side.
             if (pw > CoarseLayerMaxDimension || ph > CoarseLayerMaxDimension)
@@ -118,6 +120,9 @@ public sealed partial class MainViewModel
         {
             failure = ex.Message;
             AppLogger.Error("IMG", $"이미지 파일 로드 예외 발생: {path}", ex);
+            reader?.Dispose();
+            bitmap?.Dispose();
+            coarseBitmap?.Dispose();
             return null;
         }
     }

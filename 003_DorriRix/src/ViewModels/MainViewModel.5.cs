@@ -293,10 +293,15 @@ public sealed partial class MainViewModel
             ServerMapStatusText = "통신이 끊겼습니다 — 다시 연결되면 이어받습니다";
             return;
         }
-        // Downloads keep running on mobile data if the user already allowed it or nothing is left
-        // to fetch. Otherwise they pause and the user is asked.
+        // Downloads keep running on mobile data if the user already allowed it (resuming after a
+        // lost network) or nothing is left to fetch. Otherwise they pause and the user is asked.
         if (_allowMeteredDownload || _mapDownloads.PendingCount == 0)
         {
+            if (_allowMeteredDownload && _mapDownloads.IsPaused)
+            {
+                _mapDownloads.Resume();
+                ServerMapStatusText = "이동통신에 연결됐습니다 — 받기를 다시 잇습니다";
+            }
             return;
         }
         _mapDownloads.Pause();
@@ -684,9 +689,13 @@ public sealed partial class MainViewModel
             $"Unicore BESTNAV 프레임이 {UnicoreBinaryDeadline.TotalSeconds:0}초 안에 오지 않았습니다 — {why}. GGA 한 가지로 바꿉니다.");
         try
         {
-            // Only GGA logging is sent. The earlier binary log command is not undone here.
-            await Task.Run(async () => await link.WriteAsync(
-                UnicoreCommands.LogNmea("GPGGA", MeasurementRateHz), CancellationToken.None));
+            // All logs are stopped first, so the binary log ends, and then GGA alone is logged.
+            await Task.Run(async () =>
+            {
+                await link.WriteAsync(UnicoreCommands.StopAllLogs(), CancellationToken.None);
+                await Task.Delay(120);
+                await link.WriteAsync(UnicoreCommands.LogNmea("GPGGA", MeasurementRateHz), CancellationToken.None);
+            });
             CustomStatusMessage = "Unicore 바이너리 해가 오지 않아 GGA 한 가지로 바꿨습니다 — 까닭은 로그(GNSS)에 있습니다";
         }
         catch (Exception ex)

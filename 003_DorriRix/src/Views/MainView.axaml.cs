@@ -163,10 +163,14 @@ public sealed partial class MainView : UserControl
             btnGoogle.Click += async (_, _) => await OpenExternalMapAsync(isNaver: false);
 
         var logListBox = this.FindControl<ListBox>("LogListBox");
-        // This handler runs on every DataContext change; when the same view model is set again,
-        // another LogLines.CollectionChanged subscription is added.
+        // This handler runs on every DataContext change; the previous view model's
+        // LogLines.CollectionChanged subscription is removed first, so only one is ever held.
+        MainViewModel? logSource = null;
+        NotifyCollectionChangedEventHandler? scrollToNewest = null;
         DataContextChanged += (_, _) =>
         {
+            if (logSource is not null) logSource.LogLines.CollectionChanged -= scrollToNewest;
+            logSource = null;
             if (DataContext is MainViewModel vm)
             {
                 // 뷰모델은 브라우저를 직접 띄우지 못하므로 UI 쪽 Launcher에 위임한다
@@ -209,7 +213,7 @@ public sealed partial class MainView : UserControl
                 if (logListBox is not null)
                 {
                     // 로그가 추가되면 목록을 항상 맨 아래(최신 줄)로 스크롤 → 가장 최근 로그가 보인다.
-                    vm.LogLines.CollectionChanged += (_, e) =>
+                    scrollToNewest = (_, e) =>
                     {
                         // Only additions scroll the list; the post runs after layout so the newest
                         // line exists in the ListBox when ScrollIntoView is called.
@@ -223,6 +227,8 @@ public sealed partial class MainView : UserControl
                                 });
                         }
                     };
+                    vm.LogLines.CollectionChanged += scrollToNewest;
+                    logSource = vm;
                 }
             }
         };

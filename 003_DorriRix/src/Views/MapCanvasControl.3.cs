@@ -210,9 +210,9 @@ public sealed partial class MapCanvasControl : Control
         var accent = tools.Item1;
         var mapBackground = OffScreenBadgeBackground;
         var pen = tools.Item2;
-        // The matrix translates first and then rotates about the origin. This spins the arrow
+        // The matrix rotates about the origin first and then translates. This spins the arrow
         // around its own origin before moving it to the edge point.
-        using (context.PushTransform(Matrix.CreateTranslation(edge.X, edge.Y) * Matrix.CreateRotation(indicator.AngleDegrees * Math.PI / 180.0)))
+        using (context.PushTransform(Matrix.CreateRotation(indicator.AngleDegrees * Math.PI / 180.0) * Matrix.CreateTranslation(edge.X, edge.Y)))
         {
             context.DrawGeometry(accent, pen, OffScreenArrowGeometry);
         }
@@ -232,8 +232,8 @@ public sealed partial class MapCanvasControl : Control
         }
 
         // Horizontal clamping keeps the badge at least 8 px from both sides. If the control is
-        // narrower than the badge plus 16 px, Math.Clamp throws.
-        x = Math.Clamp(x, 8, Bounds.Width - width - 8);
+        // narrower than the badge plus 16 px, the left side wins.
+        x = Math.Max(8, Math.Min(x, Bounds.Width - width - 8));
 
         // The stored bounds are 4 px larger on every side than the drawn badge, which gives it a
         // slightly larger hit area.

@@ -763,9 +763,10 @@ public sealed partial class MapCanvasControl
         var pixels = new PixelSize(
             Math.Max(1, (int)Math.Ceiling(width * scaling)),
             Math.Max(1, (int)Math.Ceiling(height * scaling)));
+        RenderTargetBitmap? snapshot = null;
         try
         {
-            var snapshot = new RenderTargetBitmap(pixels, new Vector(96 * scaling, 96 * scaling));
+            snapshot = new RenderTargetBitmap(pixels, new Vector(96 * scaling, 96 * scaling));
             // This flag makes Render draw the live map into the snapshot instead of drawing the
             // stale snapshot into itself.
             _renderingCoverSnapshot = true;
@@ -775,6 +776,7 @@ public sealed partial class MapCanvasControl
         catch (Exception ex)
         {
             Core.Diagnostics.AppLogger.Warn("MAP", $"덮인 지도를 한 장으로 뜨지 못했습니다: {ex.Message}");
+            snapshot?.Dispose();
         }
         finally
         {

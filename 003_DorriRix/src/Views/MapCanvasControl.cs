@@ -605,7 +605,7 @@ public sealed partial class MapCanvasControl : Control
             int offsetY = tile.Y - parentY * factor;
             double cellWidth = (double)bitmap.PixelSize.Width / factor;
             double cellHeight = (double)bitmap.PixelSize.Height / factor;
-            var source = new Rect(offsetX * cellWidth, offsetY * cellHeight, cellWidth, cellWidth);
+            var source = new Rect(offsetX * cellWidth, offsetY * cellHeight, cellWidth, cellHeight);
             DrawTileQuad(context, bitmap, source, quad);
             return true;
         }

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using DorriRix.Abstractions.Platform;
 using DorriRix.Services;
 using DorriRix.Storage;
 using DorriRix.Tests.Core;
@@ -111,6 +112,36 @@ public class ServerMapsTests(MapFtpServer server) : IClassFixture<MapFtpServer>
         Assert.Equal([.. part, .. remote[part.Length..]], File.ReadAllBytes(local));
         Assert.False(File.Exists(local + ".part"));
         await vm.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task AllowedMobileDataResumesWhenTheLostNetworkComesBack()
+    {
+        var vm = Fresh(server.Port);
+        var network = new SwitchableNetwork { Current = NetworkKind.Metered };
+        vm.NetworkInfo = network;
+        await Until(() => vm.ServerMaps.Count == 2);
+        var (first, second) = (vm.ServerMaps[0], vm.ServerMaps[1]);
+        first.IsChecked = true;
+        await Until(() => vm.ShowMeteredWarning);
+        vm.AllowMeteredDownloadCommand.Execute(null);
+        await Until(() => first.IsReady);
+
+        // The network watch looks every 5 s: lost, the downloads pause; back on mobile data, a map
+        // ticked meanwhile is fetched.
+        network.Current = NetworkKind.None;
+        await Until(() => vm.ServerMapStatusText.StartsWith("통신이 끊겼습니다"));
+        network.Current = NetworkKind.Metered;
+        second.IsChecked = true;
+        await Until(() => second.IsReady);
+        await vm.DisposeAsync();
+        foreach (var row in new[] { first, second })
+            File.Delete(Path.Combine(PickedFileImporter.ImageDirectory, "03", row.Entry.Name));
+    }
+
+    private sealed class SwitchableNetwork : INetworkInfo
+    {
+        public NetworkKind Current { get; set; }
     }
 
     [AvaloniaFact]

@@ -166,16 +166,30 @@ public class MapCanvasControlTests
         canvas.ZoomIn();
         canvas.CurrentFix = GnssFix.None with { Position = GeoOfContent(190, 10), Quality = FixQuality.RtkFixed };
 
-        // Zoom 8 about the image centre shows content 75…125 × 31…69: the fix lies up and right, so
-        // the arrow in the fix colour sits near the top-right part of the edge.
-        var frame = Frame(window);
+        // Zoom 8 about the image centre shows content 75…125 × 31…69: the fix, at screen (920, −168),
+        // lies up and right, so the arrow in the fix colour sits where the line from the centre
+        // leaves the 36 px inset, at (364, 78); its distance badge is drawn below it.
         var fixColor = 0xFF22C55Eu;
-        var arrowPixels = 0;
-        for (var y = 0; y < 150; y++)
-            for (var x = 200; x < 400; x++)
-                if (PixelAt(frame, x, y) == fixColor)
-                    arrowPixels++;
+        static int ArrowPixels(WriteableBitmap frame, Rect area, uint color)
+        {
+            var count = 0;
+            for (var y = (int)area.Top; y < area.Bottom; y++)
+                for (var x = (int)area.Left; x < area.Right; x++)
+                    if (PixelAt(frame, x, y) == color)
+                        count++;
+            return count;
+        }
+        var arrowPixels = ArrowPixels(Frame(window), new Rect(352, 66, 26, 24), fixColor);
         Assert.True(arrowPixels > 20, $"{arrowPixels} arrow pixels");
+
+        // A map narrower than the badge still draws the indicator.
+        canvas.Width = 60;
+        canvas.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+        arrowPixels = ArrowPixels(Frame(window), new Rect(0, 0, 60, 300), fixColor);
+        Assert.True(arrowPixels > 20, $"{arrowPixels} indicator pixels in a narrow map");
+        canvas.Width = double.NaN;
+        canvas.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
+        Frame(window);
 
         canvas.CenterOnCurrentLocation(true);
         Assert.True(canvas.IsFollowMe);
