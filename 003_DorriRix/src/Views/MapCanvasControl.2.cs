@@ -460,7 +460,7 @@ public sealed partial class MapCanvasControl : Control
             return;
 
         var targetY = Math.Max(36, (top + bottom) / 2);
-        var targetX = Math.Clamp(screen.X, 36, Bounds.Width - 96);
+        var targetX = Math.Max(36, Math.Min(screen.X, Bounds.Width - 96));
         StopFling();
         // The screen shift is turned into an unrotated pan delta so the move is correct when the
         // map is rotated.
