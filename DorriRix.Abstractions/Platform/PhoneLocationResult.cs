@@ -5,7 +5,7 @@ namespace DorriRix.Abstractions.Platform;
 /// <summary>
 /// Результат однократного запроса геопозиции у операционной системы телефона/планшета:
 /// статус, координаты и точность в метрах.
-/// При статусе, отличном от <see cref="PhoneLocationStatus.Success"/>, поля координат
+/// При статусе, отличном от <see cref="PhoneLocationStatus.Ok"/>, поля координат
 /// не несут осмысленного значения.
 /// </summary>
 public sealed record PhoneLocationResult(
