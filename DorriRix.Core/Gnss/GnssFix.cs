@@ -18,12 +18,12 @@ public readonly record struct GnssFix(
     double Pdop = double.NaN)
 {
     /// <summary>
-    /// HDOP·PDOP을 모두 알 수 없을 때 진단 원에 적용하는 수평 정밀도 배율이다.
+    /// HDOP·PDOP을 모두 알 수 없을 때 캐스터로 보내는 GGA에 쓰는 정밀도 배율이다.
     /// </summary>
     public const double CasterFallbackDilution = 1.0;
 
     /// <summary>
-    /// 진단 원을 그릴 때 적용할 정밀도 배율이다.
+    /// 캐스터로 보내는 GGA의 HDOP 칸에 쓸 정밀도 배율이다.
     /// HDOP가 있으면 HDOP를 쓰고 없으면 PDOP, 둘 다 신뢰할 값이 없으면 1.0이다.
     /// </summary>
     public double DilutionForCaster
@@ -33,7 +33,7 @@ public readonly record struct GnssFix(
                 ? Pdop
                 : CasterFallbackDilution;
 
-    /// <summary>NMEA에서 받은 측정 표준편차가 유효한지 여부다.</summary>
+    /// <summary>수신기가 준 수평 정확도가 유효한지 여부다.</summary>
     public bool HasHorizontalAccuracy
         => double.IsFinite(HorizontalAccuracyMeters) && HorizontalAccuracyMeters >= 0;
 

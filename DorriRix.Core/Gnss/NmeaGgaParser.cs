@@ -55,7 +55,7 @@ public static class NmeaGgaParser
         return true;
     }
 
-    /// <summary>필드를 ⟨필드 Range 배열⟩에 나눈다. 필드 수를 돌려주고 용량을 넘지 않는다.</summary>
+    /// <summary>필드를 <paramref name="fields"/>에 나눈다. 필드 수를 돌려주고 용량을 넘지 않는다.</summary>
     private static int Split(ReadOnlySpan<char> body, Span<Range> fields)
     {
         var count = 0;

@@ -151,7 +151,7 @@ public sealed class ReplayGnssLink : IGnssLink, IAsyncDisposable
         string lonStr = $"{lonDeg:000}{lonMin:00.00000}";
 
         // RTCM 교정 데이터가 한 번이라도 기록되면 RTK Fixed(4), 그 전에는 RTK Float(5)
-        int fixQuality = Interlocked.Read(ref _rtcmBytesReceived) > 0 ? 4 : 5;
+        int fixQuality = Interlocked.Read(ref _rtcmBytesReceived) > 0 ? (int)FixQuality.RtkFixed : (int)FixQuality.RtkFloat;
 
         // GNGGA 문장 구성
         string gga = $"GNGGA,{timestamp},{latStr},{(lat < 0 ? 'S' : 'N')},{lonStr},{(lon < 0 ? 'W' : 'E')},{fixQuality},18,0.72,1024.3,M,25.1,M,1.0,0000";

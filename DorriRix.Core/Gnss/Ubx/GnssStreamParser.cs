@@ -147,7 +147,7 @@ public sealed class GnssStreamParser
                         WtrtkCount++;
                     }
 
-                    // This matches any talker ID, such as GP or GN, with GGA anywhere in the
+                    // This matches talker IDs that start with G, such as GP or GN, with GGA anywhere in the
                     // sentence.
                     if (nmea.StartsWith("$G", StringComparison.Ordinal) && nmea.Contains("GGA"))
                     {
@@ -186,10 +186,10 @@ public sealed class GnssStreamParser
             switch (_ubxState)
             {
                 case UbxState.HuntSync1:
-                    if (b == 0xB5) _ubxState = UbxState.HuntSync2;
+                    if (b == UbxPacketBuilder.Sync1) _ubxState = UbxState.HuntSync2;
                     break;
                 case UbxState.HuntSync2:
-                    if (b == 0x62)
+                    if (b == UbxPacketBuilder.Sync2)
                     {
                         _ubxState = UbxState.ReadHeader;
                         _ubxPayloadBytesRead = 0;
@@ -197,7 +197,7 @@ public sealed class GnssStreamParser
                     else
                     {
                         // A repeated 0xB5 may itself be the first sync byte.
-                        _ubxState = b == 0xB5 ? UbxState.HuntSync2 : UbxState.HuntSync1;
+                        _ubxState = b == UbxPacketBuilder.Sync1 ? UbxState.HuntSync2 : UbxState.HuntSync1;
                     }
                     break;
                 case UbxState.ReadHeader:
@@ -267,7 +267,7 @@ public sealed class GnssStreamParser
     // NAV-PVT, NAV-HPPOSLLH, MON-VER, ACK/NAK 처리
     private void HandleUbxMessage(byte messageClass, byte messageId, ReadOnlySpan<byte> payload, List<GnssFix> fixes)
     {
-        if (messageClass == 0x01 && messageId == 0x07)
+        if (messageClass == UbxNavPvtParser.MessageClass && messageId == UbxNavPvtParser.MessageId)
         {
             if (!UbxNavPvtParser.TryParse(payload, out var pvtFix)) return;
 
@@ -288,7 +288,7 @@ public sealed class GnssStreamParser
             LastFixSource = GnssFixSource.UbxNavPvt;
             fixes.Add(pvtFix);
         }
-        else if (messageClass == 0x01 && messageId == 0x14)
+        else if (messageClass == UbxHpPosLlhParser.MessageClass && messageId == UbxHpPosLlhParser.MessageId)
         {
             if (!UbxHpPosLlhParser.TryParse(payload, out var hp)) return;
 
@@ -327,21 +327,21 @@ public sealed class GnssStreamParser
                 HorizontalAccuracyMeters = hp.HorizontalAccuracyMeters
             });
         }
-        else if (messageClass == 0x0A && messageId == 0x04)
+        else if (messageClass == UbxReceiverVersion.MessageClass && messageId == UbxReceiverVersion.MessageId)
         {
             // UBX-MON-VER — 수신기 펌웨어 버전.
             if (UbxReceiverVersion.TryParse(payload, out var ver)) ReceiverVersion = ver;
         }
-        else if (messageClass == 0x05)
+        else if (messageClass == UbxAckResult.MessageClass)
         {
-            if (messageId == 0x01 || messageId == 0x00)
+            if (messageId == UbxAckResult.IdAck || messageId == UbxAckResult.IdNak)
             {
                 if (payload.Length >= 2)
                 {
                     byte ackedClass = payload[0];
                     byte ackedId = payload[1];
                     // ID 0x01 is an ACK and 0x00 is a NAK.
-                    bool isAck = (messageId == 0x01);
+                    bool isAck = messageId == UbxAckResult.IdAck;
 
                     // This list has no cap and only empties when DrainAcks is called.
                     _acks.Add(new UbxAckResult(ackedClass, ackedId, isAck));

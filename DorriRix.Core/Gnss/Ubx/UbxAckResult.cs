@@ -12,8 +12,8 @@ public readonly record struct UbxAckResult(byte AcknowledgedClass, byte Acknowle
     /// </summary>
     public string CommandName => AcknowledgedClass switch
     {
-        0x06 when AcknowledgedId == 0x01 => "UBX-CFG-MSG(구형)",
-        0x06 when AcknowledgedId == 0x8A => "UBX-CFG-VALSET",
+        UbxPacketBuilder.ClassCfg when AcknowledgedId == UbxPacketBuilder.IdCfgMsg => "UBX-CFG-MSG(구형)",
+        UbxValSetBuilder.MessageClass when AcknowledgedId == UbxValSetBuilder.MessageId => "UBX-CFG-VALSET",
         _ => $"0x{AcknowledgedClass:X2} 0x{AcknowledgedId:X2}"
     };
 }

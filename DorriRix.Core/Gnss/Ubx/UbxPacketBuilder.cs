@@ -125,7 +125,7 @@ public static class UbxPacketBuilder
     /// </summary>
     public static byte[] CreateEnableNavHpPosLlh(byte rate = 1)
     {
-        var payload = new byte[] { ClassNav, 0x14, 0, rate, 0, rate, 0, 0 };
+        var payload = new byte[] { ClassNav, UbxHpPosLlhParser.MessageId, 0, rate, 0, rate, 0, 0 };
         return Build(ClassCfg, IdCfgMsg, payload);
     }
 
@@ -199,7 +199,7 @@ public static class UbxPacketBuilder
         var payload = new byte[6];
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(0, 2), AppSettingsLimits.MeasurementIntervalMilliseconds(measurementRateHz));
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), NavigationRatio);
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)1);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), 1);
         return Build(ClassCfg, IdCfgRate, payload);
     }
 

@@ -60,7 +60,7 @@ public static class UbxValSetBuilder
                 $"VALSET 한 통에 담을 수 있는 키-값 쌍은 {MaxKeyValuePairs}개입니다 (요청 {items.Length}개).",
                 nameof(items));
 
-        var valueBytes = 0;
+        var itemBytes = 0;
         for (var i = 0; i < items.Length; i++)
         {
             // Sizes are checked before the buffer is allocated, so a bad item throws before
@@ -71,10 +71,10 @@ public static class UbxValSetBuilder
                     $"설정 항목 0x{items[i].Key:X8} 의 값은 {size}바이트여야 합니다 (받은 값 {items[i].Bytes.Length}바이트).",
                     nameof(items));
             // Each item takes a 4-byte key plus its value.
-            valueBytes += 4 + size;
+            itemBytes += 4 + size;
         }
 
-        var payload = new byte[4 + valueBytes];
+        var payload = new byte[4 + itemBytes];
         // The 4-byte header is version 0, then the layer mask, then two reserved bytes.
         payload[0] = 0;
         payload[1] = (byte)layers;

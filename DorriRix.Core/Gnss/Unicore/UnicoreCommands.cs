@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using DorriRix.Core.Settings;
 
 namespace DorriRix.Core.Gnss.Unicore;
 
@@ -33,7 +34,7 @@ public static class UnicoreCommands
     /// the decimal point never turns into a comma; for example, 5 Hz gives "0.2".
     /// </summary>
     private static string Period(int rateHz)
-        => (1.0 / Math.Clamp(rateHz, 1, 20)).ToString("0.###", CultureInfo.InvariantCulture);
+        => (1.0 / AppSettingsLimits.ClampMeasurementRateHz(rateHz)).ToString("0.###", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Each command is terminated with CR LF.

@@ -67,19 +67,19 @@ public static class FtdiProtocol
         if (baudRate <= 0 || baudRate > 3_500_000) return null;
 
         int divisor;
-        int tier;
-        if (baudRate >= 2_500_000) { divisor = 0; tier = 0; effectiveBaudRate = 3_000_000; }
-        else if (baudRate >= 1_750_000) { divisor = 1; tier = 0; effectiveBaudRate = 2_000_000; }
+        int eighths;
+        if (baudRate >= 2_500_000) { divisor = 0; eighths = 0; effectiveBaudRate = 3_000_000; }
+        else if (baudRate >= 1_750_000) { divisor = 1; eighths = 0; effectiveBaudRate = 2_000_000; }
         else
         {
             // Rounds 24 MHz / baud to the nearest eighth. For 9600, 48,000,000 / 9600 + 1 = 5001,
-            // and shifting right by 1 gives 2500. That splits into divisor 312 and tier 4.
+            // and shifting right by 1 gives 2500. That splits into divisor 312 and eighths 4.
             var scaled = 2L * ClockTimesEight / baudRate + 1 >> 1;   // 8x-scaled divisor, rounded
-            tier = (int)(scaled & 7);                                // fractional eighths
+            eighths = (int)(scaled & 7);                             // fractional eighths
             divisor = (int)(scaled >> 3);
             // The integer divisor has 14 bits, so the maximum is 0x3FFF.
             if (divisor > 0x3FFF) return null;
-            var scaledEff = 2L * ClockTimesEight / ((divisor << 3) + tier);
+            var scaledEff = 2L * ClockTimesEight / ((divisor << 3) + eighths);
             // Rate rounded from the divisor actually achieved. For 115200, 208 eighths gives
             // 115385, about 0.16 % high.
             effectiveBaudRate = (int)(scaledEff + 1 >> 1);
@@ -90,9 +90,9 @@ public static class FtdiProtocol
 
         int value = divisor;
         int index = 0;
-        // The eighths are not encoded in order. Tiers 3, 5, 6 and 7 need the extra bit in the
+        // The eighths are not encoded in order. Eighths 3, 5, 6 and 7 need the extra bit in the
         // index, combined with two bits in the value.
-        switch (tier)
+        switch (eighths)
         {
             case 4: value |= 1 << 14; break;   // sub-integer bits 14-15
             case 2: value |= 2 << 14; break;
@@ -101,7 +101,7 @@ public static class FtdiProtocol
             case 5: value |= 1 << 14; index |= 1; break;
             case 6: value |= 2 << 14; index |= 1; break;
             case 7: value |= 3 << 14; index |= 1; break;
-            default: break;                  // tier 0: no bits
+            default: break;                  // eighths 0: no bits
         }
         // With a port, the sub-integer bit moves to the high byte of the index and the port takes
         // the low byte.

@@ -117,12 +117,12 @@ public static class WitMotionProtocol
         // Needs at least 13 fields, because index 12 is the RTK mode and index 8 is the position
         // status.
         if (f.Length < 13 ||
-            !int.TryParse(f[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out int position) ||
+            !int.TryParse(f[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out int positionStatus) ||
             !int.TryParse(f[12], NumberStyles.Integer, CultureInfo.InvariantCulture, out int rtkMode))
         {
             return false;
         }
-        value = new WtrtkStatus(position, rtkMode);
+        value = new WtrtkStatus(positionStatus, rtkMode);
         return true;
     }
 
