@@ -103,7 +103,7 @@ public sealed class NtripClient : IAsyncDisposable
 
     /// <summary>
     /// 이 수신기가 실제로 읽는 RTCM 메시지 번호. 주어지지 않으면 한 줄도 거르지 않는다.
-    /// 받을 수 없는 메시지는 수신기로 넘기기 전에 여기서 거른다(issues/228).
+    /// 받을 수 없는 메시지는 수신기로 넘기기 전에 여기서 거른다.
     /// </summary>
     public IReadOnlySet<int>? ReceiverRtcmTypes
     {
@@ -273,7 +273,7 @@ public sealed class NtripClient : IAsyncDisposable
                     break; // 인증/존재 오류와 첫 접속의 거절은 재시도하지 않는다
                 }
 
-                // 청크 전송 여부는 상태 줄이 아니라 헤더에 나온다(issues/211).
+                // 청크 전송 여부는 상태 줄이 아니라 헤더에 나온다.
                 var chunked = HttpChunkedDecoder.IsChunked(headerResponse);
                 if (chunked)
                 {
@@ -323,7 +323,7 @@ public sealed class NtripClient : IAsyncDisposable
                     }
                     catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && ggaFault != null)
                     {
-                        // GGA 송출이 죽은 것이지 사용자가 끊은 것이 아니다(issues/213).
+                        // GGA 송출이 죽은 것이지 사용자가 끊은 것이 아니다.
                         throw new IOException("GGA 를 캐스터로 올리지 못했습니다: " + ggaFault.GetBaseException().Message, ggaFault);
                     }
                 }
@@ -412,16 +412,15 @@ public sealed class NtripClient : IAsyncDisposable
     /// <summary>지수 백오프 — 1 → 2 → 4 → ... 최대 30초.</summary>
     private static TimeSpan ComputeBackoff(int attempt)
     {
-        var seconds = MaxBackoffSeconds;
         // Examples: attempt 1 gives 2^0 = 1 s, attempt 3 gives 4 s, attempt 6 gives min(30, 32) =
         // 30 s. Later attempts stay at 30 s.
-        return TimeSpan.FromSeconds(Math.Min(seconds, Math.Pow(2, Math.Min(attempt - 1, 10))));
+        return TimeSpan.FromSeconds(Math.Min(MaxBackoffSeconds, Math.Pow(2, Math.Min(attempt - 1, 10))));
     }
 
     private static readonly TimeSpan NoFixRetryPeriod = TimeSpan.FromSeconds(1);
 
     /// <summary>
-    /// 측위 해가 없어 GGA를 한 번도 올리지 못한 채 이만큼 지나면 경고를 남긴다(issues/213).
+    /// 측위 해가 없어 GGA를 한 번도 올리지 못한 채 이만큼 지나면 경고를 남긴다.
     /// </summary>
     private static readonly TimeSpan MissingFixWarnAfter = TimeSpan.FromSeconds(10);
 
@@ -486,7 +485,7 @@ public sealed class NtripClient : IAsyncDisposable
     {
         const string cat = "NTRIP";
         // buffer: 캐스터가 보내는 대로 받는 곳(청크 머리가 섞여 들어온다).
-        // body: 청크 머리를 벗겨 낸 본문 — 수신기는 이쪽만 받는다(issues/211).
+        // body: 청크 머리를 벗겨 낸 본문 — 수신기는 이쪽만 받는다.
         var buffer = new byte[4096];
         var body = new byte[4096];
         var decoder = chunked ? new HttpChunkedDecoder() : null;
@@ -494,7 +493,7 @@ public sealed class NtripClient : IAsyncDisposable
         // 아직 한 바이트도 받지 않았다.
         var receivedAny = false;
 
-        // 수신기가 읽지 못하는 RTCM 은 수신기로 넘기기 전에 거른다(issues/228).
+        // 수신기가 읽지 못하는 RTCM 은 수신기로 넘기기 전에 거른다.
         RtcmFrameFilter? filter = null;
 
         // 읽기에 시간을 걸어 StallTimeout 동안 아무것도 오지 않으면 이 연결은 죽은 것으로 보고 재접속으로 보낸다.
@@ -716,7 +715,7 @@ public sealed class NtripClient : IAsyncDisposable
         client.Dispose();
     }
 
-    // ──────────────────────── IDisposable ────────────────────────
+    // ──────────────────────── IAsyncDisposable ────────────────────────
 
     public async ValueTask DisposeAsync()
     {

@@ -8,7 +8,7 @@ namespace DorriRix.Core.Ntrip;
 ///
 /// <para>
 /// 이전 경로가 건강을 "연결됨 AND 최근 RTCM 수신"으로 단순 판단해, 캐스터 측 파이프라인이
-/// 단절돼 보정 메시지가 멈춰도 녹색으로 머무는 혼선 경로가 있었다(issues/222). 여기서 건강을 세 단계로 나눈다.
+/// 단절돼 보정 메시지가 멈춰도 녹색으로 머무는 혼선 경로가 있었다. 여기서 건강을 세 단계로 나눈다.
 /// </para>
 /// </summary>
 public static class NtripHealthEvaluator
@@ -20,7 +20,7 @@ public static class NtripHealthEvaluator
     public static readonly TimeSpan StaleLimit = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// NTRIP 스트림의 건강도(issues/222).
+    /// NTRIP 스트림의 건강도.
     /// </summary>
     /// <param name="active">NTRIP 이 켜져 있는가.</param>
     /// <param name="state">연결 상태.</param>

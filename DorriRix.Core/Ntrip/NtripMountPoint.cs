@@ -27,7 +27,7 @@ public readonly record struct NtripMountPoint(
 
     /// <summary>
     /// 목록에 보일 글.
-    /// 설명이 마운트포인트와 같으면 한 번만 낸다 — "0028 · 0028" 같은 중복 줄이다(issues/238).
+    /// 설명이 마운트포인트와 같으면 한 번만 낸다 — "0028 · 0028" 같은 중복 줄이다.
     /// </summary>
     public string DisplayName =>
         string.IsNullOrWhiteSpace(Identifier) || Identifier == MountPoint ? MountPoint : $"{MountPoint} · {Identifier}";

@@ -103,7 +103,7 @@ public static class JpegTileDecoder
             ReadInt(tiff, TiffTag.PHOTOMETRIC) != (int)Photometric.YCBCR ||
             ReadInt(tiff, TiffTag.SAMPLESPERPIXEL) != 3 ||
             ReadInt(tiff, TiffTag.BITSPERSAMPLE) != 8 ||
-            ReadInt(tiff, TiffTag.PLANARCONFIG) != 1 &&
+            ReadInt(tiff, TiffTag.PLANARCONFIG) != (int)PlanarConfig.CONTIG &&
             ReadInt(tiff, TiffTag.PLANARCONFIG) != 0;
         if (unsupported) {
             return false;

@@ -31,13 +31,13 @@ public static class MosaicSeams
             return result;
         }
 
-        var bases = new Affine2D?[layers.Count];
+        var fromBase = new Affine2D?[layers.Count];
         var boxes = new (double X0, double Y0, double X1, double Y1)[layers.Count];
         Affine2D inv = default;
         for (int i = 0; i < layers.Count; i++) {
             // Layers whose transform cannot be inverted are skipped both as targets and as
             // sources.
-            bases[i] = layers[i].ToBase.TryInvert(out inv) ? inv : null;
+            fromBase[i] = layers[i].ToBase.TryInvert(out inv) ? inv : null;
             boxes[i] = BaseBox(layers[i]);
         }
 
@@ -45,16 +45,16 @@ public static class MosaicSeams
             Layer layer = layers[layerIndex];
             DepthGrid depth = layer.Depth;
             // One depth unit is one cell, which covers PixelsPerCell overview pixels.
-            double overviewPxSize = layer.MetersPerPixel * DepthGrid.PixelsPerCell;
-            if (overviewPxSize <= 0 || bases[layerIndex] is null) {
+            double metersPerCell = layer.MetersPerPixel * DepthGrid.PixelsPerCell;
+            if (metersPerCell <= 0 || fromBase[layerIndex] is null) {
                 continue;
             }
             // Band is in cells; e.g. 30 m at 0.5 m/px gives 1 m per cell and 30 cells.
-            int band = (int)Math.Ceiling(bandMeters / overviewPxSize);
+            int band = (int)Math.Ceiling(bandMeters / metersPerCell);
 
             var overlapping = new List<int>();
             for (int otherIndex = 0; otherIndex < layers.Count; otherIndex++) {
-                if (otherIndex == layerIndex || bases[otherIndex] is null) {
+                if (otherIndex == layerIndex || fromBase[otherIndex] is null) {
                     continue;
                 }
                 // Boxes that only touch count as not overlapping.
@@ -82,18 +82,18 @@ public static class MosaicSeams
                     double overviewX = (cx + 0.5) * DepthGrid.PixelsPerCell;
                     double overviewY = (cy + 0.5) * DepthGrid.PixelsPerCell;
                     var (baseX, baseY) = layer.ToBase.Apply(overviewX, overviewY);
-                    double myMeters = thisDepth * overviewPxSize;
+                    double myMeters = thisDepth * metersPerCell;
                     foreach (int otherIndex in overlapping) {
-                        var (affine, previous) = (bases[otherIndex]!.Value, layers[otherIndex]);
+                        var (affine, other) = (fromBase[otherIndex]!.Value, layers[otherIndex]);
                         var (ox, oy) = affine.Apply(baseX, baseY);
-                        int theirDepth = previous.Depth.DepthAt(ox, oy);
+                        int theirDepth = other.Depth.DepthAt(ox, oy);
 
                         // Points that land outside the other layer or on its no-data areas never
                         // cause removal.
                         if (theirDepth <= 0) {
                             continue;
                         }
-                        double theirMeters = theirDepth * previous.MetersPerPixel * DepthGrid.PixelsPerCell;
+                        double theirMeters = theirDepth * other.MetersPerPixel * DepthGrid.PixelsPerCell;
                         // The margin stops two layers of about the same depth from both giving way
                         // along their seam.
                         if (theirMeters < myMeters + marginMeters) {

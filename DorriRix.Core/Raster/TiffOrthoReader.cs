@@ -249,8 +249,8 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
         {
             // LibTiff.NET의 ReadRGBAImageOriented로 현재 단계의 픽셀을 RGBA 메모리로 조립합니다.
             int pixelsCount = width * height;
-            var uintBuffer = new int[pixelsCount];
-            bool success = _tiff.ReadRGBAImageOriented(width, height, uintBuffer, Orientation.TOPLEFT, false);
+            var rgbaBuffer = new int[pixelsCount];
+            bool success = _tiff.ReadRGBAImageOriented(width, height, rgbaBuffer, Orientation.TOPLEFT, false);
 
             if (!success)
             {
@@ -259,7 +259,7 @@ public sealed class TiffOrthoReader : IOrthoRasterReader
 
             var result = new byte[pixelsCount * 4];
             // BlockCopy copies the packed RGBA ints byte for byte in memory order.
-            Buffer.BlockCopy(uintBuffer, 0, result, 0, result.Length);
+            Buffer.BlockCopy(rgbaBuffer, 0, result, 0, result.Length);
             return ValueTask.FromResult(result);
         }
         catch

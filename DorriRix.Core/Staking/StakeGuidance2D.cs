@@ -5,7 +5,7 @@ namespace DorriRix.Core.Staking;
 
 /// <summary>
 /// 현재 위치와 타겟 TM 평면좌표에서 잔여 거리/방향을 구합니다.
-/// 순수 계산이라 단위 테스트하기 쉽도록 MAUI와 분리합니다.
+/// 순수 계산이라 단위 테스트하기 쉽도록 UI와 분리합니다.
 /// </summary>
 public static class StakeGuidance2D
 {

@@ -44,7 +44,7 @@ public readonly record struct StakePoint(
         get
         {
             // An image, imported or shared origin shows its source instead of the fix quality.
-            // Manual and any other origin fall through to the quality label.
+            // Measured and any other origin fall through to the quality label.
             switch (Origin)
             {
                 case StakePointOrigin.FromImage:

@@ -5,7 +5,7 @@ using DorriRix.Core.Gnss;
 namespace DorriRix.Core.Staking;
 
 /// <summary>
-/// 측점·스테이킹 포인트의 공유용 CSV 직렬화(순수 계산). MAUI/파일쓰기는 호출부가 담당한다.
+/// 측점·스테이킹 포인트의 공유용 CSV 직렬화(순수 계산). UI/파일쓰기는 호출부가 담당한다.
 /// </summary>
 public static class StakePointCsv
 {
