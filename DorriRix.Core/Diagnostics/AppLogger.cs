@@ -73,8 +73,7 @@ public static class AppLogger
             appDataPath = AppContext.BaseDirectory;
         }
 
-        var logDir = Path.Combine(appDataPath, "dorririx", "logs");
-        return logDir;
+        return Path.Combine(appDataPath, "dorririx", "logs");
     }
 
     /// <summary>

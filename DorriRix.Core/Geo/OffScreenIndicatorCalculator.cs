@@ -14,7 +14,7 @@ public readonly record struct OffScreenIndicatorResult(
 public static class OffScreenIndicatorCalculator
 {
     /// <summary>두 경위도 지점의 거리(m). 유효하지 않은 점이 있으면 NaN.</summary>
-    public static double HaversineDistanceMeters(double lat1, double lon1, double lat2, double lon2)
+    public static double DistanceMeters(double lat1, double lon1, double lat2, double lon2)
         => PolygonMeasure.DistanceMeters(new GeoPoint(lat1, lon1), new GeoPoint(lat2, lon2));
 
     /// <summary>

@@ -108,10 +108,10 @@ public sealed class TransverseMercatorProjection
         // The inverse first converts the northing back to a meridian arc, then finds the latitude
         // where that arc is reached with easting set to zero.
         var arc = _originMeridianArc + (point.Northing - _falseNorthing) / _scaleFactor;
-        var footprintLatitude = FootprintLatitude(arc);
-        var sin = Math.Sin(footprintLatitude);
-        var cos = Math.Cos(footprintLatitude);
-        var tan = Math.Tan(footprintLatitude);
+        var footpointLatitude = FootpointLatitude(arc);
+        var sin = Math.Sin(footpointLatitude);
+        var cos = Math.Cos(footpointLatitude);
+        var tan = Math.Tan(footpointLatitude);
 
         var eccentricityTerm = 1 - _eccentricitySquared * sin * sin;
         var curvatureRadius = _semiMajorAxis / Math.Sqrt(eccentricityTerm);
@@ -128,7 +128,7 @@ public sealed class TransverseMercatorProjection
         var x6 = x5 * x;
         var x7 = x6 * x;
 
-        var latitude = footprintLatitude - curvatureRadius * tan / meridianRadius *
+        var latitude = footpointLatitude - curvatureRadius * tan / meridianRadius *
             (x2 / 2
              - (5 + 3 * tanSquared + 10 * etaSquared - 4 * etaSquared * etaSquared
                 - 9 * _secondEccentricitySquared) * x4 / 24
@@ -159,7 +159,7 @@ public sealed class TransverseMercatorProjection
     }
 
     /// <summary>자오선 호 길이 역산 (Snyder, 식 3-26): 발자국 위도(footpoint latitude).</summary>
-    private double FootprintLatitude(double meridianArc)
+    private double FootpointLatitude(double meridianArc)
     {
         var e2 = _eccentricitySquared;
         var e4 = e2 * e2;
@@ -169,14 +169,14 @@ public sealed class TransverseMercatorProjection
         var mu = meridianArc / (_semiMajorAxis * (1 - e2 / 4 - 3 * e4 / 64 - 5 * e6 / 256));
         // e1 = (1 − √(1−e²)) / (1 + √(1−e²)) ≈ 0.00168 for WGS84. The series converges fast in
         // this small value.
-        var ei = (1 - Math.Sqrt(1 - e2)) / (1 + Math.Sqrt(1 - e2));
-        var ei2 = ei * ei;
-        var ei3 = ei2 * ei;
-        var ei4 = ei3 * ei;
+        var e1 = (1 - Math.Sqrt(1 - e2)) / (1 + Math.Sqrt(1 - e2));
+        var e1Squared = e1 * e1;
+        var e1Cubed = e1Squared * e1;
+        var e1Fourth = e1Cubed * e1;
         return mu
-            + (3 * ei / 2 - 27 * ei3 / 32) * Math.Sin(2 * mu)
-            + (21 * ei2 / 16 - 55 * ei4 / 32) * Math.Sin(4 * mu)
-            + 151 * ei3 / 96 * Math.Sin(6 * mu)
-            + 1097 * ei4 / 512 * Math.Sin(8 * mu);
+            + (3 * e1 / 2 - 27 * e1Cubed / 32) * Math.Sin(2 * mu)
+            + (21 * e1Squared / 16 - 55 * e1Fourth / 32) * Math.Sin(4 * mu)
+            + 151 * e1Cubed / 96 * Math.Sin(6 * mu)
+            + 1097 * e1Fourth / 512 * Math.Sin(8 * mu);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using DorriRix.Abstractions.Geo;
+using DorriRix.Core.Maps;
 
 namespace DorriRix.Core.Geo;
 
@@ -24,7 +25,7 @@ public static class WebMercatorProjection
         var n = Math.Pow(2, zoom);
         // ±85.05112878° is where the square Web Mercator map ends. Beyond it the tile Y would fall
         // outside 0…2^zoom − 1.
-        var clamped = Math.Clamp(lat, -85.05112878, 85.05112878);
+        var clamped = Math.Clamp(lat, -WebMercator.MaxLatitude, WebMercator.MaxLatitude);
         var latRad = clamped * Math.PI / 180.0;
         var y = (1.0 - Math.Log(Math.Tan(latRad) + 1.0 / Math.Cos(latRad)) / Math.PI) / 2.0 * n;
         return (int)Math.Floor(y);
@@ -41,10 +42,10 @@ public static class WebMercatorProjection
     public static double TileYToLat(int y, int zoom)
     {
         var n = Math.Pow(2, zoom);
-        var latRad = Math.PI - 2.0 * Math.PI * y / n;
+        var mercatorY = Math.PI - 2.0 * Math.PI * y / n;
         // The expression 0.5·(eˣ − e⁻ˣ) is sinh, so this computes atan(sinh(π − 2πy/n)), the
         // inverse of the tile Y formula.
-        return 180.0 / Math.PI * Math.Atan(0.5 * (Math.Exp(latRad) - Math.Exp(-latRad)));
+        return 180.0 / Math.PI * Math.Atan(0.5 * (Math.Exp(mercatorY) - Math.Exp(-mercatorY)));
     }
 
     /// <summary>타일 (x, y, zoom) → (왼쪽 경도, 아래쪽 위도, 오른쪽 경도, 위쪽 위도).</summary>

@@ -178,16 +178,16 @@ public static class FlingMotion
             velocity.Y * decay,
             velocity.LogZoom * decay);
         // Pan settles on its magnitude, so x and y are zeroed together.
-        var settledX = remaining.Speed < StopSpeed;
+        var settledPan = remaining.Speed < StopSpeed;
         var settledZoom = Math.Abs(remaining.LogZoom) < StopZoomSpeed;
-        if (settledX && settledZoom)
+        if (settledPan && settledZoom)
         {
             return FlingVelocity.Zero;
         }
         // Each axis settles on its own time.
         return new FlingVelocity(
-            settledX ? 0 : remaining.X,
-            settledX ? 0 : remaining.Y,
+            settledPan ? 0 : remaining.X,
+            settledPan ? 0 : remaining.Y,
             settledZoom ? 0 : remaining.LogZoom);
     }
 

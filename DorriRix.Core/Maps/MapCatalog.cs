@@ -107,17 +107,17 @@ public static class MapCatalog
     {
         // Example: with "02" and "01", 1.CompareTo(2) is -1, so "02" sorts first. "2" and "02" tie
         // by value, and the ordinal fallback then puts "02" before "2".
-        var leftNumber = int.TryParse(left, out var leftValue);
-        var rightNumber = int.TryParse(right, out var rightValue);
-        if (leftNumber && rightNumber)
+        var leftIsNumber = int.TryParse(left, out var leftValue);
+        var rightIsNumber = int.TryParse(right, out var rightValue);
+        if (leftIsNumber && rightIsNumber)
         {
             var byValue = rightValue.CompareTo(leftValue);
             return byValue != 0 ? byValue : string.CompareOrdinal(left, right);
         }
-        if (leftNumber != rightNumber)
+        if (leftIsNumber != rightIsNumber)
         {
             // When only one side parses as a number, the numeric one sorts first.
-            return leftNumber ? -1 : 1;
+            return leftIsNumber ? -1 : 1;
         }
         return string.CompareOrdinal(left, right);
     }

@@ -60,14 +60,14 @@ public static class WebMercator
         }
         // This is the ground resolution at zoom 0 for 256-pixel tiles, shrunk by the cosine of the
         // latitude.
-        var equatorial = 156543.03392 * Math.Cos(
+        var zoomZeroResolution = 156543.03392 * Math.Cos(
             Math.Clamp(latitude, -MaxLatitude, MaxLatitude) * Math.PI / 180);
-        if (equatorial <= 0)
+        if (zoomZeroResolution <= 0)
         {
             return Math.Clamp(15, 0, maxZoom);
         }
         // Example: at the equator, 1.19 m/px gives log2(131,549) ≈ 17.0, so zoom 17.
-        return Math.Clamp((int)Math.Round(Math.Log2(equatorial / metersPerPixel)), 0, maxZoom);
+        return Math.Clamp((int)Math.Round(Math.Log2(zoomZeroResolution / metersPerPixel)), 0, maxZoom);
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public sealed record AppUpdateManifest
     [JsonPropertyName("version")]
     public string Version { get; init; } = "";
 
-    /// <summary>Absolute download URL.</summary>
+    /// <summary>Download URL; a relative one is resolved against the manifest URL.</summary>
     [JsonPropertyName("file")]
     public string File { get; init; } = "";
 

@@ -602,7 +602,7 @@ public sealed partial class MapCanvasControl : Control
             centerLongitude = center.Longitude;
         }
 
-        var distance = OffScreenIndicatorCalculator.HaversineDistanceMeters(
+        var distance = OffScreenIndicatorCalculator.DistanceMeters(
             fix.Position.Latitude, fix.Position.Longitude, centerLatitude, centerLongitude);
         // 36 is the edge margin passed to the off-screen check.
         var indicator = OffScreenIndicatorCalculator.Calculate(viewWidth, viewHeight, screen.X, screen.Y, distance, 36);
