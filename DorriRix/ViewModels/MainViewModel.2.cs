@@ -37,7 +37,8 @@ public sealed partial class MainViewModel
 
     /// <summary>
     /// A new brush is created on every read. The colours match NtripStatusBrush: green when
-    /// receiving, yellow when opened, red when stalled or failed, and slate when off.
+    /// receiving, orange when receiving without a fix, yellow when opened, red when stalled, and
+    /// slate when off.
     /// </summary>
     public IBrush GnssLinkStatusBrush => LinkPhase switch
     {
@@ -148,12 +149,12 @@ public sealed partial class MainViewModel
         {
             text += Environment.NewLine + "측위: 아직 유효한 좌표가 없습니다";
             // 데이터는 들어오는데 해가 없는 이유를 프레임이 말해 준다.
-            var uc = _activeParser?.Unicore;
+            var unicore = _activeParser?.Unicore;
             // The reject reason is shown only when BestNav frames arrive and none yields a fix, so
             // it explains the missing fix instead of an old rejection.
-            if (uc != null && uc.BestNavFrames > 0 && uc.BestNavFixes == 0 && uc.LastRejectReason.Length > 0)
+            if (unicore != null && unicore.BestNavFrames > 0 && unicore.BestNavFixes == 0 && unicore.LastRejectReason.Length > 0)
             {
-                text += Environment.NewLine + "Unicore: " + uc.LastRejectReason;
+                text += Environment.NewLine + "Unicore: " + unicore.LastRejectReason;
             }
         }
         return text + BuildWitMotionDetail();

@@ -26,8 +26,8 @@ public sealed partial class MainViewModel
 
     /// <summary>
     /// 폰 위치를 단 한 번. 자유 지도 화면에서는 내 동네를 맞추고, 측설·도면 화면에서는 현 위치가 없을 때의
-    /// «기다리는 동안 지도라도» 만 채운다 — 단계 3(어느 화면에 있든 측설 흐름이 끊기지 않는다)과 단계 5(HDOP·정확도 표시)를
-    /// 그대로 지킨다: 폰 위치는 <c>Fix</c>를 절대 바꾸지 않고, 화면의 «현재 위치가 아닌 보기» 표식으로만 드러낸다.
+    /// «기다리는 동안 지도라도» 만 채운다 — 어느 화면에 있든 측설 흐름을 끊지 않고 HDOP·정확도 표시도
+    /// 그대로 둔다: 폰 위치는 <c>Fix</c>를 절대 바꾸지 않고, 화면의 «현재 위치가 아닌 보기» 표식으로만 드러낸다.
     /// </summary>
     /// <param name="userRequested"><c>true</c> — «내 위치» 단추. 이미 현 위치가 있어도 폰 위치로 옮기고, 결과를 쪽지로 알린다.</param>
     public async Task LocatePhoneAsync(bool userRequested = false)
@@ -235,7 +235,7 @@ public sealed partial class MainViewModel
         AppLogger.Info("GNSS", "수신기 연결 해제 완료");
     }
 
-    /// <summary>수신 루프: 바이트 → 측위. 임계 영역은 래치 스왑·이벤트 발행만(설계 §5.5, 백압 금지).</summary>
+    /// <summary>수신 루프: 바이트 → 측위. 임계 영역은 래치 스왑·이벤트 발행만(백압 금지).</summary>
     private async Task ReadLoopAsync(IGnssLink link, GnssStreamParser parser, CancellationToken token)
     {
         var buffer = new byte[2048];
@@ -512,11 +512,10 @@ public sealed partial class MainViewModel
 
     private static OrthoLayerViewModel LoadPhoto(string path, int baseEpsg)
     {
-        var maxDimension = BaseLayerMaxDimension;
         Bitmap bitmap;
         using (var stream = File.OpenRead(path))
         {
-            bitmap = Bitmap.DecodeToWidth(stream, maxDimension, BitmapInterpolationMode.HighQuality);
+            bitmap = Bitmap.DecodeToWidth(stream, BaseLayerMaxDimension, BitmapInterpolationMode.HighQuality);
         }
         var pixelWidth = bitmap.PixelSize.Width;
         var pixelHeight = bitmap.PixelSize.Height;
@@ -533,13 +532,12 @@ public sealed partial class MainViewModel
             // 측정 크기(cm)가 틀어지지 않도록 합니다.
             if (scale > 0 && Math.Abs(scale - 1.0) > 1e-9)
             {
-                var metadata = djiMetadata with
+                djiMetadata = djiMetadata with
                 {
                     FocalLengthPixels = djiMetadata.FocalLengthPixels * scale,
                     OpticalCenterX = djiMetadata.OpticalCenterX * scale,
                     OpticalCenterY = djiMetadata.OpticalCenterY * scale,
                 };
-                djiMetadata = metadata;
             }
 
             // A supported base CRS is used so the photo lines up with the drawing; otherwise a

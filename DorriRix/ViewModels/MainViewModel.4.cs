@@ -133,9 +133,9 @@ public sealed partial class MainViewModel
         OrthoImageInfo baseInfo = baseLayer?.Info ?? default;
         var northUpInfo = baseInfo;
         var backgroundAligned = false;
-        if (baseLayer is not null && baseLayer.IsReferencePhoto && NorthUpFrames.TryBuild(in baseInfo, out var snapshot))
+        if (baseLayer is not null && baseLayer.IsReferencePhoto && NorthUpFrames.TryBuild(in baseInfo, out var northUp))
         {
-            northUpInfo = snapshot;
+            northUpInfo = northUp;
             backgroundAligned = true;
         }
         for (var index = 0; index < Layers.Count; index++)
@@ -202,13 +202,13 @@ public sealed partial class MainViewModel
             return int.MaxValue;
         }
 
-        var level = layer.NativeMetersPerPixel / finest;
-        if (level < 2.0)
+        var ratio = layer.NativeMetersPerPixel / finest;
+        if (ratio < 2.0)
         {
             return 0;
         }
 
-        return (int)Math.Floor(Math.Log(level) / Math.Log(2));
+        return (int)Math.Floor(Math.Log(ratio) / Math.Log(2));
     }
 
     private static double FinestGsd(IReadOnlyList<OrthoLayerViewModel> layers)
@@ -331,8 +331,8 @@ public sealed partial class MainViewModel
                         {
                             // The mask is in detail-bitmap pixels. The coarse copy scales it by
                             // the width ratio, e.g. 4000 / 1000 = 4.
-                            var coarsePerDetail = (double)layer.Bitmap.PixelSize.Width / coarse.PixelSize.Width;
-                            layer.CoarseYieldUndo = Rewrite(coarse, layer.CoarseYieldUndo, mask, layer.Depth!, coarsePerDetail);
+                            var detailPerCoarse = (double)layer.Bitmap.PixelSize.Width / coarse.PixelSize.Width;
+                            layer.CoarseYieldUndo = Rewrite(coarse, layer.CoarseYieldUndo, mask, layer.Depth!, detailPerCoarse);
                         }
                     }
                     catch (ObjectDisposedException)
@@ -487,7 +487,7 @@ public sealed partial class MainViewModel
 
         // A replay port counts as having no receiver even when the link is open, so the session
         // runs in receive-only test mode.
-        var hasGnssEngine = _gnssLink?.IsOpen == true && !IsReplayPortName(SelectedPort);
+        var hasReceiver = _gnssLink?.IsOpen == true && !IsReplayPortName(SelectedPort);
 
         string? missing = null;
         if (string.IsNullOrWhiteSpace(NtripHost))
@@ -517,22 +517,21 @@ public sealed partial class MainViewModel
             return false;
         }
 
-        var label = "NTRIP";
-        AppLogger.Info(label, $"NTRIP 시작{(automatic ? "(자동)" : "")} -> {NtripHost}:{NtripPort}/{NtripMountPoint} (User: {NtripUsername})");
+        AppLogger.Info("NTRIP", $"NTRIP 시작{(automatic ? "(자동)" : "")} -> {NtripHost}:{NtripPort}/{NtripMountPoint} (User: {NtripUsername})");
         CustomStatusMessage = $"NTRIP 연결 시도: {NtripHost}:{NtripPort}/{NtripMountPoint}";
 
         var config = new NtripConfig(NtripHost, NtripPort, NtripMountPoint, NtripUsername, NtripPassword);
         // Set before RefreshTestPosition, which clears the test position when a receiver is
         // present.
-        _ntripHasReceiver = hasGnssEngine;
+        _ntripHasReceiver = hasReceiver;
         RefreshTestPosition();
         // The flag is raised before the session and link watch start, so a second call returns
         // early at the top.
         IsNtripActive = true;   // Label updates early to let users see responses immediately, actual TCP connection started after begin.
-        BeginNtripSession(config, hasGnssEngine);
+        BeginNtripSession(config, hasReceiver);
         StartLinkWatch();
 
-        if (!hasGnssEngine && !automatic)
+        if (!hasReceiver && !automatic)
         {
             this.ShowNotice("수신기 없이 NTRIP 만 연결합니다",
                 "수신기가 연결돼 있지 않아 보정정보를 어디에도 넣지 않고 받기만 합니다." + System.Environment.NewLine

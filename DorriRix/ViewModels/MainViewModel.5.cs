@@ -94,7 +94,7 @@ public sealed partial class MainViewModel
                 MapCatalog.DefaultConfig, MapCatalog.DefaultRoot, OnMapDownloadProgress);
             // This is read before any insert, so it is true only on the first successful listing,
             // when nothing was shown yet.
-            var firstOnDevice = ServerRounds.Count == 0;
+            var isFirstListing = ServerRounds.Count == 0;
             foreach (var round in rounds)
             {
                 // Rounds already shown are not added again, so repeated polls only add new
@@ -128,7 +128,7 @@ public sealed partial class MainViewModel
                 AppLogger.Info("MAPS",
                     $"서버 차수 {added.Count}개를 더했습니다: {string.Join(", ", added)}");
             }
-            if (firstOnDevice)
+            if (isFirstListing)
             {
                 ServerMapStatusText = $"차수 {ServerRounds.Count}개 — 볼 차수를 고르세요";
                 // 저장해 둔 차수가 있으면 그것을, 없으면 첫 차수를 고른다
@@ -142,8 +142,8 @@ public sealed partial class MainViewModel
             }
         });
         // 차수별 파일·크기를 훑는다 — 차수 폴더마다 목록 요청 하나다
-        await ReadAllRoundsAsync(added.Count > 0 || _hasQueuedRounds ? added : rounds);
-        _hasQueuedRounds = true;
+        await ReadAllRoundsAsync(added.Count > 0 || _hasReadAllRounds ? added : rounds);
+        _hasReadAllRounds = true;
     }
 
     async Task ReadAllRoundsAsync(IReadOnlyList<string> rounds)
@@ -447,7 +447,7 @@ public sealed partial class MainViewModel
         _isRevertingCheck = true;
         foreach (var m in ServerMaps)
         {
-            // Only unchecked maps that are not ready are unticked, and ready rows keep their
+            // Only checked maps that are not ready are unticked, and ready rows keep their
             // state.
             if (m.IsChecked && !m.IsReady)
             {
@@ -586,15 +586,15 @@ public sealed partial class MainViewModel
         var binary = ReceiverProfile == ReceiverProfile.UnicoreBinary;
         // Binary output uses BESTNAVB; otherwise GGA alone carries the fixes at the measurement
         // rate.
-        var satsMessage = binary ? "BESTNAVB" : "GPGGA";
+        var fixMessage = binary ? "BESTNAVB" : "GPGGA";
         // ①판 확인 ②모두 끔 ③측위 해 ④GGA 1Hz 안전망(바이너리일 때만).
         var commands = new List<(string Name, byte[] Data)>
         {
             ("version", UnicoreCommands.ReadVersion()),
             ("unlog", UnicoreCommands.StopAllLogs()),
-            (satsMessage, binary
-                ? UnicoreCommands.LogBinary(satsMessage, MeasurementRateHz)
-                : UnicoreCommands.LogNmea(satsMessage, MeasurementRateHz)),
+            (fixMessage, binary
+                ? UnicoreCommands.LogBinary(fixMessage, MeasurementRateHz)
+                : UnicoreCommands.LogNmea(fixMessage, MeasurementRateHz)),
         };
         if (binary)
         {

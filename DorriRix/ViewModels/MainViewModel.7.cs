@@ -425,7 +425,7 @@ public sealed partial class MainViewModel
 
         if (_undoRemoved is not { } removed) return;
         _undoRemoved = null;
-        if (!Store.Restore(removed.Point, removed.Position))
+        if (!Store.Restore(removed.Point, removed.Index))
         {
             return;
         }

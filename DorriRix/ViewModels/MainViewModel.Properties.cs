@@ -374,13 +374,12 @@ public sealed partial class MainViewModel
 
         PersistSettings();
         // Any profile not listed falls to the u-blox message.
-        var message = value switch
+        CustomStatusMessage = value switch
         {
             ReceiverProfile.UnicoreBinary => "수신기 종류: Unicore UM960·UM980·UM982 바이너리 — 다시 연결할 때 적용됩니다",
             ReceiverProfile.UnicoreNmea => "수신기 종류: Unicore UM960·UM980·UM982 NMEA 최소 — 다시 연결할 때 적용됩니다",
             _ => "수신기 종류: u-blox — 다시 연결할 때 적용됩니다"
         };
-        CustomStatusMessage = message;
     }
 
     partial void OnShowPointCoordinatesChanged(bool value)

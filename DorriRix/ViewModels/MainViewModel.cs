@@ -611,7 +611,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     private GnssStreamParser? _activeParser;
 
-    private bool _hasQueuedRounds;
+    private bool _hasReadAllRounds;
     private CancellationTokenSource? _roundWatchCts;
     private DispatcherTimer? _networkWatch;
     private bool _isRevertingCheck;
@@ -634,7 +634,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// Holds the last removed point (point, index, flag) so it can be restored while the undo timer
     /// runs.
     /// </summary>
-    private (StakePoint Point, int Position, bool WasTarget)? _undoRemoved;
+    private (StakePoint Point, int Index, bool WasTarget)? _undoRemoved;
     private (int Number, DorriRix.Abstractions.Geo.GeoPoint Before)? _undoMoved;
     private DispatcherTimer? _undoTimer;
     private double _movedEast;
