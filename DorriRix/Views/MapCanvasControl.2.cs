@@ -284,8 +284,8 @@ public sealed partial class MapCanvasControl : Control
 
         _initialViewApplied = true;
         // Zoom is the ratio of image to saved scale, e.g. 0.5 m over 0.25 m gives 2, clamped
-        // between MinimumZoom and 100.
-        _zoom = Math.Clamp(metersPerPixel / initial.MetersPerPixel, MinimumZoom, 100);
+        // between MinimumZoom and MaximumZoom.
+        _zoom = Math.Clamp(metersPerPixel / initial.MetersPerPixel, MinimumZoom, MaximumZoom);
         // Pan is chosen so the saved point lands in the centre of the control.
         _pan = new Vector(Bounds.Width / 2 - pixelX * _zoom, Bounds.Height / 2 - pixelY * _zoom);
         AppLogger.Info("MAP", $"지난번에 보던 자리로 열었습니다 (한 화면 점 {initial.MetersPerPixel * 100:F1} cm)");
@@ -502,19 +502,19 @@ public sealed partial class MapCanvasControl : Control
     {
         // When 100 m fits, the smallest step at least MinimumGridPixels wide is used, but never
         // above 100; otherwise only steps over 100 are tried, ending with the largest.
-        if (pixelsPerMeter * 100 >= MinimumGridPixels)
+        if (pixelsPerMeter * PreferredGridStepMeters >= MinimumGridPixels)
         {
             for (var index = 0; index < GridStepsMeters.Length; index++)
             {
                 if (GridStepsMeters[index] * pixelsPerMeter >= MinimumGridPixels)
-                    return Math.Min(GridStepsMeters[index], 100);
+                    return Math.Min(GridStepsMeters[index], PreferredGridStepMeters);
             }
-            return 100;
+            return PreferredGridStepMeters;
         }
 
         foreach (var step in GridStepsMeters)
         {
-            if (step > 100 && step * pixelsPerMeter >= MinimumGridPixels)
+            if (step > PreferredGridStepMeters && step * pixelsPerMeter >= MinimumGridPixels)
                 return step;
         }
         return GridStepsMeters[^1];

@@ -55,7 +55,7 @@ public sealed partial class MapCanvasControl : Control
                 // invisible but still cost a pen and a draw call.
                 if (opacity > 0.01)
                 {
-                    var segmentPen = new ImmutablePen(new ImmutableSolidColorBrush(color, opacity), 3, null, PenLineCap.Round, PenLineJoin.Miter);
+                    var segmentPen = new ImmutablePen(new ImmutableSolidColorBrush(color, opacity), TrailLineThickness, null, PenLineCap.Round, PenLineJoin.Miter);
                     context.DrawLine(segmentPen, prev, screen);
                 }
             }
@@ -208,7 +208,6 @@ public sealed partial class MapCanvasControl : Control
         }
 
         var accent = tools.Item1;
-        var mapBackground = OffScreenBadgeBackground;
         var pen = tools.Item2;
         // The matrix rotates about the origin first and then translates. This spins the arrow
         // around its own origin before moving it to the edge point.
@@ -238,7 +237,7 @@ public sealed partial class MapCanvasControl : Control
         // The stored bounds are 4 px larger on every side than the drawn badge, which gives it a
         // slightly larger hit area.
         _offScreenBadgeBounds = new Rect(x - 4, y - 4, width + 8, height + 8);
-        context.FillRectangle(mapBackground, new Rect(x, y, width, height), 4);
+        context.FillRectangle(OffScreenBadgeBackground, new Rect(x, y, width, height), 4);
         context.DrawRectangle(pen, new Rect(x, y, width, height), 4);
         var textX = x + (width - text.Width) / 2;
         var textY = y + (height - text.Height) / 2;
@@ -356,7 +355,7 @@ public sealed partial class MapCanvasControl : Control
         _polygonSpots = spots.Where(s => s.InPolygon).ToList();
         // Edge and area labels need a closed shape, so fewer than three vertices gives none and
         // leaves _edgeLabels null.
-        if (polygonVertices.Count >= 3)
+        if (polygonVertices.Count >= PolygonMinPoints)
         {
             BuildPolygonLabels(polygonVertices);
         }

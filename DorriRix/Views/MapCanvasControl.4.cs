@@ -74,7 +74,7 @@ public sealed partial class MapCanvasControl : Control
         var polygonSpots = _polygonSpots ?? [];
         // Fewer than three points cannot enclose an area. No outline or leader labels are drawn,
         // but those points still reserve space in labelRects.
-        var isPolygon = polygonSpots.Count >= 3;
+        var isPolygon = polygonSpots.Count >= PolygonMinPoints;
         double stakeCentroidX = 0, stakeCentroidY = 0;
         // The centroid is the plain mean of the vertices in screen space, not the area centroid.
         // Leader labels point away from it.
@@ -109,8 +109,8 @@ public sealed partial class MapCanvasControl : Control
             }
             var currentDiagonal = Math.Sqrt((maxX - minX) * (maxX - minX) + (maxY - minY) * (maxY - minY));
             // Labels shrink with the drawing but never below half size. With a full-size diagonal
-            // of 400, a 200 px outline gives 0.5 and anything 400 px or larger gives 1.
-            displayScale = Math.Clamp(currentDiagonal / ReportFullSizeDiagonal, 0.5, 1);
+            // of 360, a 180 px outline gives 0.5 and anything 360 px or larger gives 1.
+            displayScale = Math.Clamp(currentDiagonal / ReportFullSizeDiagonal, ReportMinScale, 1);
             // A small outline has no room for coordinate lines, so they are dropped below the
             // minimum diagonal even when coordinates are enabled.
             showPolygonCoordinates &= currentDiagonal >= ReportCoordinateMinDiagonal;
@@ -206,8 +206,8 @@ public sealed partial class MapCanvasControl : Control
             }
             else
             {
-                var coordinatePreviouslyFit = ShowPointCoordinates;
-                var blockRect = coordinatePreviouslyFit
+                var showCoordinates = ShowPointCoordinates;
+                var blockRect = showCoordinates
                     ? new Rect(p.X + radius + 3, p.Y - labelText.Height / 2 - 2, blockWidth - 2, blockHeight - 2)
                     : new Rect(p.X + radius + 3, p.Y - labelText.Height / 2 - 2,
                         labelText.Width + 8, labelText.Height + 4);
@@ -218,7 +218,7 @@ public sealed partial class MapCanvasControl : Control
                     blockRect = blockRect.WithX(p.X + radius + 3);
                 context.FillRectangle(StakeLabelBackBrush, blockRect, 4f);
                 context.DrawText(labelText, new Point(blockRect.X + 4, blockRect.Y + 2));
-                if (coordinatePreviouslyFit)
+                if (showCoordinates)
                     context.DrawText(coordText, new Point(blockRect.X + 4, blockRect.Y + 2 + labelText.Height));
             }
         }

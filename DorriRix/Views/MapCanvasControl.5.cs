@@ -12,14 +12,14 @@ using DorriRix.Core.Staking;
 
 namespace DorriRix.Views;
 
-/// <summary>Viewport/ContentHost 기반 맵 뷰.</summary>
+/// <summary>지도 메뉴 항목 처리 — 점 표·좌표 복사와 외부 지도 열기.</summary>
 public sealed partial class MapCanvasControl : Control
 {
     /// <summary>
     /// Uses async void because it is an event handler; an exception after the await is not returned
     /// to any caller.
     /// </summary>
-    private async void OnExportCsvClick(object? sender, RoutedEventArgs e)
+    private async void OnCopyPointTableClick(object? sender, RoutedEventArgs e)
     {
         // A null StakePoints is formatted as an empty list, so the copy still happens and the
         // message reports 0 points.
@@ -36,7 +36,7 @@ public sealed partial class MapCanvasControl : Control
         // 메뉴를 연 자리의 좌표(십진도) — 포인트 추가 없이 그 자리의 위경도만 복사
         var text = string.Create(
             System.Globalization.CultureInfo.InvariantCulture,
-            $"{_geo.Latitude:F7}, {_geo.Longitude:F7}");
+            $"{_menuPoint.Latitude:F7}, {_menuPoint.Longitude:F7}");
         await CopyToClipboardAsync(text, $"좌표를 복사했습니다 — {text}");
     }
 
@@ -48,13 +48,13 @@ public sealed partial class MapCanvasControl : Control
         // If the view centre cannot be resolved, 0 is passed as the metres-per-pixel value instead
         // of skipping the launch.
         var mpp = TryGetViewCenter(out _, out var meters) ? meters : 0;
-        await LaunchExternalAsync("네이버 지도", () => ExternalMapLauncher.OpenNaverAsync(launcher, _geo.Latitude, _geo.Longitude, mpp));
+        await LaunchExternalAsync("네이버 지도", () => ExternalMapLauncher.OpenNaverAsync(launcher, _menuPoint.Latitude, _menuPoint.Longitude, mpp));
     }
 
     private async void OnOpenGoogleSatelliteMapClick(object? sender, RoutedEventArgs e)
     {
         if (TopLevel.GetTopLevel(this)?.Launcher is not { } launcher) return;
-        var url = ExternalMapUrls.GetGoogleMapSatelliteUrl(_geo.Latitude, _geo.Longitude);
+        var url = ExternalMapUrls.GetGoogleMapSatelliteUrl(_menuPoint.Latitude, _menuPoint.Longitude);
         Core.Diagnostics.AppLogger.Info("MAP", "구글 위성지도 브라우저 실행: " + url);
         await LaunchExternalAsync("구글 지도", () => launcher.LaunchUriAsync(new Uri(url)));
     }
@@ -62,7 +62,7 @@ public sealed partial class MapCanvasControl : Control
     private async void OnOpenKakaoMapClick(object? sender, RoutedEventArgs e)
     {
         if (TopLevel.GetTopLevel(this)?.Launcher is not { } launcher) return;
-        var url = ExternalMapUrls.GetKakaoMapUrl(_geo.Latitude, _geo.Longitude);
+        var url = ExternalMapUrls.GetKakaoMapUrl(_menuPoint.Latitude, _menuPoint.Longitude);
         Core.Diagnostics.AppLogger.Info("MAP", "카카오 지도 브라우저 실행: " + url);
         await LaunchExternalAsync("카카오 지도", () => launcher.LaunchUriAsync(new Uri(url)));
     }

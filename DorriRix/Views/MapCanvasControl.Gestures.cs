@@ -250,14 +250,13 @@ public sealed partial class MapCanvasControl
             BeginPinch();
             return;
         }
-        else if (_touchContacts.Count == 1 && _lastPinchContacts is { } pinch)
+        else if (_touchContacts.Count == 1 && _lastPinchContacts is { } lastContacts)
         {
             // 두 손가락 중 하나를 뗐다. 두 손가락의 마지막 좌표로 중심을 구하고,
             // 확대 관성만 남겨 던진다.
-            var lastContacts = pinch;
             // Only LogZoom from this sample is used below; any pan velocity the pinch produced is
             // dropped, because the tracker followed the pinch centre, not the remaining finger.
-            var trail = _flingTracker.VelocityAt(FlingNow);
+            var pinchVelocity = _flingTracker.VelocityAt(FlingNow);
             var center = new Point(
                 (lastContacts.A.X + lastContacts.B.X) / 2,
                 (lastContacts.A.Y + lastContacts.B.Y) / 2);
@@ -268,7 +267,7 @@ public sealed partial class MapCanvasControl
             _isPanning = false;
             // With zero pan velocity the fling only zooms about the old pinch centre; if it is too
             // slow to launch, the high-resolution refresh runs straight away instead.
-            if (!TryStartFling(new FlingVelocity(0, 0, trail.LogZoom), center))
+            if (!TryStartFling(new FlingVelocity(0, 0, pinchVelocity.LogZoom), center))
             {
                 ScheduleHighResUpdate();
             }
@@ -335,11 +334,11 @@ public sealed partial class MapCanvasControl
         base.OnPointerReleased(e);
 
         // This is computed before _tapCandidate is cleared below. A right-button release is
-        // excluded because it opens the menu further down, and the 10 px limit lets a slightly
+        // excluded because it opens the menu further down, and the TapSlop limit lets a slightly
         // shaky tap still count.
-        bool isContextMenuTrigger = _tapCandidate
+        bool isTap = _tapCandidate
                                     && e.Pointer.Id == _tapPointerId
-                                    && Point.Distance(_tapStart, e.GetPosition(this)) <= 10
+                                    && Point.Distance(_tapStart, e.GetPosition(this)) <= TapSlop
                                     && e.GetCurrentPoint(this).Properties.PointerUpdateKind != PointerUpdateKind.RightButtonReleased;
 
         if (e.Pointer.Id == _tapPointerId)
@@ -353,7 +352,7 @@ public sealed partial class MapCanvasControl
             CancelLongPress();
         }
 
-        if (isContextMenuTrigger)
+        if (isTap)
         {
             double pickRadius = e.Pointer.Type == PointerType.Touch ? TouchPickRadius : MousePickRadius;
             // Touch uses the larger pick radius because a finger covers more of the screen than a
@@ -371,10 +370,10 @@ public sealed partial class MapCanvasControl
         var point = e.GetCurrentPoint(this);
         if (point.Properties.PointerUpdateKind == PointerUpdateKind.RightButtonReleased)
         {
-            Point downPos = e.GetPosition(this);
+            Point releasePos = e.GetPosition(this);
             // Uses the release position, not the press position, so the menu opens where the
             // button came up.
-            ShowContextMenuAt(downPos);
+            ShowContextMenuAt(releasePos);
             e.Handled = true;
             return;
         }
@@ -468,8 +467,8 @@ public sealed partial class MapCanvasControl
         if (zoomStep != 0)
         {
             // Zoom is applied in log space: zoomStep 0.1 multiplies by e^0.1 ≈ 1.105, and the
-            // result is held between MinimumZoom and 100.
-            double z = Math.Clamp(_zoom * Math.Exp(zoomStep), MinimumZoom, 100);
+            // result is held between MinimumZoom and MaximumZoom.
+            double z = Math.Clamp(_zoom * Math.Exp(zoomStep), MinimumZoom, MaximumZoom);
             double factor = z / _zoom;
             var f = ScreenToUnrotated(_flingFocus);
             // Scales the pan about the focus so the map point under the focus keeps its place:
@@ -478,7 +477,7 @@ public sealed partial class MapCanvasControl
             _zoom = z;
 
             // 확대 한계에 닿으면 확대 관성을 멈춘다.
-            if (z <= MinimumZoom || z >= 100)
+            if (z <= MinimumZoom || z >= MaximumZoom)
             {
                 // Only the zoom part stops at a limit; any pan momentum keeps running.
                 _flingVelocity = _flingVelocity with { LogZoom = 0 };
@@ -658,7 +657,7 @@ public sealed partial class MapCanvasControl
             return;
         }
         // The menu's copy and open-elsewhere items read the point the menu was opened at.
-        _geo = geo;
+        _menuPoint = geo;
         Core.Diagnostics.AppLogger.Info("MAP", $"지도 메뉴 지점: {geo.Latitude:F7}°N, {geo.Longitude:F7}°E (Screen: {screenPos.X:F0},{screenPos.Y:F0}, Zoom: {_zoom:F2}x)");
 
         var topLevel = TopLevel.GetTopLevel(this);
@@ -693,7 +692,7 @@ public sealed partial class MapCanvasControl
 
         // 점 표를 CSV로 복사한다 — 품질과 오차가 같은 줄에 있어 엑셀에 붙인 뒤에도 가를 수 있다.
         var copyPointTableItem = new MenuItem { Header = pointCount > 0 ? $"점 표(CSV) 복사 — 품질·오차 포함 ({pointCount}개)" : "점 표(CSV) 복사 (점 없음)", IsEnabled = pointCount > 0 };
-        copyPointTableItem.Click += OnExportCsvClick;
+        copyPointTableItem.Click += OnCopyPointTableClick;
 
         var copyGeoItem = new MenuItem { Header = "이 자리 좌표 복사" };
         copyGeoItem.Click += OnCopyCoordinateClick;

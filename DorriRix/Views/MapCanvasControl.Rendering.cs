@@ -170,7 +170,7 @@ public sealed partial class MapCanvasControl
             }
 
             var screen = GetOverlayScreenBounds(transform, fw, fh);
-            if (!screen.Intersects(viewport) || screen.Width < 4 || screen.Height < 4)
+            if (!screen.Intersects(viewport) || screen.Width < MinimumOverlayScreenSize || screen.Height < MinimumOverlayScreenSize)
             {
                 continue;
             }
@@ -182,7 +182,7 @@ public sealed partial class MapCanvasControl
             double bestScaleY = 1;
             // For example, with a 1000 px coarse layer and a margin of 3, the coarse layer is used
             // while the overlay is up to 3000 px wide on screen.
-            double coarseSwitchMargin = IsInteracting ? 3.0 : CoarseSwitchMargin;
+            double coarseSwitchMargin = IsInteracting ? CoarseSwitchMarginInteracting : CoarseSwitchMargin;
             var coarse = overlay.Coarse;
             if (coarse is not null
                 && coarse.PixelSize.Width > 0 && coarse.PixelSize.Height > 0
