@@ -69,8 +69,7 @@ public sealed partial class MainViewModel
 
             if (result.Layer is null)
             {
-                string message = $"{Path.GetFileName(path)}: {result.Error}";
-                firstError ??= message;
+                firstError ??= $"{Path.GetFileName(path)}: {result.Error}";
                 continue;
             }
 
@@ -99,12 +98,11 @@ public sealed partial class MainViewModel
         {
             PersistSettings();
         }
-        string message2 = added > 0
+        CustomStatusMessage = added > 0
             ? firstError is null
                 ? $"이미지 {added}장 추가 (총 {Layers.Count}장)"
                 : $"이미지 {added}장 추가 (총 {Layers.Count}장) — 못 연 것: {firstError}"
             : firstError is null ? "열 이미지가 없습니다." : $"이미지를 열지 못했습니다 — {firstError}";
-        CustomStatusMessage = message2;
         if (firstError is not null)
         {
             AppLogger.Warn("IMG", $"열지 못한 이미지: {firstError}");
@@ -115,14 +113,11 @@ public sealed partial class MainViewModel
     /// <summary>Opens the selected receiver port (or the replay receiver), then starts reading and NTRIP → 선택한 수신기 포트(또는 모의 주행 수신기)를 열고 수신과 NTRIP 을 시작합니다.</summary>
     private async Task ConnectAsync()
     {
-        const double fallbackLatitude = 37.618429;
-        const double fallbackLongitude = 128.74912;
-
         AppLogger.Info("GNSS", $"수신기 연결 시도: {SelectedPort}");
         if (IsReplayPortName(SelectedPort))
         {
-            double latitude = fallbackLatitude;
-            double longitude = fallbackLongitude;
+            double latitude = ReplayGnssLink.DefaultCenterLat;
+            double longitude = ReplayGnssLink.DefaultCenterLon;
             // The replay receiver starts at the visible map center. If that is unavailable it uses
             // the center pixel of the base image, and failing that the fixed fallback coordinates.
             GeoPoint center = ViewportCenterProvider?.Invoke() ?? GeoPoint.None;
@@ -150,7 +145,7 @@ public sealed partial class MainViewModel
         }
         else
         {
-            _gnssLink = new ReplayGnssLink(fallbackLatitude, fallbackLongitude);
+            _gnssLink = new ReplayGnssLink(ReplayGnssLink.DefaultCenterLat, ReplayGnssLink.DefaultCenterLon);
         }
 
         IGnssLink link = _gnssLink;

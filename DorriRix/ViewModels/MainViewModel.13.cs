@@ -174,9 +174,9 @@ public sealed partial class MainViewModel
         int rateHz = MeasurementRateHz;
         // An M8 or older receiver is capped at 5 Hz, so a setting of 10 Hz goes out as 5 Hz; when
         // the version is unknown, the setting is sent unchanged.
-        if ((version?.IsM8OrOlder ?? false) && rateHz > 5)
+        if ((version?.IsM8OrOlder ?? false) && rateHz > UbxReceiverVersion.M8RtkMaxRateHz)
         {
-            rateHz = 5;
+            rateHz = UbxReceiverVersion.M8RtkMaxRateHz;
             AppLogger.Warn("GNSS", $"M8 세대 수신기라 측위 주기를 설정값 {MeasurementRateHz}Hz 대신 {rateHz}Hz 로 보냅니다(RTK 사양 상한).");
         }
 
@@ -219,7 +219,8 @@ public sealed partial class MainViewModel
 public readonly record struct OrthoOverlay(Avalonia.Media.Imaging.Bitmap? Detail, Avalonia.Media.Imaging.Bitmap? Coarse, Affine2D Transform);
 
 /// <summary>
-/// The center of the reference image and the scale it is drawn with.
+/// The centre of the visible map view, in the base image's projection, and its metres per screen
+/// pixel.
 /// </summary>
 public readonly record struct MapViewState(double Easting, double Northing, double MetersPerPixel)
 {

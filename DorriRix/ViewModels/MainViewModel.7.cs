@@ -348,12 +348,12 @@ public sealed partial class MainViewModel
     {
         // The list index is captured before removal so undo can put the point back in the same
         // place in the order.
-        int position = -1;
+        int index = -1;
         for (int i = 0; i < Store.Points.Count; i++)
         {
-            if (Store.Points[i].Number == number) { position = i; break; }
+            if (Store.Points[i].Number == number) { index = i; break; }
         }
-        if (position < 0 || !Store.TryGet(number, out var removed))
+        if (index < 0 || !Store.TryGet(number, out var removed))
         {
             return;
         }
@@ -375,7 +375,7 @@ public sealed partial class MainViewModel
         // Only one undo is held at a time: a removal clears any pending coordinate edit undo, and
         // the edit path does the reverse.
         _undoMoved = null;
-        _undoRemoved = (removed, position, wasTarget);
+        _undoRemoved = (removed, index, wasTarget);
         UndoRemoveText = $"P{number:D3} 을 지웠습니다";
         CanUndoRemove = true;
 

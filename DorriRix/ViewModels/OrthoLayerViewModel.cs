@@ -144,8 +144,8 @@ public sealed partial class OrthoLayerViewModel : ObservableObject, IDisposable
             var size = IsBase ? "기준 · " + SizeText : SizeText;
             if (Photo is { } photo)
             {
-                var ppk = photo.IsRtk ? "RTK" : "비RTK";
-                return $"참고용 사진 · {photo.Model} {ppk} · {GsdText} · {CrsText}";
+                var rtkText = photo.IsRtk ? "RTK" : "비RTK";
+                return $"참고용 사진 · {photo.Model} {rtkText} · {GsdText} · {CrsText}";
             }
             // An empty GsdText drops its segment here so the text never shows a doubled separator;
             // the photo branch above keeps the segment even when it is empty.

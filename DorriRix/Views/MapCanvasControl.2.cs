@@ -594,8 +594,8 @@ public sealed partial class MapCanvasControl : Control
 
         // This fixed centre is used only when the screen centre cannot be turned into a geographic
         // point.
-        var centerLatitude = 37.618429;
-        var centerLongitude = 128.74912;
+        var centerLatitude = ReplayGnssLink.DefaultCenterLat;
+        var centerLongitude = ReplayGnssLink.DefaultCenterLon;
         if (TryScreenToGeoPoint(new Point(viewWidth / 2, viewHeight / 2), out var center) && center.IsValid)
         {
             centerLatitude = center.Latitude;
