@@ -78,7 +78,7 @@ public sealed class DorriRixReportApi : IDisposable
         if (string.IsNullOrWhiteSpace(logPath) || !File.Exists(logPath))
         {
             return await _client
-                .SendAsync(userMessage, (string?)null, cancellationToken)
+                .SendAsync(userMessage, null, cancellationToken)
                 .ConfigureAwait(false);
         }
 

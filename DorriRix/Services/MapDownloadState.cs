@@ -1,7 +1,7 @@
 namespace DorriRix.Services;
 
 /// <summary>
-/// Progress of an offline map download for one project.
+/// Progress of an offline map download for one map.
 /// </summary>
 public enum MapDownloadState
 {

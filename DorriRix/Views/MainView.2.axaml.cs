@@ -149,7 +149,7 @@ public sealed partial class MainView : UserControl
 	/// 화면이 VM 에 넘기는 연결을 지금 DataContext 에 잇습니다. 생성자와 DataContext 가 바뀔 때마다 불리며,
 	/// 같은 VM 에 다시 불려도 값을 덮어쓸 뿐이라 겹치지 않습니다.
 	/// </summary>
-	private void WirePanelFixes()
+	private void WireViewModelCallbacks()
 	{
 		WireUserMovedMapProvider();
 	}

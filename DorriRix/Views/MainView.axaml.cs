@@ -76,33 +76,33 @@ public sealed partial class MainView : UserControl
             };
         }
 
-        WirePanelFixes();
-        // WirePanelFixes runs once now and again on every DataContext change, so it has to be safe
+        WireViewModelCallbacks();
+        // WireViewModelCallbacks runs once now and again on every DataContext change, so it has to be safe
         // to call repeatedly.
-        DataContextChanged += (_, _) => WirePanelFixes();
+        DataContextChanged += (_, _) => WireViewModelCallbacks();
 
         if (this.FindControl<Border>("MapControlBar") is { } mapControlBar
-            && _mapCanvas is { } canvas2)
+            && _mapCanvas is { } labelCanvas)
         {
             // 라벨이 MapControlBar 뒤에 가려지지 않도록 바 폭 + 16px 만큼 오른쪽 여백을 둔다
             mapControlBar.SizeChanged += (_, e) =>
             {
-                canvas2.LabelRightReserve = e.NewSize.Width + 16;
-                canvas2.InvalidateVisual();
+                labelCanvas.LabelRightReserve = e.NewSize.Width + 16;
+                labelCanvas.InvalidateVisual();
             };
         }
 
-        if (_mapCanvas is { } canvas3)
+        if (_mapCanvas is { } mapCanvas)
         {
-            canvas3.HighResPatchRequested += OnMapCanvasHighResPatchRequested;
-            canvas3.ViewSettled += (_, view) =>
+            mapCanvas.HighResPatchRequested += OnMapCanvasHighResPatchRequested;
+            mapCanvas.ViewSettled += (_, view) =>
                 (DataContext as MainViewModel)?.RememberMapView(view);
-            canvas3.TargetRequested += (_, geo) =>
+            mapCanvas.TargetRequested += (_, geo) =>
             {
                 if (DataContext is MainViewModel vm)
                     vm.AddTargetFromImage(geo);
             };
-            canvas3.PointTapped += (_, number) =>
+            mapCanvas.PointTapped += (_, number) =>
             {
                 // Tapping empty map (number 0 or below) selects nothing unless a point is being
                 // moved, so the move mode can still receive the tap.
@@ -110,12 +110,12 @@ public sealed partial class MainView : UserControl
                     (number > 0 || vm.IsMovingPoint))
                     vm.SelectPointForMove(number);
             };
-            canvas3.PointRequested += (_, geo) =>
+            mapCanvas.PointRequested += (_, geo) =>
             {
                 if (DataContext is MainViewModel vm)
                     vm.AddPointFromImage(geo);
             };
-            canvas3.NoticeRaised += (_, message) =>
+            mapCanvas.NoticeRaised += (_, message) =>
             {
                 if (DataContext is MainViewModel vm)
                     vm.CustomStatusMessage = message;
@@ -422,7 +422,7 @@ public sealed partial class MainView : UserControl
             // Only imported files contribute paths; each failure is kept as "name: reason" for the
             // log and status bar.
             if (result.IsImported)
-                paths.Add(result.LocalPath!);
+                paths.Add(result.LocalPath);
             else
                 failures.Add(result.Name + ": " + result.Failure);
         }
@@ -496,7 +496,7 @@ public sealed partial class MainView : UserControl
         AppLogger.Info("UI", (string.Concat("외부 지도 열기: ", isNaver ? "네이버 지도" : "구글 위성지도", " · ", ExternalMapUrls.GetZoomLevel(lat, scale).ToString("0.#"), "z")));
         if (isNaver)
         {
-            // 앱이 있으면 앱으로, 없으면 브라우저로 → 그래도 안 되면 웹 안내문
+            // 앱이 있으면 앱으로, 없으면 브라우저로 → 그래도 안 되면 상태 줄에 알린다
             if (!await ExternalMapLauncher.OpenNaverAsync(topLevel.Launcher, lat, lon, scale))
                 ReportExternalMapFailure("네이버 지도");
         }
