@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace DorriRix.Views.Panels;
-
-public partial class SettingsPanel : UserControl
-{
-}
