@@ -21,8 +21,8 @@ namespace DorriRix.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    // ─── Loading → 로딩 ───
-    /// <summary>Adds images; total count capped at <see cref="MaxLayers"/> (first-loaded layer is the base) → 이미지 추가; 합계 <see cref="MaxLayers"/> 상한 (첫 층이 기준층).</summary>
+    // ─── 로딩 ───
+    /// <summary>이미지 추가; 합계 <see cref="MaxLayers"/> 상한 (첫 층이 기준층).</summary>
     public async Task LoadImagesAsync(IReadOnlyList<string> paths)
     {
         ArgumentNullException.ThrowIfNull(paths);
@@ -48,8 +48,7 @@ public sealed partial class MainViewModel
                 continue;
             }
 
-            // First layer = base. Checked per file, before the await — a batch where no file opens must
-            // not claim a layer 0 that was never created. → 첫 층 = 기준층. 파일마다, await 전에 확인 — 한 장도 못 여는 묶음이 만들지도 않은 0번 층을 자처하면 안 됩니다.
+            // 첫 층 = 기준층. 파일마다, await 전에 확인 — 한 장도 못 여는 묶음이 만들지도 않은 0번 층을 자처하면 안 됩니다.
             bool isBase = Layers.Count == 0;
             if (!_isInitializing)
             {
@@ -73,7 +72,7 @@ public sealed partial class MainViewModel
                 continue;
             }
 
-            // Another load can complete while the read runs → drop the duplicate or the over-cap layer → await 중 다른 로드가 끝날 수 있습니다 → 중복분이나 상한 초과분을 폐기합니다.
+            // await 중 다른 로드가 끝날 수 있습니다 → 중복분이나 상한 초과분을 폐기합니다.
             if (Layers.Count >= MaxLayers || Layers.Any(l => string.Equals(l.FilePath, path, StringComparison.OrdinalIgnoreCase)))
             {
                 result.Layer.Dispose();
@@ -109,8 +108,8 @@ public sealed partial class MainViewModel
         }
     }
 
-    // ─── Receiver connection → 수신기 연결 ───
-    /// <summary>Opens the selected receiver port (or the replay receiver), then starts reading and NTRIP → 선택한 수신기 포트(또는 모의 주행 수신기)를 열고 수신과 NTRIP 을 시작합니다.</summary>
+    // ─── 수신기 연결 ───
+    /// <summary>선택한 수신기 포트(또는 모의 주행 수신기)를 열고 수신과 NTRIP 을 시작합니다.</summary>
     private async Task ConnectAsync()
     {
         AppLogger.Info("GNSS", $"수신기 연결 시도: {SelectedPort}");
