@@ -20,7 +20,7 @@ internal static class Program
     private static string[] EnumerateSerialPorts()
     {
         // GetPortNames can list the same name twice, so duplicates are dropped and the result is
-        // sorted ordinally to give a stable order for the port list; an empty array means no ports
+        // sorted with the default string comparer to give a stable order for the port list; an empty array means no ports
         // were found.
         return SerialPort.GetPortNames()
             .Distinct()
@@ -38,10 +38,10 @@ internal static class Program
         // `--phone` 인수가 있으면 Windows 전체 크기를 모바일 기기(412x915)처럼 보이게 조정한다.
         bool phoneMode = args.Any(a => string.Equals(a, "--phone", StringComparison.OrdinalIgnoreCase));
 
-        const string cat = "STARTUP";
-        AppLogger.Info(cat,
+        const string category = "STARTUP";
+        AppLogger.Info(category,
             $"dorririx Windows 데스크톱 {typeof(Program).Assembly.GetName().Version?.ToString(3)} 시작 (OS: {Environment.OSVersion}, .NET: {Environment.Version})");
-        AppLogger.Info(cat, $"로그 파일 저장 위치: {AppLogger.CurrentLogFilePath ?? AppLogger.LogDirectory}");
+        AppLogger.Info(category, $"로그 파일 저장 위치: {AppLogger.CurrentLogFilePath ?? AppLogger.LogDirectory}");
 
         // The enumerator is handed over rather than a fixed list, so the app can rescan ports
         // later instead of relying on the startup snapshot.
@@ -52,14 +52,14 @@ internal static class Program
         {
             string[] detected = EnumerateSerialPorts();
             App.DetectedSerialPorts = detected;
-            AppLogger.Info(cat, "감지된 Windows 직렬 포트: "
+            AppLogger.Info(category, "감지된 Windows 직렬 포트: "
                 + (detected.Length > 0 ? string.Join(", ", detected) : "없음"));
         }
         catch (Exception ex)
         {
             // A failed scan is only logged; startup goes on and DetectedSerialPorts keeps whatever
             // value it had before.
-            AppLogger.Warn(cat, $"직렬 포트 열거 중 오류: {ex.Message}");
+            AppLogger.Warn(category, $"직렬 포트 열거 중 오류: {ex.Message}");
         }
 
         App.Density = phoneMode ? DensityProfile.Comfortable : DensityProfile.Compact;
@@ -76,9 +76,9 @@ internal static class Program
 
         // The main window exists only after setup, so the icon, the status hook and the updater
         // start are all attached in AfterSetup.
-        appBuilder.AfterSetup(args =>
+        appBuilder.AfterSetup(builder =>
         {
-            if (args.Instance?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
+            if (builder.Instance?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
             {
                 var mainWindow = lifetime.MainWindow;
 
@@ -94,7 +94,7 @@ internal static class Program
                     }
                     catch (Exception iconEx)
                     {
-                        AppLogger.Warn(cat, $"창 아이콘을 읽지 못했습니다: {iconEx.Message}");
+                        AppLogger.Warn(category, $"창 아이콘을 읽지 못했습니다: {iconEx.Message}");
                     }
 
                     // 업데이트 상태를 하단 상태표에 그린다. 피드가 없으면 이 줄은 조용하다.
@@ -120,9 +120,9 @@ internal static class Program
         {
             // This second AfterSetup is registered after the first, so the phone size and title
             // are set after the icon and updater are wired.
-            appBuilder.AfterSetup(args =>
+            appBuilder.AfterSetup(builder =>
             {
-                if (args.Instance?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime && lifetime.MainWindow is not null)
+                if (builder.Instance?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime && lifetime.MainWindow is not null)
                 {
                     // iPhone 16 Pro의 논리 해상도(393x852)보다 약간 더 넉넉한 412x915 기기 크기를 윈도우 크기로 잡는다.
                     lifetime.MainWindow.Width = 412;
