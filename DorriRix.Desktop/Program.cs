@@ -20,8 +20,8 @@ internal static class Program
     private static string[] EnumerateSerialPorts()
     {
         // GetPortNames can list the same name twice, so duplicates are dropped and the result is
-        // sorted with the default string comparer to give a stable order for the port list; an empty array means no ports
-        // were found.
+        // sorted with the default string comparer to give a stable order for the port list; an
+        // empty array means no ports were found.
         return SerialPort.GetPortNames()
             .Distinct()
             .OrderBy(p => p)

@@ -77,8 +77,8 @@ public sealed partial class MainView : UserControl
         }
 
         WireViewModelCallbacks();
-        // WireViewModelCallbacks runs once now and again on every DataContext change, so it has to be safe
-        // to call repeatedly.
+        // WireViewModelCallbacks runs once now and again on every DataContext change, so it has to
+        // be safe to call repeatedly.
         DataContextChanged += (_, _) => WireViewModelCallbacks();
 
         if (this.FindControl<Border>("MapControlBar") is { } mapControlBar

@@ -337,9 +337,9 @@ public sealed partial class MapCanvasControl
         // excluded because it opens the menu further down, and the TapSlop limit lets a slightly
         // shaky tap still count.
         bool isTap = _tapCandidate
-                                    && e.Pointer.Id == _tapPointerId
-                                    && Point.Distance(_tapStart, e.GetPosition(this)) <= TapSlop
-                                    && e.GetCurrentPoint(this).Properties.PointerUpdateKind != PointerUpdateKind.RightButtonReleased;
+                     && e.Pointer.Id == _tapPointerId
+                     && Point.Distance(_tapStart, e.GetPosition(this)) <= TapSlop
+                     && e.GetCurrentPoint(this).Properties.PointerUpdateKind != PointerUpdateKind.RightButtonReleased;
 
         if (e.Pointer.Id == _tapPointerId)
         {

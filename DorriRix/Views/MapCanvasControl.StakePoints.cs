@@ -206,8 +206,7 @@ public sealed partial class MapCanvasControl : Control
             }
             else
             {
-                var showCoordinates = ShowPointCoordinates;
-                var blockRect = showCoordinates
+                var blockRect = ShowPointCoordinates
                     ? new Rect(p.X + radius + 3, p.Y - labelText.Height / 2 - 2, blockWidth - 2, blockHeight - 2)
                     : new Rect(p.X + radius + 3, p.Y - labelText.Height / 2 - 2,
                         labelText.Width + 8, labelText.Height + 4);
@@ -218,7 +217,7 @@ public sealed partial class MapCanvasControl : Control
                     blockRect = blockRect.WithX(p.X + radius + 3);
                 context.FillRectangle(StakeLabelBackBrush, blockRect, 4f);
                 context.DrawText(labelText, new Point(blockRect.X + 4, blockRect.Y + 2));
-                if (showCoordinates)
+                if (ShowPointCoordinates)
                     context.DrawText(coordText, new Point(blockRect.X + 4, blockRect.Y + 2 + labelText.Height));
             }
         }

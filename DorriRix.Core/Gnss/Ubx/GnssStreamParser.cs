@@ -147,8 +147,8 @@ public sealed class GnssStreamParser
                         WtrtkCount++;
                     }
 
-                    // This matches talker IDs that start with G, such as GP or GN, with GGA anywhere in the
-                    // sentence.
+                    // This matches talker IDs that start with G, such as GP or GN, with GGA
+                    // anywhere in the sentence.
                     if (nmea.StartsWith("$G", StringComparison.Ordinal) && nmea.Contains("GGA"))
                     {
                         LastRawGga = nmea;

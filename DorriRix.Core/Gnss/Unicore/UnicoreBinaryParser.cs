@@ -5,8 +5,8 @@ using DorriRix.Core.Gnss.Ubx;
 namespace DorriRix.Core.Gnss.Unicore;
 
 /// <summary>
-/// Byte-at-a-time frame assembler for Unicore binary messages: a 24-byte header that starts with three
-/// sync bytes and holds the body length at offset 6, the body, then a 4-byte CRC.
+/// Byte-at-a-time frame assembler for Unicore binary messages: a 24-byte header that starts with
+/// three sync bytes and holds the body length at offset 6, the body, then a 4-byte CRC.
 /// </summary>
 public sealed class UnicoreBinaryParser
 {
